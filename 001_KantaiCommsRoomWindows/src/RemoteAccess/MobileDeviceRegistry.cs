@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using KantaiCommsRoom.Core;
-using KantaiCommsRoom.Core.Models;
 
 namespace KantaiCommsRoom.Windows.RemoteAccess;
 

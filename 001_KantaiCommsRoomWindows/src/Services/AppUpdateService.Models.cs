@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
-using KantaiCommsRoom.Core.IRC;
-using KantaiCommsRoom.Core.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace KantaiCommsRoom.Windows.Services;
