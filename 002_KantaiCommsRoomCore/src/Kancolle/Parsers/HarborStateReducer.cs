@@ -12,7 +12,7 @@ public sealed partial class HarborStateReducer : IBattleNameResolver, IBattleEqu
     /// Record equality compares ShipRosterIds by reference, so identical rosters in separate lists
     /// are unequal.
     /// </summary>
-    private sealed record FleetState(int FleetId, string Name, ExpeditionSnapshot Expedition, IReadOnlyList<int> ShipRosterIds);
+    private sealed record FleetState(int FleetId, string Name, ExpeditionSnapshot? Expedition, IReadOnlyList<int> ShipRosterIds);
     private readonly record struct DevelopmentResult(int Id, string Name, bool Success);
 
     /// <summary>

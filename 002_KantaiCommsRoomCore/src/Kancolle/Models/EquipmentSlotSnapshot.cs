@@ -1,0 +1,17 @@
+namespace KantaiCommsRoom.Core.Kancolle.Models;
+
+/// <summary>
+/// One equipment slot of a ship; an empty slot has InstanceId 0 and an empty name.
+/// </summary>
+public sealed record EquipmentSlotSnapshot(
+    int InstanceId,
+    int EquipmentId,
+    string Name,
+    int IconType,
+    int ImprovementLevel,
+    int AircraftLevel,
+    int AircraftCount,
+    bool IsExSlot)
+{
+    public bool IsEmpty => InstanceId <= 0;
+}

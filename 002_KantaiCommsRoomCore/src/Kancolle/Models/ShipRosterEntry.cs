@@ -1,0 +1,42 @@
+namespace KantaiCommsRoom.Core.Kancolle.Models;
+
+/// <summary>
+/// One ship of the roster, with its fleet and a one-line summary of its equipment.
+/// </summary>
+public sealed record ShipRosterEntry(
+    int RosterId,
+    int ShipId,
+    string Name,
+    string? Yomi,
+    int ShipTypeId,
+    string ShipTypeName,
+    int Level,
+    long Experience,
+    long ExperienceToNext,
+    int? NextRemodelLevel,
+    int Condition,
+    int CurrentHp,
+    int MaxHp,
+    int Fuel,
+    int Ammo,
+    int FuelCapacity,
+    int AmmoCapacity,
+    int Firepower,
+    int Torpedo,
+    int AntiAir,
+    int Armor,
+    int Evasion,
+    int AntiSubmarine,
+    int LineOfSight,
+    int Luck,
+    int Speed,
+    int Range,
+    bool Locked,
+    int SallyArea,
+    bool CanRemodel,
+    bool CanEquipDaihatsu,
+    bool InRepair,
+    int FleetId,
+    string FleetName,
+    string EquipmentSummary,
+    string BannerPath) : IShipVitals;

@@ -1,0 +1,120 @@
+using System.Globalization;
+using System.Text.Json;
+using KantaiCommsRoom.Core.Browser;
+using KantaiCommsRoom.Core.Kancolle.Models;
+using KantaiCommsRoom.Core.Kancolle.Parsers;
+using KantaiCommsRoom.Core.Security.Sanitizer;
+
+namespace KantaiCommsRoom.Core.Pipeline;
+
+/// <summary>
+/// Turns observed game responses into harbor state. ProcessObservedResponse parses and folds off the
+/// UI thread, one response at a time; Process then takes the update on the UI thread.
+/// </summary>
+public sealed class SafeGamePipeline : IDisposable
+{
+    private const string ResponsePrefix = "svdata=";
+    private readonly ResponseClassifier classifier = new();
+    private readonly HarborStateReducer reducer = new();
+    private HarborSnapshot? latestHarborSnapshot;
+
+    public SafeGamePipeline()
+    {
+        Roster = new PipelineRoster(reducer);
+    }
+
+    public PipelineRoster Roster { get; }
+
+    public HarborSnapshot? LatestHarborSnapshot => Volatile.Read(ref latestHarborSnapshot);
+
+    public ResourceSnapshot? LatestResourceSnapshot => LatestHarborSnapshot?.Resources;
+
+    /// <summary>
+    /// Classifies, parses and folds one response. A body that is not JSON throws JsonException and
+    /// leaves the state as it was; a game error (api_result other than 1) is not handled.
+    /// </summary>
+    public PipelineResult ProcessObservedResponse(
+        string rawUrl,
+        string body,
+        DateTimeOffset receivedAt,
+        SanitizedGameRequest? request)
+    {
+        var classification = classifier.Classify(rawUrl);
+        if (string.IsNullOrEmpty(classification.RouteName))
+        {
+            return new PipelineResult(classification, null, null);
+        }
+
+        var json = body.StartsWith(ResponsePrefix, StringComparison.Ordinal) ? body[ResponsePrefix.Length..] : body;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
+        if (root.ValueKind != JsonValueKind.Object
+            || !root.TryGetProperty("api_result", out var result)
+            || result.ValueKind != JsonValueKind.Number
+            || result.GetInt32() != 1)
+        {
+            return new PipelineResult(classification, null, null);
+        }
+
+        var data = root.TryGetProperty("api_data", out var value) ? value : default;
+        var before = reducer.BuildSnapshot(receivedAt).Resources;
+        var update = reducer.Apply(classification.RouteName, data, request?.Fields, receivedAt);
+        var after = update?.Snapshot?.Resources;
+        return new PipelineResult(
+            classification,
+            update,
+            after is not null && !ReferenceEquals(after, before) ? after : null);
+    }
+
+    /// <summary>
+    /// Takes an update on the UI thread and returns the harbor to show: the update's snapshot, or
+    /// the last one when the update carried none.
+    /// </summary>
+    public HarborSnapshot? Process(HarborUpdate update)
+    {
+        if (update.Snapshot is not null)
+        {
+            Volatile.Write(ref latestHarborSnapshot, update.Snapshot);
+        }
+        return LatestHarborSnapshot;
+    }
+
+    public void SeedLastKnownAuxiliaryState(HarborSnapshot snapshot)
+    {
+        reducer.SeedLastKnownAuxiliaryState(snapshot);
+        Interlocked.CompareExchange(ref latestHarborSnapshot, snapshot, null);
+    }
+
+    public int ResolvePlayerCombinedFleetType() => reducer.ResolveCombinedFleetType();
+
+    public int ResolveEquipmentIconType(int equipmentId) => reducer.ResolveEquipmentIconType(equipmentId);
+
+    public IReadOnlyDictionary<int, string> GetUseItemNames() => reducer.GetUseItemNames();
+
+    /// <summary>
+    /// Null until the game has listed the owned use items.
+    /// </summary>
+    public int? GetOwnedUseItemCount(int useItemId) => reducer.GetOwnedUseItemCount(useItemId);
+
+    public string DescribeEquipmentStock(int equipmentId)
+    {
+        var (owned, unequipped) = reducer.DescribeEquipmentStock(equipmentId);
+        return string.Create(CultureInfo.InvariantCulture, $"所持 {owned} (未装備 {unequipped})");
+    }
+
+    public string? ResolveMapAreaName(int mapAreaId) => reducer.ResolveMapAreaName(mapAreaId);
+
+    public string? ResolveMapName(int mapAreaId, int mapNo) => reducer.ResolveMapName(mapAreaId, mapNo);
+
+    public string? ResolveEnemyShipName(int masterShipId) => reducer.ResolveShipName(masterShipId);
+
+    public void Dispose() => reducer.Dispose();
+}
+
+/// <summary>
+/// The roster as the pipeline knows it now.
+/// </summary>
+public sealed class PipelineRoster(HarborStateReducer reducer)
+{
+    public RosterSnapshot Snapshot() => reducer.BuildRoster(DateTimeOffset.Now);
+}
