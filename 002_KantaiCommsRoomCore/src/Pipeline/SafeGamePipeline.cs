@@ -27,7 +27,7 @@ public sealed class SafeGamePipeline : IDisposable
 
     public HarborSnapshot? LatestHarborSnapshot => Volatile.Read(ref latestHarborSnapshot);
 
-    public ResourceSnapshot? LatestResourceSnapshot => LatestHarborSnapshot?.Resources;
+    public ResourceSnapshot? LatestResourceSnapshot => reducer.Resources;
 
     /// <summary>
     /// Classifies, parses and folds one response. A body that is not JSON throws JsonException and
@@ -57,13 +57,13 @@ public sealed class SafeGamePipeline : IDisposable
         }
 
         var data = root.TryGetProperty("api_data", out var value) ? value : default;
-        var before = reducer.BuildSnapshot(receivedAt).Resources;
+        var before = reducer.Resources;
         var update = reducer.Apply(classification.RouteName, data, request?.Fields, receivedAt);
-        var after = update?.Snapshot?.Resources;
+        var after = reducer.Resources;
         return new PipelineResult(
             classification,
             update,
-            after is not null && !ReferenceEquals(after, before) ? after : null);
+            update is not null && after is not null && !ReferenceEquals(after, before) ? after : null);
     }
 
     /// <summary>

@@ -174,6 +174,20 @@ public sealed partial class HarborStateReducer
         }
     }
 
+    /// <summary>
+    /// The resources as last reported, whether or not a harbor snapshot has been built since.
+    /// </summary>
+    public ResourceSnapshot? Resources
+    {
+        get
+        {
+            lock (gate)
+            {
+                return resources;
+            }
+        }
+    }
+
     public int ResolveCombinedFleetType()
     {
         lock (gate)
