@@ -106,7 +106,14 @@ public sealed class SafeGamePipeline : IDisposable
 
     public string? ResolveMapName(int mapAreaId, int mapNo) => reducer.ResolveMapName(mapAreaId, mapNo);
 
+    public void SetCurrentEventAreaNameOverrides(IReadOnlyDictionary<int, string> names) =>
+        reducer.SetCurrentEventAreaNameOverrides(names);
+
     public string? ResolveEnemyShipName(int masterShipId) => reducer.ResolveShipName(masterShipId);
+
+    public string? ResolveEnemyShipBannerPath(int masterShipId) => reducer.ResolveEnemyShipBannerPath(masterShipId);
+
+    public int ResolveShipRarity(string shipName) => reducer.ResolveShipRarity(shipName);
 
     public void Dispose() => reducer.Dispose();
 }

@@ -8,12 +8,12 @@ namespace KantaiCommsRoom.Tests.Core;
 
 public sealed class SafeGamePipelineTests
 {
-    private const string Host = "https://w01a.kancolle-server.com/kcsapi/";
-    private static readonly DateTimeOffset At = new(2026, 12, 13, 12, 0, 0, TimeSpan.FromHours(9));
+    internal const string Host = "https://w01a.kancolle-server.com/kcsapi/";
+    internal static readonly DateTimeOffset At = new(2026, 12, 13, 12, 0, 0, TimeSpan.FromHours(9));
     private static readonly long RepairDoneMs = At.AddMinutes(40).ToUnixTimeMilliseconds();
     private static readonly long ExpeditionDoneMs = At.AddMinutes(90).ToUnixTimeMilliseconds();
 
-    private const string Masters = """
+    internal const string Masters = """
         svdata={"api_result":1,"api_result_msg":"成功","api_data":{
           "api_mst_stype":[{"api_id":2,"api_name":"駆逐艦","api_equip_type":{"1":1,"24":1}},{"api_id":3,"api_name":"軽巡洋艦","api_equip_type":{"1":1,"24":0}}],
           "api_mst_ship":[
@@ -27,14 +27,14 @@ public sealed class SafeGamePipelineTests
           "api_mst_mission":[{"api_id":2,"api_maparea_id":1,"api_disp_no":"02","api_name":"長距離練習航海","api_time":30,"api_details":"","api_win_item1":[10,1],"api_win_item2":[0,0]}]}}
         """;
 
-    private const string SlotItems = """
+    internal const string SlotItems = """
         svdata={"api_result":1,"api_data":{"api_slot_item":[
           {"api_id":501,"api_slotitem_id":2,"api_level":4,"api_locked":1},
           {"api_id":502,"api_slotitem_id":2,"api_level":0,"api_locked":0}],
           "api_kdock":[],"api_useitem":[{"api_id":10,"api_count":3}]}}
         """;
 
-    private static string Port() => $$$"""
+    internal static string Port() => $$$"""
         svdata={"api_result":1,"api_data":{
           "api_material":[{"api_id":1,"api_value":1000},{"api_id":2,"api_value":2000},{"api_id":3,"api_value":3000},{"api_id":4,"api_value":4000},
                           {"api_id":5,"api_value":5},{"api_id":6,"api_value":6},{"api_id":7,"api_value":7},{"api_id":8,"api_value":8}],

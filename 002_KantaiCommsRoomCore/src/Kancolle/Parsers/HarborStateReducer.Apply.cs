@@ -128,7 +128,8 @@ public sealed partial class HarborStateReducer
                 Int(item, "api_fuel_max"),
                 Int(item, "api_bull_max"),
                 Ints(item, "api_maxeq"),
-                !TryGet(item, "api_sortno", out _));
+                !TryGet(item, "api_sortno", out _),
+                Int(item, "api_backs"));
         }
         foreach (var item in Items(data, "api_mst_slotitem"))
         {

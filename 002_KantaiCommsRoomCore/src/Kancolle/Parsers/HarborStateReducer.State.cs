@@ -17,6 +17,7 @@ public sealed partial class HarborStateReducer
     private readonly Dictionary<int, string> equipmentCategoryNames = new();
     private readonly Dictionary<int, MapAreaMasterSnapshot> mapAreas = new();
     private readonly Dictionary<int, string> mapNames = new();
+    private IReadOnlyDictionary<int, string> eventAreaNameOverrides = new Dictionary<int, string>();
     private readonly Dictionary<int, MissionMasterSnapshot> missions = new();
     private readonly Dictionary<int, IReadOnlySet<int>> shipEquipTypeOverrides = new();
 
@@ -83,7 +84,8 @@ public sealed partial class HarborStateReducer
         int FuelMax,
         int AmmoMax,
         IReadOnlyList<int> MaxEq,
-        bool IsEnemy);
+        bool IsEnemy,
+        int Rarity);
 
     private sealed record EquipmentMaster(
         int EquipmentId,
@@ -251,11 +253,46 @@ public sealed partial class HarborStateReducer
         }
     }
 
+    /// <summary>
+    /// An event area's name from the names set for the current event, before the game's master.
+    /// </summary>
     public string? ResolveMapAreaName(int mapAreaId)
     {
         lock (gate)
         {
-            return mapAreas.TryGetValue(mapAreaId, out var area) ? area.Name : null;
+            return eventAreaNameOverrides.TryGetValue(mapAreaId, out var overridden) ? overridden
+                : mapAreas.TryGetValue(mapAreaId, out var area) ? area.Name
+                : null;
+        }
+    }
+
+    public void SetCurrentEventAreaNameOverrides(IReadOnlyDictionary<int, string> names)
+    {
+        lock (gate)
+        {
+            eventAreaNameOverrides = new Dictionary<int, string>(names);
+        }
+    }
+
+    /// <summary>
+    /// The banner of an enemy ship; null for an id the master does not list as an enemy.
+    /// </summary>
+    public string? ResolveEnemyShipBannerPath(int masterShipId)
+    {
+        lock (gate)
+        {
+            return shipMasters.TryGetValue(masterShipId, out var master) && master.IsEnemy ? BannerPath(masterShipId) : null;
+        }
+    }
+
+    /// <summary>
+    /// The rarity (api_backs) of the player ship with this name; 0 when no such ship is known.
+    /// </summary>
+    public int ResolveShipRarity(string shipName)
+    {
+        lock (gate)
+        {
+            return shipMasters.Values.FirstOrDefault(master => !master.IsEnemy && master.Name == shipName)?.Rarity ?? 0;
         }
     }
 
