@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
@@ -83,6 +84,19 @@ public sealed class SafeGamePipeline : IDisposable
     {
         reducer.SeedLastKnownAuxiliaryState(snapshot);
         Interlocked.CompareExchange(ref latestHarborSnapshot, snapshot, null);
+    }
+
+    /// <summary>
+    /// Applies a battle's outcome to the fleet at once, before the next ship list arrives.
+    /// </summary>
+    public HarborUpdate ApplyBattleFriendlyStates(int fleetId, IReadOnlyList<FriendlyShipState> states, DateTimeOffset observedAt)
+    {
+        var update = reducer.ApplyBattleFriendlyStates(fleetId, states, observedAt);
+        if (update.Snapshot is not null)
+        {
+            Volatile.Write(ref latestHarborSnapshot, update.Snapshot);
+        }
+        return update;
     }
 
     public int ResolvePlayerCombinedFleetType() => reducer.ResolveCombinedFleetType();

@@ -1,3 +1,4 @@
+using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Pipeline;
@@ -104,6 +105,21 @@ public sealed class HarborStateReducerTests
         Assert.Equal(new[] { (1, 1), (2, 2) }, update.Snapshot.GetMapCells(1, 1).Select(cell => (cell.EdgeId, cell.NodeNo)));
 
         Assert.DoesNotContain(Send("api_port/port", Port()).Snapshot!.GetFleet(1)!.Ships, ship => ship.Evacuated);
+    }
+
+    [Fact]
+    public void BattleOutcomeIsAppliedToTheSortiedFleetAtOnce()
+    {
+        var update = pipeline.ApplyBattleFriendlyStates(
+            1,
+            [new FriendlyShipState("睦月", CombatantFleetRole.Main, 0, 4, 16, "大破", false), new FriendlyShipState("長良", CombatantFleetRole.Main, 1, 6, 26, "大破", true)],
+            At);
+
+        var ships = update.Snapshot!.GetFleet(1)!.Ships;
+        Assert.Equal(new[] { (4, false), (6, true) }, ships.Select(ship => (ship.CurrentHp, ship.Evacuated)));
+        Assert.Same(update.Snapshot, pipeline.LatestHarborSnapshot);
+        Assert.Equal(4, update.Roster.Ships[0].CurrentHp);
+        Assert.Null(pipeline.ApplyBattleFriendlyStates(3, [new FriendlyShipState("睦月", CombatantFleetRole.Main, 0, 1, 16, "大破", false)], At).Snapshot);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Statistics;
 
@@ -92,6 +93,40 @@ public sealed partial class HarborStateReducer
                 ModernizationResult = context.ModernizationResult,
                 SallyAreaAssigned = context.SallyAreaAssigned,
             };
+        }
+    }
+
+    /// <summary>
+    /// Takes the hit points and evacuations a battle left on the sortied fleet (its escort is the
+    /// next fleet). The update has no snapshot when no ship of the states was found.
+    /// </summary>
+    public HarborUpdate ApplyBattleFriendlyStates(int fleetId, IReadOnlyList<FriendlyShipState> states, DateTimeOffset observedAt)
+    {
+        lock (gate)
+        {
+            var applied = false;
+            foreach (var state in states)
+            {
+                var stateFleetId = state.FleetRole == CombatantFleetRole.Escort ? fleetId + 1 : fleetId;
+                if (!fleets.TryGetValue(stateFleetId, out var fleet)
+                    || state.Slot < 0
+                    || state.Slot >= fleet.ShipRosterIds.Count
+                    || !ships.TryGetValue(fleet.ShipRosterIds[state.Slot], out var ship))
+                {
+                    continue;
+                }
+                ships[ship.RosterId] = ship with { CurrentHp = Math.Clamp(state.CurrentHp, 0, ship.MaxHp) };
+                if (state.Evacuated)
+                {
+                    evacuatedShipIds.Add(ship.RosterId);
+                }
+                applied = true;
+            }
+            return new HarborUpdate(
+                HarborUpdateKind.Other,
+                "battle",
+                applied ? BuildSnapshot(observedAt) : null,
+                BuildRoster(observedAt));
         }
     }
 
