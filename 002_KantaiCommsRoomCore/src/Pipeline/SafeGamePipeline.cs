@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
@@ -102,6 +103,8 @@ public sealed class SafeGamePipeline : IDisposable
     public int ResolvePlayerCombinedFleetType() => reducer.ResolveCombinedFleetType();
 
     public int ResolveEquipmentIconType(int equipmentId) => reducer.ResolveEquipmentIconType(equipmentId);
+
+    public AkashiNameMaps GetAkashiNameMaps() => reducer.GetAkashiNameMaps();
 
     public IReadOnlyDictionary<int, string> GetUseItemNames() => reducer.GetUseItemNames();
 

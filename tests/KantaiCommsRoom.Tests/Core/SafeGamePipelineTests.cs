@@ -120,6 +120,8 @@ public sealed class SafeGamePipelineTests
         Assert.Equal("小口径主砲", roster.Equipment[0].CategoryName);
         Assert.Equal(3, pipeline.GetOwnedUseItemCount(10));
         Assert.Equal("駆逐イ級", pipeline.ResolveEnemyShipName(1501));
+        var akashiNames = pipeline.GetAkashiNameMaps();
+        Assert.Equal(("12.7cm連装砲", "睦月", "艦#1501"), (akashiNames.ResolveEquipmentName(2), akashiNames.ResolveShipName(1), akashiNames.ResolveShipName(1501)));
     }
 
     [Fact]

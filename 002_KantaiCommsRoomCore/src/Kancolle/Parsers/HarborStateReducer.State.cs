@@ -1,4 +1,5 @@
 using System.Text.Json;
+using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Kancolle.Models;
 
 namespace KantaiCommsRoom.Core.Kancolle.Parsers;
@@ -333,6 +334,18 @@ public sealed partial class HarborStateReducer
             var equipped = EquippedInstanceIds();
             var owned = equipment.Values.Where(item => item.EquipmentId == equipmentId).ToArray();
             return (owned.Length, owned.Count(item => !equipped.Contains(item.InstanceId)));
+        }
+    }
+
+    public AkashiNameMaps GetAkashiNameMaps()
+    {
+        lock (gate)
+        {
+            return new AkashiNameMaps(
+                equipmentMasters.ToDictionary(pair => pair.Key, pair => pair.Value.Name),
+                equipmentMasters.ToDictionary(pair => pair.Key, pair => pair.Value.IconType),
+                shipMasters.Where(pair => !pair.Value.IsEnemy).ToDictionary(pair => pair.Key, pair => pair.Value.Name),
+                new Dictionary<int, string>(useItemNames));
         }
     }
 
