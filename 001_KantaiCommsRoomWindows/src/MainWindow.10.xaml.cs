@@ -163,9 +163,9 @@ public partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
             QueueStorageWrite(() => storage.SaveHarborSnapshotAsync(latestSnapshot), "harbor-snapshot");
             if (latestSnapshot.Admiral.Senka is { } senkaValue)
                 voyageJournalWindow?.UpsertSenkaObservation(new SenkaObservation(latestSnapshot.ObservedAt, senkaValue));
-            // The deck timer is restarted only for the literal port route; other snapshot routes
-            // check narration without restarting it.
-            CheckNonCombatVoiceNarration(force: false, restartDeckAfterDuration: string.Equals(classification?.RouteName, "api_port/port", StringComparison.Ordinal));
+            // Expedition-idle narration is allowed only for the literal port route; other snapshot
+            // routes check narration without it.
+            CheckNonCombatVoiceNarration(firstFleetConditionRecoveryCompleted: false, allowExpeditionIdleNarration: string.Equals(classification?.RouteName, "api_port/port", StringComparison.Ordinal));
             ApplyRosterUpdate(update.Roster);
             if (classification?.IsActualPort == true && anonymousStatistics is not null)
                 await anonymousStatistics.OnActualPortAsync();

@@ -29,10 +29,10 @@ public partial class MainWindow
         var firstFleetIsPendingExpeditionReset = harborNotificationRules.TryGetConditionRecoveryTarget(1, out var recoveryTarget) &&
                                                  !CountdownFormat.IsCountdownComplete(recoveryTarget);
         var context = new NonCombatVoiceNarrationContext(
-            Harbor: latestHarborSnapshot,
+            Snapshot: latestHarborSnapshot,
             Enabled: settings.EnableNonCombatVoiceNarration,
-            SortieInProgress: sortieInProgress || practiceBattleInProgress || activeSortieFleetIds.Count > 0,
-            FirstFleetIsPendingExpeditionReset: firstFleetIsPendingExpeditionReset,
+            Suppress: sortieInProgress || practiceBattleInProgress || activeSortieFleetIds.Count > 0,
+            FirstFleetConditionRecoveryPending: firstFleetIsPendingExpeditionReset,
             FirstFleetConditionRecoveryCompleted: firstFleetConditionRecoveryCompleted,
             AllowExpeditionIdleNarration: allowExpeditionIdleNarration,
             PlayerCombinedFleetType: pipeline.ResolvePlayerCombinedFleetType(),

@@ -93,6 +93,11 @@ public sealed record AppSettings
     /// Has no initializer, so it stays null until a path is set; readers must handle null.
     /// </summary>
     public string LlamaModelPath { get; init; }
+    /// <summary>
+    /// Empty: the app starts llama-server from the runtime folder with LlamaModelPath. Set: the app
+    /// connects to this OpenAI-compatible server instead, and never starts or stops it.
+    /// </summary>
+    public string LlmServerUrl { get; init; } = string.Empty;
 
     // ── Anonymous statistics ──
     public bool EnableAnonymousStatistics { get; init; }

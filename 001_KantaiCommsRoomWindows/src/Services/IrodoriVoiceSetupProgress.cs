@@ -1,0 +1,8 @@
+namespace KantaiCommsRoom.Windows.Services;
+
+/// <summary>
+/// A status line and the overall percentage (0-100) of the voice pack setup.
+/// </summary>
+public sealed record IrodoriVoiceSetupProgress(string Message, double Percent);
+
+public sealed record IrodoriVoiceSetupResult(string PackVersion, string InstallDirectory, long InstalledBytes);
