@@ -33,6 +33,18 @@ public sealed record HarborUpdate(
     public IReadOnlyList<SallyAreaAssignedSnapshot> SallyAreaAssigned { get; init; } = [];
 
     public SortieLogSnapshot? SortieLog { get; init; }
+
+    /// <summary>
+    /// The fleet, expedition and outcome (0 failure, 1 success, 2 great success) of an expedition
+    /// result.
+    /// </summary>
+    public int? ExpeditionResultFleetId { get; init; }
+
+    public string? ExpeditionResultName { get; init; }
+
+    public int? ExpeditionResultMissionId { get; init; }
+
+    public int? ExpeditionClearResult { get; init; }
 }
 
 public enum HarborUpdateKind

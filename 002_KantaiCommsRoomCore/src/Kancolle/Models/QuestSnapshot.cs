@@ -1,3 +1,5 @@
+using KantaiCommsRoom.Core.QuestTracking;
+
 namespace KantaiCommsRoom.Core.Kancolle.Models;
 
 /// <summary>
@@ -22,7 +24,9 @@ public sealed record QuestSnapshot(
     IReadOnlyList<QuestProgressDetailLine>? LocalProgressRows = null,
     IReadOnlyList<QuestRewardEntry>? MasterFixedRewards = null,
     IReadOnlyList<QuestRewardSelectGroup>? MasterSelectRewards = null,
-    IReadOnlyList<string>? MasterMapRequirements = null);
+    IReadOnlyList<string>? MasterMapRequirements = null,
+    IReadOnlyList<QuestFleetRequirement>? MasterFleetRequirements = null,
+    QuestHoldGate? MasterHoldGate = null);
 
 public sealed record QuestProgressDetailLine(string Label, int Current, int Required);
 

@@ -69,7 +69,7 @@ public sealed partial class HarborStateReducer
                 "api_req_practice/battle" => context.Kind(HarborUpdateKind.Practice, changed: false),
                 "api_req_mission/start" => ApplyMissionStart(data, request, observedAt),
                 "api_req_mission/return_instruction" => ApplyMissionReturn(data, request),
-                "api_req_mission/result" => context.Kind(HarborUpdateKind.ExpeditionResultRevealed, changed: false),
+                "api_req_mission/result" => ApplyMissionResult(data, request, context),
                 "api_req_quest/start" => ApplyQuestState(request, 2),
                 "api_req_quest/stop" => ApplyQuestState(request, 1),
                 "api_req_quest/clearitemget" => ApplyQuestCleared(request),
@@ -92,6 +92,10 @@ public sealed partial class HarborStateReducer
                 MapAreaMasters = context.MapAreaMasters,
                 ModernizationResult = context.ModernizationResult,
                 SallyAreaAssigned = context.SallyAreaAssigned,
+                ExpeditionResultFleetId = context.ExpeditionResultFleetId,
+                ExpeditionResultName = context.ExpeditionResultName,
+                ExpeditionResultMissionId = context.ExpeditionResultMissionId,
+                ExpeditionClearResult = context.ExpeditionClearResult,
             };
         }
     }
@@ -1282,6 +1286,28 @@ public sealed partial class HarborStateReducer
         return true;
     }
 
+    /// <summary>
+    /// The fleet is back: its expedition ends here, whatever the next deck says.
+    /// </summary>
+    private bool ApplyMissionResult(JsonElement data, IReadOnlyDictionary<string, string> request, UpdateContext context)
+    {
+        context.UpdateKind = HarborUpdateKind.ExpeditionResultRevealed;
+        context.ExpeditionResultName = Text(data, "api_quest_name");
+        context.ExpeditionClearResult = Int(data, "api_clear_result");
+        if (!TryGetInt(request, "api_deck_id", out var fleetId))
+        {
+            return false;
+        }
+        context.ExpeditionResultFleetId = fleetId;
+        if (!fleets.TryGetValue(fleetId, out var fleet) || fleet.Expedition is null)
+        {
+            return false;
+        }
+        context.ExpeditionResultMissionId = fleet.Expedition.MissionId;
+        fleets[fleetId] = fleet with { Expedition = null };
+        return true;
+    }
+
     private bool ApplyMissionReturn(JsonElement data, IReadOnlyDictionary<string, string> request)
     {
         if (!TryGetInt(request, "api_deck_id", out var fleetId) || !fleets.TryGetValue(fleetId, out var fleet) || fleet.Expedition is null)
@@ -1405,6 +1431,14 @@ public sealed partial class HarborStateReducer
         public ModernizationResultSnapshot? ModernizationResult { get; set; }
 
         public List<SallyAreaAssignedSnapshot> SallyAreaAssigned { get; } = [];
+
+        public int? ExpeditionResultFleetId { get; set; }
+
+        public string? ExpeditionResultName { get; set; }
+
+        public int? ExpeditionResultMissionId { get; set; }
+
+        public int? ExpeditionClearResult { get; set; }
 
         public bool Kind(HarborUpdateKind kind, bool changed)
         {
