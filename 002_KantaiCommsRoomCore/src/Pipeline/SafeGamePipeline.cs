@@ -5,6 +5,7 @@ using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
+using KantaiCommsRoom.Core.QuestTracking;
 using KantaiCommsRoom.Core.Security.Sanitizer;
 
 namespace KantaiCommsRoom.Core.Pipeline;
@@ -117,6 +118,32 @@ public sealed class SafeGamePipeline : IDisposable
     {
         var (owned, unequipped) = reducer.DescribeEquipmentStock(equipmentId);
         return string.Create(CultureInfo.InvariantCulture, $"所持 {owned} (未装備 {unequipped})");
+    }
+
+    /// <summary>
+    /// Whether the admiral holds what a quest asks to hold: use items from the item list (the four
+    /// consumables from the resources), equipment by owned pieces.
+    /// </summary>
+    public QuestHoldGateEvaluation EvaluateHoldGate(QuestHoldGate gate)
+    {
+        var resources = reducer.Resources;
+        return new QuestHoldGateEvaluation(gate.Items.Select(item =>
+        {
+            var owned = item.Kind switch
+            {
+                QuestRewardIconKind.Equipment => reducer.DescribeEquipmentStock(item.Id).Owned,
+                QuestRewardIconKind.Item => item.Id switch
+                {
+                    1 => resources?.InstantRepair ?? 0,
+                    2 => resources?.InstantBuild ?? 0,
+                    3 => resources?.DevelopmentMaterials ?? 0,
+                    4 => resources?.ImprovementMaterials ?? 0,
+                    _ => reducer.GetOwnedUseItemCount(item.Id) ?? 0,
+                },
+                _ => 0,
+            };
+            return new QuestHoldGateLine(string.Create(CultureInfo.InvariantCulture, $"{item.Name} {owned}/{item.Count}"), owned >= item.Count);
+        }).ToArray());
     }
 
     public string? ResolveMapAreaName(int mapAreaId) => reducer.ResolveMapAreaName(mapAreaId);
