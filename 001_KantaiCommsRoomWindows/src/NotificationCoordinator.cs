@@ -5,15 +5,28 @@ namespace KantaiCommsRoom.Windows;
 public sealed class NotificationCoordinator
 {
     private readonly Func<AppSettings> currentSettings;
-    private readonly NotificationSoundPlayer soundPlayer = new();
+    private readonly NotificationSoundPlayer soundPlayer;
+    private readonly Func<KantaiCommsRoom.Windows.Services.ToastNotifier> createOsToastNotifier;
     private KantaiCommsRoom.Windows.Services.ToastNotifier? osToastNotifier;
     private bool soundSuppressed;
 
     public NotificationCoordinator(Func<AppSettings> currentSettings)
-        => this.currentSettings = currentSettings;
+        : this(currentSettings, new NotificationSoundPlayer(), () => new KantaiCommsRoom.Windows.Services.ToastNotifier(true))
+    {
+    }
+
+    internal NotificationCoordinator(
+        Func<AppSettings> currentSettings,
+        NotificationSoundPlayer soundPlayer,
+        Func<KantaiCommsRoom.Windows.Services.ToastNotifier> createOsToastNotifier)
+    {
+        this.currentSettings = currentSettings;
+        this.soundPlayer = soundPlayer;
+        this.createOsToastNotifier = createOsToastNotifier;
+    }
 
     public void EnableOsToasts()
-        => osToastNotifier = new KantaiCommsRoom.Windows.Services.ToastNotifier(true);
+        => osToastNotifier = createOsToastNotifier();
 
     public void SetSoundSuppressed(bool value)
         => soundSuppressed = value;

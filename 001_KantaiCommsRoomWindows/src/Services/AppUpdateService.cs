@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
-using KantaiCommsRoom.Core.Logging;
 
 namespace KantaiCommsRoom.Windows.Services;
 

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using KantaiCommsRoom.Core.Services.Audio;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -25,7 +24,7 @@ public sealed class AppWavePlayback : IDisposable
 
     /// <summary>currentOutput と disposed を守るロック。Stop と競合しないよう読み書きは常にlock内。</summary>
     private readonly object gate = new();
-    private CurrentOutput? currentOutput;
+    private CrossProcessWaveOut? currentOutput;
     private bool disposed;
 
     public void Play(byte[] wav, double volume)
