@@ -175,6 +175,7 @@ public sealed partial class FleetTabViewModel : UiBindable
         }
     }
     public string NightContactDetail { get => nightContactDetail; set => SetProperty(ref nightContactDetail, value); }
+    public bool HasNightContact => NightContactProbability is not null;
     /// <summary>
     /// Null hides the text entirely. The flag passed along is true only for an exact zero
     /// probability.

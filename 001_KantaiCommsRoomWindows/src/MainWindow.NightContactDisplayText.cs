@@ -21,7 +21,7 @@ internal static class NightContactDisplayText
         // Only ships that have an estimate take part. A null fleet, or no estimate on any ship,
         // clears both display values.
         var shipReadiness = fleet?.Ships
-            .Select(ship => ship.CombatReadiness)
+            .Select(ship => ship.CombatReadiness ?? ShipCombatReadiness.None)
             .Where(readiness => readiness.NightContactProbability.HasValue)
             .ToArray()
             ?? [];

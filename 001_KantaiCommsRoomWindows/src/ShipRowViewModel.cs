@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
-using KantaiCommsRoom.Carrier;
 using KantaiCommsRoom.Windows.Browser;
 
 namespace KantaiCommsRoom.Windows;
@@ -624,6 +623,15 @@ public sealed partial class ShipRowViewModel : UiBindable
             return NightContactDisplayText.FormatProbability(value, value == 0d);
         }
     }
+
+    public bool HasNightContact => nightContactProbability is not null;
+
+    /// <summary>
+    /// Any of the three special-attack badges is shown; night contact has its own line.
+    /// </summary>
+    public bool HasCombatReadiness => OpeningAsw || AntiAirCutIn || HasRocketBarrage;
+
+    public bool HasRocketBarrage => RocketBarrageProbability is not null;
 
     public bool ShowOpeningAswIcon => OpeningAsw && openingAswIconSource is not null;
 

@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using KantaiCommsRoom.Core.Battles;
-using KantaiCommsRoom.Core.Common;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using WpfColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;

@@ -1,7 +1,8 @@
 namespace KantaiCommsRoom.Core.Kancolle.Models;
 
 /// <summary>
-/// One equipment slot of a ship; an empty slot has InstanceId 0 and an empty name.
+/// One equipment slot of a ship; an empty slot has InstanceId 0 and an empty name. CategoryId is
+/// the master's equipment category (api_type[2]).
 /// </summary>
 public sealed record EquipmentSlotSnapshot(
     int InstanceId,
@@ -11,7 +12,8 @@ public sealed record EquipmentSlotSnapshot(
     int ImprovementLevel,
     int AircraftLevel,
     int AircraftCount,
-    bool IsExSlot)
+    bool IsExSlot,
+    int CategoryId = 0)
 {
     public bool IsEmpty => InstanceId <= 0;
 }

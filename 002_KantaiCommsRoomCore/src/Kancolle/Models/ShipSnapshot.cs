@@ -37,4 +37,5 @@ public sealed record ShipSnapshot(
     IReadOnlyList<int>? MaxOnSlots = null,
     bool Locked = false,
     int AntiSubmarine = 0,
-    int Luck = 0) : IShipVitals;
+    int Luck = 0,
+    int Evasion = 0) : IShipVitals;

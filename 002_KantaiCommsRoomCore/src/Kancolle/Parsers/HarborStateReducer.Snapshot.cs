@@ -1,4 +1,5 @@
 using System.Globalization;
+using KantaiCommsRoom.Core.Kancolle.Calculations;
 using KantaiCommsRoom.Core.Kancolle.Models;
 
 namespace KantaiCommsRoom.Core.Kancolle.Parsers;
@@ -19,19 +20,25 @@ public sealed partial class HarborStateReducer
             var fleetSnapshots = fleets.Values
                 .Select(fleet =>
                 {
-                    var members = fleet.ShipRosterIds
+                    var fitted = fleet.ShipRosterIds
                         .Where(ships.ContainsKey)
-                        .Select(id => ToShipSnapshot(ships[id], repairing))
+                        .Select(id => ToFittedShip(ships[id], repairing))
                         .ToArray();
-                    return new FleetSnapshot(
+                    var members = fitted.Select(item => item.Ship).ToArray();
+                    var airPower = FleetAirPowerCalculator.Calculate(fitted);
+                    var fleetSnapshot = new FleetSnapshot(
                         fleet.FleetId,
                         fleet.Name,
                         members,
                         fleet.Expedition,
                         members.Length == 0 ? 0 : members.Min(ship => ship.Speed),
-                        0,
-                        0,
-                        0);
+                        airPower.Min,
+                        airPower.Basic,
+                        airPower.Max,
+                        SearchScoreCalculator.Calculate(fitted, admiral.Level ?? 0),
+                        null,
+                        members.Length == 0 ? null : FleetCombatStatsCalculator.Calculate(fitted));
+                    return fleetSnapshot with { TransportPoint = TransportPointEstimator.Estimate([fleetSnapshot])?.SRank };
                 })
                 .ToArray();
             return new HarborSnapshot(
@@ -109,7 +116,11 @@ public sealed partial class HarborStateReducer
         }
     }
 
-    private ShipSnapshot ToShipSnapshot(ShipState ship, HashSet<int> repairing)
+    /// <summary>
+    /// The fleet ship with its equipment's master stats, and the special attacks they make it ready
+    /// for.
+    /// </summary>
+    private FittedShip ToFittedShip(ShipState ship, HashSet<int> repairing)
     {
         shipMasters.TryGetValue(ship.ShipId, out var master);
         var slots = ship.Slots
@@ -120,7 +131,28 @@ public sealed partial class HarborStateReducer
         {
             slots.Add(ToSlot(ship.ExSlot, 0, true));
         }
-        return new ShipSnapshot(
+        var equipmentStats = slots
+            .Where(slot => !slot.IsEmpty)
+            .Select(slot =>
+            {
+                equipmentMasters.TryGetValue(slot.EquipmentId, out var stats);
+                return new FittedEquipment(
+                    slot.EquipmentId,
+                    slot.Name,
+                    slot.CategoryId,
+                    slot.IconType,
+                    stats?.Firepower ?? 0,
+                    stats?.Torpedo ?? 0,
+                    stats?.AntiAir ?? 0,
+                    stats?.AntiSubmarine ?? 0,
+                    stats?.LineOfSight ?? 0,
+                    slot.ImprovementLevel,
+                    slot.AircraftLevel,
+                    slot.AircraftCount,
+                    slot.IsExSlot);
+            })
+            .ToArray();
+        var snapshot = new ShipSnapshot(
             ship.RosterId,
             ship.ShipId,
             master?.Name ?? string.Empty,
@@ -153,7 +185,10 @@ public sealed partial class HarborStateReducer
             master?.MaxEq,
             ship.Locked,
             ship.AntiSubmarine,
-            ship.Luck);
+            ship.Luck,
+            ship.Evasion);
+        var fitted = new FittedShip(snapshot, equipmentStats);
+        return fitted with { Ship = snapshot with { CombatReadiness = ShipCombatReadinessCalculator.Calculate(fitted) } };
     }
 
     private EquipmentSlotSnapshot ToSlot(int instanceId, int aircraftCount, bool isExSlot)
@@ -171,7 +206,8 @@ public sealed partial class HarborStateReducer
             item.Level,
             item.AircraftLevel,
             aircraftCount,
-            isExSlot);
+            isExSlot,
+            master?.CategoryId ?? 0);
     }
 
     private ShipRosterEntry ToRosterEntry(ShipState ship, HashSet<int> repairing)
