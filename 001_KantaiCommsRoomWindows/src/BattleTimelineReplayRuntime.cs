@@ -79,8 +79,8 @@ namespace KantaiCommsRoom.Windows
                         flowLogWriter?.WriteCoveragePollIngress(
                             coverageOnReplayRuntime,
                             session.SnapshotCoverageIngress(),
-                            semanticReady: true,
-                            rejectionReason: string.Empty);
+                            routedToLiveSession: true,
+                            reason: string.Empty);
                         session.ConsumeCoverage(coverageOnReplayRuntime);
                     }
                     else if (item.PixiProbe is { } probe)
@@ -123,8 +123,8 @@ namespace KantaiCommsRoom.Windows
                         flowLogWriter?.WriteCoveragePollIngress(
                             coverageOnReplayRuntime,
                             snapshot,
-                            semanticReady: false,
-                            rejectionReason: "no-coverage-frames");
+                            routedToLiveSession: false,
+                            reason: "no-coverage-frames");
                         previousCoverage = coverage;
                         continue;
                     }
@@ -132,8 +132,8 @@ namespace KantaiCommsRoom.Windows
                     flowLogWriter?.WriteCoveragePollIngress(
                         coverageOnReplayRuntime,
                         snapshot,
-                        semanticReady: true,
-                        rejectionReason: string.Empty);
+                        routedToLiveSession: true,
+                        reason: string.Empty);
                     session.ConsumeCoverage(coverageOnReplayRuntime);
                     await DrainDueRuntimeAsync(timeProvider).ConfigureAwait(false);
                     previousCoverage = coverage;

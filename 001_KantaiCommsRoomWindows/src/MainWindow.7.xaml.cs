@@ -77,10 +77,8 @@ public partial class MainWindow
         if (settings.EnableBattleTimelineDetailedDiagnostics)
         {
             battleTimelineFlowLogWriter = new BattleTimelineFlowLogWriter(
-                onBundleSaved: null,
-                onArtifactRecorded: null,
-                majorGcOccurredTimestampTicks: null,
-                onBattleLogBundleSaved: battleLogBundleWriter);
+                System.IO.Path.Combine(AppRuntimePaths.BattleLogDirectory, "battle-timeline-flow.jsonl"),
+                battleLogBundleWriter: battleLogBundleWriter);
         }
 
         // The received-image cache and the sprite atlas read the WebView2 cache under the same

@@ -6,6 +6,7 @@ using KantaiCommsRoom.Core.Battle.Data;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
+using KantaiCommsRoom.Core.Storage;
 using KantaiCommsRoom.Windows.Browser;
 
 namespace KantaiCommsRoom.Windows.Services;
@@ -923,14 +924,27 @@ public sealed class BattleLogBundleWriter : IAsyncDisposable
 
     private static object? GetPropertyValue(object record, string name)
     {
+        // Flow records name their fields in camelCase (battleId, segmentId), so names are matched
+        // ignoring case.
         if (record is JsonElement element)
         {
-            return element.TryGetProperty(name, out var value) ? value : null;
+            if (element.ValueKind == JsonValueKind.Object)
+            {
+                foreach (var property in element.EnumerateObject())
+                {
+                    if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return property.Value;
+                    }
+                }
+            }
+
+            return null;
         }
 
         // For CLR objects, properties are read by reflection, which works for anonymous types. A
         // missing property reads as null.
-        return record.GetType().GetProperty(name)?.GetValue(record);
+        return record.GetType().GetProperty(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase)?.GetValue(record);
     }
 
     /// <summary>

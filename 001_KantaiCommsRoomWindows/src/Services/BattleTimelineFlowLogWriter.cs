@@ -3,6 +3,7 @@ using System.Text.Json;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Battle.Presentation;
 using KantaiCommsRoom.Core.Battle.Timeline;
+using KantaiCommsRoom.Core.Storage;
 using KantaiCommsRoom.Windows.Browser;
 
 namespace KantaiCommsRoom.Windows.Services;

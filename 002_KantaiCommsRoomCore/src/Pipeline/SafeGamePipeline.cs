@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using KantaiCommsRoom.Core.Akashi;
+using KantaiCommsRoom.Core.Battle.Data;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
@@ -18,11 +19,13 @@ public sealed class SafeGamePipeline : IDisposable
     private const string ResponsePrefix = "svdata=";
     private readonly ResponseClassifier classifier = new();
     private readonly HarborStateReducer reducer = new();
+    private readonly BattleResponseParser battleParser;
     private HarborSnapshot? latestHarborSnapshot;
 
     public SafeGamePipeline()
     {
         Roster = new PipelineRoster(reducer);
+        battleParser = new BattleResponseParser(reducer, reducer, reducer, reducer, reducer);
     }
 
     public PipelineRoster Roster { get; }
@@ -62,10 +65,19 @@ public sealed class SafeGamePipeline : IDisposable
         var before = reducer.Resources;
         var update = reducer.Apply(classification.RouteName, data, request?.Fields, receivedAt);
         var after = reducer.Resources;
+        var route = classification.RouteName;
         return new PipelineResult(
             classification,
             update,
-            update is not null && after is not null && !ReferenceEquals(after, before) ? after : null);
+            update is not null && after is not null && !ReferenceEquals(after, before) ? after : null)
+        {
+            BattleSegments = BattleResponseParser.IsBattleRoute(route) && data.ValueKind == JsonValueKind.Object
+                ? [battleParser.ParseSegment(route, data, receivedAt)]
+                : [],
+            BattleResult = BattleResponseParser.IsResultRoute(route) && data.ValueKind == JsonValueKind.Object
+                ? BattleResponseParser.ParseResult(data)
+                : null,
+        };
     }
 
     /// <summary>

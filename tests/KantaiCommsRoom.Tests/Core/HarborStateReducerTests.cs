@@ -112,14 +112,14 @@ public sealed class HarborStateReducerTests
     {
         var update = pipeline.ApplyBattleFriendlyStates(
             1,
-            [new FriendlyShipState("睦月", CombatantFleetRole.Main, 0, 4, 16, "大破", false), new FriendlyShipState("長良", CombatantFleetRole.Main, 1, 6, 26, "大破", true)],
+            [new FriendlyShipState("睦月", CombatantFleetRole.Main, 1, 4, 16, "大破", false), new FriendlyShipState("長良", CombatantFleetRole.Main, 2, 6, 26, "大破", true)],
             At);
 
         var ships = update.Snapshot!.GetFleet(1)!.Ships;
         Assert.Equal(new[] { (4, false), (6, true) }, ships.Select(ship => (ship.CurrentHp, ship.Evacuated)));
         Assert.Same(update.Snapshot, pipeline.LatestHarborSnapshot);
         Assert.Equal(4, update.Roster.Ships[0].CurrentHp);
-        Assert.Null(pipeline.ApplyBattleFriendlyStates(3, [new FriendlyShipState("睦月", CombatantFleetRole.Main, 0, 1, 16, "大破", false)], At).Snapshot);
+        Assert.Null(pipeline.ApplyBattleFriendlyStates(3, [new FriendlyShipState("睦月", CombatantFleetRole.Main, 1, 1, 16, "大破", false)], At).Snapshot);
     }
 
     [Fact]

@@ -109,9 +109,9 @@ public sealed partial class HarborStateReducer
             {
                 var stateFleetId = state.FleetRole == CombatantFleetRole.Escort ? fleetId + 1 : fleetId;
                 if (!fleets.TryGetValue(stateFleetId, out var fleet)
-                    || state.Slot < 0
-                    || state.Slot >= fleet.ShipRosterIds.Count
-                    || !ships.TryGetValue(fleet.ShipRosterIds[state.Slot], out var ship))
+                    || state.Slot < 1
+                    || state.Slot > fleet.ShipRosterIds.Count
+                    || !ships.TryGetValue(fleet.ShipRosterIds[state.Slot - 1], out var ship))
                 {
                     continue;
                 }

@@ -1,0 +1,7 @@
+namespace KantaiCommsRoom.Windows;
+
+public enum LogCombatantTextSide
+{
+    Friendly,
+    Enemy,
+}
