@@ -365,7 +365,8 @@ public sealed partial class BattleTimelineLiveReleaseSession
             var elapsed = Elapsed();
             while (!completed && cursor < items.Count && items[cursor].ReleaseOffset <= elapsed)
             {
-                var decision = Release(BattleRevealReason.Timer, "timer") with { DueAt = items[cursor].ReleaseOffset };
+                var decision = Release(BattleRevealReason.Timer, "timer");
+                decision = decision with { DueAt = decision.Item.ReleaseOffset };
                 flowLog?.WriteDeterministicTailTrace(BattleId, SegmentId, new BattleDeterministicTailTrace(elapsed, "timer")
                 {
                     ReleaseCandidateOrdinal = decision.CursorBefore,
