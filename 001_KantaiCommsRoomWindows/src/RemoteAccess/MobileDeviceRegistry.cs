@@ -6,6 +6,8 @@ using KantaiCommsRoom.Core;
 
 namespace KantaiCommsRoom.Windows.RemoteAccess;
 
+internal sealed record PairDeviceRequest(string Secret, string DeviceId, string DisplayName, string PublicKeySpki);
+internal sealed record ChallengeRequest(string DeviceId);
 internal sealed record VerifyRequest(string DeviceId, string ChallengeId, string Signature);
 internal sealed record MobilePairingInvitation(string Secret, DateTimeOffset ExpiresAt);
 

@@ -1,0 +1,9 @@
+namespace KantaiCommsRoom.Windows.RemoteAccess;
+
+internal enum RemotePointerInputKind
+{
+    Move,
+    Down,
+    Up,
+    Wheel,
+}
