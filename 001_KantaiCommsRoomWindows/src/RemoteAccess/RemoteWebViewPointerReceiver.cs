@@ -51,9 +51,10 @@ internal sealed class RemoteWebViewPointerReceiver
                 // The host went away; the pipe is offered again for its next run.
                 await _webView.Dispatcher.InvokeAsync(ReleaseIfPressedAsync).Task.Unwrap().ConfigureAwait(false);
             }
-            catch (Exception exception) when (exception is IOException or JsonException)
+            catch (Exception exception)
             {
                 Log.Debug(exception, "遠隔入力パイプの受信に失敗(再待機)");
+                await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
             }
         }
     }
