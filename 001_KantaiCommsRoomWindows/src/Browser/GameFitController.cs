@@ -318,8 +318,7 @@ $$"""
         // argument into two in the script call. The leading existence check avoids an error if the
         // page has not yet run the install script.
         var script = FormattableString.Invariant(
-            $"window.__kcrApplyGameFit &&\n" +
-            $"window.__kcrApplyGameFit({result.GameWidth}, {result.GameHeight}, {result.ManualScale}, {result.PaneWidth}, {result.PaneHeight});");
+            $"window.__kcrApplyGameFit &&\nwindow.__kcrApplyGameFit({result.GameWidth}, {result.GameHeight}, {result.ManualScale}, {result.PaneWidth}, {result.PaneHeight});");
         await coreWebView.ExecuteScriptAsync(script);
     }
 

@@ -152,7 +152,14 @@ public sealed class MapResourcePolicy
             return false;
         }
 
-        if (Uri.TryCreate(rawUrlOrPath, UriKind.Absolute, out var uri))
+        if (rawUrlOrPath.StartsWith('/'))
+        {
+            // A root-relative path is checked first because Unix takes it for an absolute file
+            // URI. It is not parsed as a URI, so any query or fragment is cut off by hand before
+            // matching; "/kcs2/...json?v=5" keeps only the part before '?'.
+            path = rawUrlOrPath.Split(['?', '#'], 2, StringSplitOptions.None)[0];
+        }
+        else if (Uri.TryCreate(rawUrlOrPath, UriKind.Absolute, out var uri))
         {
             // Any host other than kancolle-server.com itself or one of its subdomains is refused;
             // a name merely ending in "kancolle-server.com" without the dot is not a subdomain.
@@ -164,12 +171,6 @@ public sealed class MapResourcePolicy
             // AbsolutePath excludes query and fragment, so versioned URLs map to the same
             // canonical path.
             path = uri.AbsolutePath;
-        }
-        else if (rawUrlOrPath.StartsWith('/'))
-        {
-            // A root-relative path is not parsed as a URI, so any query or fragment is cut off by
-            // hand before matching; "/kcs2/...json?v=5" keeps only the part before '?'.
-            path = rawUrlOrPath.Split(['?', '#'], 2, StringSplitOptions.None)[0];
         }
         else
         {

@@ -28,10 +28,10 @@ public sealed class MapResourceCacheTests : IDisposable
         Assert.True(cache.TryCache("https://w01a.kancolle-server.com/kcs2/resources/map/007/02_IMAGE3.png#frame", image));
         Assert.False(cache.TryCache("https://w01a.kancolle-server.com/kcs2/resources/map/007/02_info.json", info));
 
-        // ReadResources classifies its cache names as root-relative paths, which only Windows' Uri rules
-        // take for paths, so the files are checked directly.
-        Assert.Equal(info, File.ReadAllBytes(Path.Combine(directory, "007-02", "info.json")));
-        Assert.Equal(image, File.ReadAllBytes(Path.Combine(directory, "007-02", "image3.png")));
+        var resources = new MapResourceCache(directory).ReadResources(7, 2);
+        Assert.Equal(2, resources.Count);
+        Assert.Equal(info, resources["/kcs2/resources/map/007/02_info.json"]);
+        Assert.Equal(image, resources["/kcs2/resources/map/007/02_image3.png"]);
         Assert.Equal(2, cached.Count);
         Assert.All(cached, e => Assert.Equal((7, 2), (e.Area, e.Map)));
     }
