@@ -1,11 +1,10 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using KantaiCommsRoom.Core.Browser;
-using KantaiCommsRoom.Core.Infrastructure.Windows;
-using KantaiCommsRoom.Core.Models;
 using KantaiCommsRoom.Core.Security.Redaction;
 using KantaiCommsRoom.Core.Security.Sanitizer;
 using Microsoft.Web.WebView2.Core;
@@ -645,20 +644,23 @@ public sealed class NetworkObserver : IAsyncDisposable
         MapResourceDescriptor mapResource = default!;
         var rawUrl = e.Request.Uri;
         var receivedAt = DateTimeOffset.Now;
+        // WebView2 objects answer only on the UI thread, and the map cache await below can
+        // resume on the pool, so the status is read once here.
+        var statusCode = e.Response.StatusCode;
 
-        if (e.Response.StatusCode == 200)
+        if (statusCode == 200)
         {
             RaiseGameClientVersionObserved(rawUrl, "WebView2", receivedAt);
         }
 
-        if (e.Response.StatusCode == 200 && mapResourceCache?.TryClassify(rawUrl, out mapResource) == true)
+        if (statusCode == 200 && mapResourceCache?.TryClassify(rawUrl, out mapResource) == true)
         {
             // Because of ConfigureAwait(false), the rest of this handler can continue off the UI
             // thread, including the event raises below.
             await TryCacheMapResourceAsync(rawUrl, e.Response, mapResource).ConfigureAwait(false);
         }
 
-        if (e.Response.StatusCode == 200 && imageCache?.CanCache(rawUrl) == true)
+        if (statusCode == 200 && imageCache?.CanCache(rawUrl) == true)
         {
             Interlocked.Increment(ref observedImageEligibleCount);
             // The CDP loadingFinished path can queue the same URL. The 3-second deduplication in
@@ -685,7 +687,7 @@ public sealed class NetworkObserver : IAsyncDisposable
         var observedTimestamp = TimeProvider.System.GetTimestamp();
         ObservedRoute?.Invoke(this, new ObservedNetworkRouteEventArgs(
             "WebView2",
-            e.Response.StatusCode,
+            statusCode,
             classification.RouteName,
             classification.Kind,
             classification.ShouldFetchBody,
