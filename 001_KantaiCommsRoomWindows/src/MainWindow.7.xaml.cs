@@ -64,7 +64,7 @@ public partial class MainWindow
             return;
         }
 
-        anonymousStatisticsClient = new AnonymousStatisticsClient(storage, () => settings.SaveApiLog);
+        anonymousStatisticsClient = new AnonymousStatisticsClient(storage, () => settings.EnableAnonymousStatistics);
         anonymousStatistics = new AnonymousStatisticsCoordinator(
             anonymousStatisticsClient,
             () => settings,
