@@ -9,7 +9,8 @@ namespace KantaiCommsRoom.Tests.Voyages;
 /// </summary>
 public sealed class VoyageJournalFilterTests
 {
-    private static readonly DateTimeOffset Now = new(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+    // Local noon, so the rows an hour earlier fall on the same local date in any time zone.
+    private static readonly DateTimeOffset Now = new(new DateTime(2026, 12, 13, 12, 0, 0, DateTimeKind.Local));
 
     private static readonly VoyageJournalRowViewModel[] Rows =
     [
