@@ -20,7 +20,11 @@ internal sealed class AkashiRepairTracker
     {
         if (!AkashiRepairEstimator.CanTrackAkashiRepair(fleetId, fleetSnapshot))
         {
-            Reset();
+            // Every fleet's rows ask, but only the tracked fleet may clear the timer.
+            if (fleetId == AkashiRepairEstimator.TrackedFleetId)
+            {
+                Reset();
+            }
 
             return new Dictionary<int, DateTimeOffset>();
         }
