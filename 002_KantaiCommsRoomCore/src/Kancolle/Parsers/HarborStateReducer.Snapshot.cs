@@ -1,4 +1,5 @@
 using System.Globalization;
+using KantaiCommsRoom.Core.Kancolle.Calculations;
 using KantaiCommsRoom.Core.Kancolle.Models;
 
 namespace KantaiCommsRoom.Core.Kancolle.Parsers;
@@ -278,6 +279,17 @@ public sealed partial class HarborStateReducer
                     equipment.TryGetValue(squadron.SlotItemInstanceId, out var item);
                     var equipmentId = item?.EquipmentId ?? squadron.EquipmentId;
                     equipmentMasters.TryGetValue(equipmentId, out var master);
+                    // Interceptors carry interception in api_houk and anti-bomber in api_houm.
+                    var power = master is null || squadron.State != AirBaseSquadronSnapshot.StateNormal
+                        ? new AirBaseSquadronFighterPower(0, 0, 0, 0)
+                        : AirBaseFighterPowerCalculator.Compute(
+                            master.CategoryId,
+                            master.AntiAir,
+                            master.Evasion,
+                            master.Accuracy,
+                            item?.Level ?? 0,
+                            item?.AircraftLevel ?? 0,
+                            squadron.AircraftCount);
                     return new AirBaseSquadronSnapshot(
                         squadron.SquadronId,
                         squadron.State,
@@ -288,7 +300,11 @@ public sealed partial class HarborStateReducer
                         squadron.MaxAircraftCount,
                         squadron.Condition,
                         item?.AircraftLevel ?? 0,
-                        master?.Distance ?? 0);
+                        master?.Distance ?? 0,
+                        power.Sortie,
+                        power.SortieMin,
+                        power.Defense,
+                        power.DefenseMin);
                 })
                 .ToArray(),
             cells.Where(cell => cell.Distance is { } distance && distance <= airBase.Distance).Select(ToTarget).ToArray(),
