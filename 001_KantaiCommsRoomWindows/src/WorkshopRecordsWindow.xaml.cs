@@ -5,7 +5,6 @@ using System.Windows.Data;
 using Wpf.Ui.Controls;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Storage;
-using KantaiCommsRoom.Wpf;
 
 namespace KantaiCommsRoom.Windows;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using KantaiCommsRoom.Core.Kancolle.Calculations;
 using KantaiCommsRoom.Core.Kancolle.Models;
 
 namespace KantaiCommsRoom.Windows
@@ -169,6 +170,83 @@ namespace KantaiCommsRoom.Windows
                 return;
             e.Cancel = true;
             Hide();
+        }
+
+        /// <summary>
+        /// 基地 1 枚分の表示用データを作る。
+        /// </summary>
+        internal static AirBaseCardViewModel BuildCard(AirBaseSnapshot airBase,
+            Browser.GameImageResolver? images)
+        {
+            // The base's fighter power is the sum over its squadrons; high altitude scales the
+            // air-defense sum by the number of rocket interceptors.
+            int fighterPower = airBase.Squadrons.Sum(squadron => squadron.FighterPower);
+            int fighterPowerMin = airBase.Squadrons.Sum(squadron => squadron.FighterPowerMin);
+            int defense = airBase.Squadrons.Sum(squadron => squadron.DefenseFighterPower);
+            int defenseMin = airBase.Squadrons.Sum(squadron => squadron.DefenseFighterPowerMin);
+            int rocketInterceptors = airBase.Squadrons.Count(squadron =>
+                squadron.State == AirBaseSquadronSnapshot.StateNormal &&
+                AirBaseFighterPowerCalculator.IsRocketInterceptor(squadron.EquipmentId));
+            bool airDefense = airBase.ActionKind == AirBaseSnapshot.ActionAirCombat;
+            string strikeTargets = FormatTargets("目標", airBase.StrikeTargets ?? Array.Empty<AirBaseTargetSnapshot>());
+            string reachableTargets = FormatTargets("到達", airBase.ReachableTargets ?? Array.Empty<AirBaseTargetSnapshot>());
+
+            var card = new AirBaseCardViewModel
+            {
+                Name = string.IsNullOrWhiteSpace(airBase.Name) ? $"第{airBase.BaseId}基地航空隊" : airBase.Name,
+                ActionText = airBase.ActionKind switch
+                {
+                    AirBaseSnapshot.ActionStandby => "待機",
+                    AirBaseSnapshot.ActionSortie => "出撃",
+                    AirBaseSnapshot.ActionAirCombat => "防空",
+                    AirBaseSnapshot.ActionNextSortie => "退避",
+                    4 => "休息",
+                    _ => "--"
+                },
+                ActionBrush = ResolveActionBrush(airBase.ActionKind),
+                DistanceText = FormatDistance(airBase),
+                HpText = airBase is { CurrentHp: { } currentHp, MaxHp: { } maxHp }
+                    ? $"HP {currentHp}/{maxHp}"
+                    : string.Empty,
+                HpVisibility = airBase is { CurrentHp: not null, MaxHp: > 0 }
+                    ? Visibility.Visible
+                    : Visibility.Collapsed,
+                FighterPowerText = FormatAirPower("出撃", fighterPowerMin, fighterPower),
+                DefenseFighterPowerText = FormatAirPower("防空", defenseMin, defense),
+                DefenseFighterPowerVisibility = airDefense ? Visibility.Visible : Visibility.Collapsed,
+                HighAltitudeFighterPowerText = FormatAirPower("高高度",
+                    AirBaseFighterPowerCalculator.HighAltitude(defenseMin, rocketInterceptors),
+                    AirBaseFighterPowerCalculator.HighAltitude(defense, rocketInterceptors)),
+                HighAltitudeFighterPowerVisibility = airDefense ? Visibility.Visible : Visibility.Collapsed,
+                StrikeTargetsText = strikeTargets,
+                StrikeTargetsVisibility = string.IsNullOrEmpty(strikeTargets)
+                    ? Visibility.Collapsed
+                    : Visibility.Visible,
+                ReachableTargetsText = reachableTargets,
+                ReachableTargetsVisibility = string.IsNullOrEmpty(reachableTargets)
+                    ? Visibility.Collapsed
+                    : Visibility.Visible
+            };
+
+            // Empty slots get no row; they are counted in the warning chips instead.
+            foreach (AirBaseSquadronSnapshot squadron in airBase.Squadrons
+                         .Where(squadron => squadron.State != 0))
+                card.Squadrons.Add(BuildSquadron(squadron, images));
+
+            AddWarnings(
+                card,
+                airBase,
+                fatigued: airBase.Squadrons.Count(squadron =>
+                    squadron.State == AirBaseSquadronSnapshot.StateNormal && squadron.Condition == 2),
+                veryTired: airBase.Squadrons.Count(squadron =>
+                    squadron.State == AirBaseSquadronSnapshot.StateNormal && squadron.Condition >= 3),
+                unsupplied: airBase.Squadrons.Count(squadron =>
+                    squadron.State == AirBaseSquadronSnapshot.StateNormal &&
+                    squadron.AircraftCount < squadron.MaxAircraftCount),
+                relocating: airBase.Squadrons.Count(squadron =>
+                    squadron.State == AirBaseSquadronSnapshot.StateRedeploying),
+                empty: airBase.Squadrons.Count(squadron => squadron.State == 0));
+            return card;
         }
 
         /// <summary>
