@@ -123,6 +123,10 @@ public sealed class SafeGamePipeline : IDisposable
 
     public string? ResolveMapName(int mapAreaId, int mapNo) => reducer.ResolveMapName(mapAreaId, mapNo);
 
+    public void SeedMasterNameCatalog(MasterNameCatalog? catalog) => reducer.SeedMasterNameCatalog(catalog);
+
+    public MasterNameCatalog ExportMasterNameCatalog(DateTimeOffset savedAt) => reducer.ExportMasterNameCatalog(savedAt);
+
     public void SetCurrentEventAreaNameOverrides(IReadOnlyDictionary<int, string> names) =>
         reducer.SetCurrentEventAreaNameOverrides(names);
 

@@ -223,7 +223,9 @@ public sealed partial class HarborStateReducer
     {
         lock (gate)
         {
-            return shipMasters.TryGetValue(masterShipId, out var master) ? master.Name : null;
+            return shipMasters.TryGetValue(masterShipId, out var master) ? master.Name
+                : seededNames.EnemyShipNames.TryGetValue(masterShipId, out var seeded) ? seeded
+                : null;
         }
     }
 
@@ -263,6 +265,7 @@ public sealed partial class HarborStateReducer
         {
             return eventAreaNameOverrides.TryGetValue(mapAreaId, out var overridden) ? overridden
                 : mapAreas.TryGetValue(mapAreaId, out var area) ? area.Name
+                : seededNames.MapAreaNames.TryGetValue(mapAreaId, out var seeded) ? seeded
                 : null;
         }
     }
@@ -301,7 +304,9 @@ public sealed partial class HarborStateReducer
     {
         lock (gate)
         {
-            return mapNames.TryGetValue(mapAreaId * 10 + mapNo, out var name) ? name : null;
+            return mapNames.TryGetValue(mapAreaId * 10 + mapNo, out var name) ? name
+                : seededNames.MapNames.TryGetValue(mapAreaId * 10 + mapNo, out var seeded) ? seeded
+                : null;
         }
     }
 
