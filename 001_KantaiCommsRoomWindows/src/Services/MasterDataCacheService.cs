@@ -40,6 +40,10 @@ public sealed class MasterDataCacheService
     private readonly Func<DateTimeOffset> nowProvider;
     private readonly SemaphoreSlim cacheGate = new(1, 1);
     private readonly ConcurrentDictionary<string, LoadedMasterDataFileInfo> loadedFiles = new(StringComparer.Ordinal);
+    /// <summary>
+    /// Files downloaded since they were last loaded, so their next load reports the server as source.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, bool> freshDownloads = new(StringComparer.Ordinal);
     private IReadOnlyDictionary<int, string> sallyAreaNames = new Dictionary<int, string>();
     private string source = "キャッシュ";
 
@@ -199,10 +203,9 @@ public sealed class MasterDataCacheService
         where T : class
     {
         var path = Path.Combine(cacheDirectory, name);
-        var fromServer = false;
         if (allowDownload && !File.Exists(path))
         {
-            fromServer = await TryAutomaticDownloadAsync(name, cancellationToken).ConfigureAwait(false);
+            await TryAutomaticDownloadAsync(name, cancellationToken).ConfigureAwait(false);
         }
 
         if (!File.Exists(path))
@@ -214,6 +217,7 @@ public sealed class MasterDataCacheService
         var document = JsonSerializer.Deserialize<T>(bytes, JsonOptions)
             ?? throw new InvalidDataException($"{name} が空です");
         var entry = FindLocalFile(name);
+        var fromServer = freshDownloads.TryRemove(name, out _);
         loadedFiles[name] = new LoadedMasterDataFileInfo(
             name,
             entry?.File.Version ?? string.Empty,
@@ -227,7 +231,7 @@ public sealed class MasterDataCacheService
     /// Fetches one missing file, unless it was tried within AutomaticCheckInterval. Network and
     /// server failures are logged and leave the file missing.
     /// </summary>
-    private async Task<bool> TryAutomaticDownloadAsync(string name, CancellationToken cancellationToken)
+    private async Task TryAutomaticDownloadAsync(string name, CancellationToken cancellationToken)
     {
         await cacheGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -237,7 +241,7 @@ public sealed class MasterDataCacheService
             var checkedAt = state.LastAutomaticCheckByFile ?? new Dictionary<string, DateTimeOffset>();
             if (checkedAt.TryGetValue(name, out var lastCheck) && now - lastCheck < AutomaticCheckInterval)
             {
-                return false;
+                return;
             }
 
             WriteState(state with
@@ -252,19 +256,17 @@ public sealed class MasterDataCacheService
                 if (file is null)
                 {
                     Log.Warning("マスターデータの一覧に {Name} がありません", name);
-                    return false;
+                    return;
                 }
 
                 await DownloadIfChangedAsync(file, cancellationToken).ConfigureAwait(false);
                 WriteSetList(setList);
                 Volatile.Write(ref source, "サーバー");
-                return true;
             }
             catch (Exception error) when (error is HttpRequestException or IOException or JsonException or InvalidDataException
                 || (error is TaskCanceledException && !cancellationToken.IsCancellationRequested))
             {
                 Log.Warning(error, "マスターデータ {Name} の自動取得に失敗", name);
-                return false;
             }
         }
         finally
@@ -310,6 +312,7 @@ public sealed class MasterDataCacheService
         }
 
         WriteAtomically(path, bytes);
+        freshDownloads[file.Name] = true;
         return true;
     }
 

@@ -30,8 +30,8 @@ public sealed class MasterDataCacheServiceTests : IDisposable
         var server = new FolderHandler(serverDirectory);
         var progress = new List<MasterDataRefreshProgress>();
 
-        var result = await new MasterDataCacheService(cacheDirectory, BaseUri, server, () => Now)
-            .RefreshAsync(new SynchronousProgress(progress.Add), CancellationToken.None);
+        var online = new MasterDataCacheService(cacheDirectory, BaseUri, server, () => Now);
+        var result = await online.RefreshAsync(new SynchronousProgress(progress.Add), CancellationToken.None);
         var offline = new MasterDataCacheService(cacheDirectory, BaseUri, new FolderHandler(Path.Combine(root, "nowhere")), () => Now);
         var expeditions = await offline.LoadExpeditionMasterAsync();
         var akashi = await offline.LoadAkashiMasterAsync();
@@ -46,6 +46,7 @@ public sealed class MasterDataCacheServiceTests : IDisposable
         Assert.Equal([2, 4], recipe.Conditions[0].Weekdays);
         Assert.Equal([182], recipe.Conditions[0].SecretaryShipIds);
         Assert.Equal(3, recipe.Cost!.Star6to9!.ConsumeItems[0].AtStar);
+        Assert.Equal("download", online.GetLoadedFileInfo(MasterDataCacheService.ExpeditionMasterFileName)!.Source);
         Assert.Equal("cache", offline.GetLoadedFileInfo(MasterDataCacheService.ExpeditionMasterFileName)!.Source);
         Assert.Equal("鎮守府海域", offline.SallyAreaNames[1]);
         Assert.False(offline.GetInfo().CanManualRefresh);
