@@ -8,7 +8,7 @@ namespace KantaiCommsRoom.Tests.Core;
 
 public sealed class SafeGamePipelineTests
 {
-    internal const string Host = "https://w01a.kancolle-server.com/kcsapi/";
+    internal const string Host = "https://game.example/kcsapi/";
     internal static readonly DateTimeOffset At = new(2026, 12, 13, 12, 0, 0, TimeSpan.FromHours(9));
     private static readonly long RepairDoneMs = At.AddMinutes(40).ToUnixTimeMilliseconds();
     private static readonly long ExpeditionDoneMs = At.AddMinutes(90).ToUnixTimeMilliseconds();
