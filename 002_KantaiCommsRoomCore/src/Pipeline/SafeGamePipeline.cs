@@ -3,6 +3,7 @@ using System.Text.Json;
 using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Battle.Data;
 using KantaiCommsRoom.Core.Battle.Events;
+using KantaiCommsRoom.Core.Kancolle;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
@@ -130,6 +131,28 @@ public sealed class SafeGamePipeline : IDisposable
     {
         var (owned, unequipped) = reducer.DescribeEquipmentStock(equipmentId);
         return string.Create(CultureInfo.InvariantCulture, $"所持 {owned} (未装備 {unequipped})");
+    }
+
+    /// <summary>
+    /// Each fleet condition of a quest against the fleet given (the first fleet in the quest list):
+    /// the label, how many ships match, and whether enough do.
+    /// </summary>
+    public IReadOnlyList<FleetRequirementLine> DescribeFleetRequirements(
+        IReadOnlyList<QuestFleetRequirement> requirements,
+        FleetSnapshot? fleet)
+    {
+        var ships = fleet?.Ships ?? [];
+        return requirements.Select(requirement =>
+        {
+            var candidates = requirement.FlagshipOnly ? ships.Take(1) : ships;
+            var matching = candidates.Count(ship =>
+                (requirement.ShipTypeIds is not { Count: > 0 } || requirement.ShipTypeIds.Contains(ship.ShipTypeId))
+                && (requirement.ShipNames is not { Count: > 0 } || requirement.ShipNames.Any(name => ship.Name.StartsWith(name, StringComparison.Ordinal))));
+            var required = Math.Max(1, requirement.MinCount);
+            return new FleetRequirementLine(
+                string.Create(CultureInfo.InvariantCulture, $"{requirement.Label} {Math.Min(matching, required)}/{required}"),
+                matching >= required);
+        }).ToArray();
     }
 
     /// <summary>
