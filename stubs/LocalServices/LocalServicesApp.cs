@@ -29,6 +29,13 @@ public static class LocalServicesApp
         LlmEndpoints.Map(app);
         VoiceEndpoints.Map(app);
         DownloadEndpoints.Map(app, filesDirectory);
+        app.MapMasterDataEndpoints(builder.Configuration["master"] ?? "master");
+        // The statistics server answers 503 while the --statistics-outage file exists.
+        var outageFile = builder.Configuration["statistics-outage"];
+        app.MapStatisticsEndpoints(
+            Path.GetFullPath(builder.Configuration["statistics-events"] ?? "statistics-events.jsonl"),
+            builder.Configuration.GetValue("statistics-max-body-bytes", 64 * 1024),
+            outageFile is null ? null : () => File.Exists(outageFile));
         return app;
     }
 }

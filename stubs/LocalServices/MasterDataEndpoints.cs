@@ -4,7 +4,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
-namespace LocalServices;
+namespace KantaiCommsRoom.LocalServices;
 
 public static class MasterDataEndpoints
 {

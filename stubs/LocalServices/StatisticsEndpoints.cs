@@ -5,7 +5,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
-namespace KantaiCommsRoom.Stubs.LocalServices;
+namespace KantaiCommsRoom.LocalServices;
 
 public static class StatisticsEndpoints
 {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Kancolle.Models;
+using KantaiCommsRoom.Core.Kancolle.Parsers;
 
 namespace KantaiCommsRoom.Core.QuestTracking;
 
@@ -50,6 +51,36 @@ public static class QuestProgressEventFactory
         if (routeKind is not null)
         {
             events.Add(new QuestProgressEvent(routeKind, at, key));
+        }
+        return events;
+    }
+
+    /// <summary>
+    /// The sortie start and every battle with a result of the voyage under way and of the one that
+    /// just ended. The keys name the voyage and the battle, so a voyage seen again in later updates
+    /// yields the same events and each counts once.
+    /// </summary>
+    public static IReadOnlyList<QuestProgressEvent> FromVoyageUpdate(VoyageJournalUpdate update)
+    {
+        var events = new List<QuestProgressEvent>();
+        foreach (var voyage in new[] { update.CompletedVoyage, update.ActiveVoyage })
+        {
+            if (voyage is null)
+            {
+                continue;
+            }
+            var mapLabel = $"{voyage.MapAreaId}-{voyage.MapInfoNo}";
+            events.Add(new QuestProgressEvent(QuestProgressEvent.Sortie, voyage.StartedAt, voyage.VoyageId, MapLabel: mapLabel));
+            foreach (var battle in voyage.Battles.Where(battle => !string.IsNullOrWhiteSpace(battle.ResultRank)))
+            {
+                events.Add(new QuestProgressEvent(
+                    QuestProgressEvent.Battle,
+                    battle.EndedAt ?? battle.StartedAt,
+                    voyage.VoyageId + ":" + battle.BattleId,
+                    MapLabel: mapLabel,
+                    Rank: battle.ResultRank,
+                    IsBoss: battle.IsBoss));
+            }
         }
         return events;
     }

@@ -1,38 +1,48 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using KantaiCommsRoom.Tests.LocalServices;
 using KantaiCommsRoom.Windows.Services;
 
 namespace KantaiCommsRoom.Tests.Services;
 
-public sealed class MasterDataCacheServiceTests : IDisposable
+/// <summary>
+/// The master-data cache against the master-data server stand-in on loopback, which serves the files
+/// of its master folder under /master/.
+/// </summary>
+public sealed class MasterDataCacheServiceTests : IAsyncLifetime
 {
-    private static readonly Uri BaseUri = new("http://127.0.0.1:5080/master/");
     private static readonly DateTimeOffset Now = new(2026, 12, 13, 21, 0, 0, TimeSpan.FromHours(9));
-    private readonly string root = Path.Combine(Path.GetTempPath(), "kcr-master-" + Guid.NewGuid().ToString("N"));
-    private readonly string serverDirectory;
-    private readonly string cacheDirectory;
+    private readonly string cacheDirectory = Path.Combine(Path.GetTempPath(), "kcr-master-cache-" + Guid.NewGuid().ToString("N"));
+    private LocalServicesHost server = null!;
 
-    public MasterDataCacheServiceTests()
+    private Uri BaseUri => new(server.BaseAddress, "master/");
+
+    /// <summary>
+    /// A folder the stand-in does not serve: every file there is missing.
+    /// </summary>
+    private Uri Nowhere => new(server.BaseAddress, "nowhere/");
+
+    public async Task InitializeAsync() => server = await LocalServicesHost.StartAsync();
+
+    public async Task DisposeAsync()
     {
-        serverDirectory = Path.Combine(root, "server");
-        cacheDirectory = Path.Combine(root, "cache");
-        Directory.CreateDirectory(serverDirectory);
+        await server.DisposeAsync();
+        if (Directory.Exists(cacheDirectory))
+        {
+            Directory.Delete(cacheDirectory, recursive: true);
+        }
     }
-
-    public void Dispose() => Directory.Delete(root, recursive: true);
 
     [Fact]
     public async Task RefreshWritesTheSetToTheCacheAndTheNextServiceLoadsItWithoutTheServer()
     {
         PublishSet("2026.12.13");
-        var server = new FolderHandler(serverDirectory);
         var progress = new List<MasterDataRefreshProgress>();
 
-        var online = new MasterDataCacheService(cacheDirectory, BaseUri, server, () => Now);
+        var online = new MasterDataCacheService(cacheDirectory, BaseUri, nowProvider: () => Now);
         var result = await online.RefreshAsync(new SynchronousProgress(progress.Add), CancellationToken.None);
-        var offline = new MasterDataCacheService(cacheDirectory, BaseUri, new FolderHandler(Path.Combine(root, "nowhere")), () => Now);
+        var offline = new MasterDataCacheService(cacheDirectory, Nowhere, nowProvider: () => Now);
         var expeditions = await offline.LoadExpeditionMasterAsync();
         var akashi = await offline.LoadAkashiMasterAsync();
 
@@ -56,22 +66,19 @@ public sealed class MasterDataCacheServiceTests : IDisposable
     public async Task RefreshInsideTheCooldownIsRefusedWithoutAskingTheServer()
     {
         PublishSet("2026.12.13");
-        var server = new FolderHandler(serverDirectory);
         var now = Now;
-        var service = new MasterDataCacheService(cacheDirectory, BaseUri, server, () => now);
+        var service = new MasterDataCacheService(cacheDirectory, BaseUri, nowProvider: () => now);
         await service.RefreshAsync(new SynchronousProgress(_ => { }), CancellationToken.None);
-        var requestsAfterFirst = server.Requests;
 
         now = Now.AddMinutes(5);
-        var refused = await service.RefreshAsync(new SynchronousProgress(_ => { }), CancellationToken.None);
-        var requestsAfterRefused = server.Requests;
-        now = Now + MasterDataCacheService.ManualRefreshCooldown;
         PublishSet("2026.12.14");
+        var refused = await service.RefreshAsync(new SynchronousProgress(_ => { }), CancellationToken.None);
+        now = Now + MasterDataCacheService.ManualRefreshCooldown;
         var allowed = await service.RefreshAsync(new SynchronousProgress(_ => { }), CancellationToken.None);
 
         Assert.True(refused.RateLimited);
         Assert.False(refused.RemoteChecked);
-        Assert.Equal(requestsAfterFirst, requestsAfterRefused);
+        Assert.Equal("2026.12.13", refused.Info.DataVersion);
         Assert.False(allowed.RateLimited);
         Assert.Equal("2026.12.14", allowed.Info.DataVersion);
     }
@@ -80,10 +87,10 @@ public sealed class MasterDataCacheServiceTests : IDisposable
     public async Task DownloadThatDoesNotMatchTheListIsRejectedAndNotCached()
     {
         PublishSet("2026.12.13");
-        File.AppendAllText(Path.Combine(serverDirectory, MasterDataCacheService.AkashiMasterFileName), " ");
+        File.AppendAllText(Path.Combine(server.MasterDirectory, MasterDataCacheService.AkashiMasterFileName), " ");
 
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            new MasterDataCacheService(cacheDirectory, BaseUri, new FolderHandler(serverDirectory), () => Now)
+            new MasterDataCacheService(cacheDirectory, BaseUri, nowProvider: () => Now)
                 .RefreshAsync(new SynchronousProgress(_ => { }), CancellationToken.None));
 
         Assert.False(File.Exists(Path.Combine(cacheDirectory, MasterDataCacheService.AkashiMasterFileName)));
@@ -92,13 +99,12 @@ public sealed class MasterDataCacheServiceTests : IDisposable
     [Fact]
     public async Task MissingFileIsFetchedOnFirstLoadAndAFailedFetchIsNotRepeatedWithinTheInterval()
     {
-        var server = new FolderHandler(serverDirectory);
-        var service = new MasterDataCacheService(cacheDirectory, BaseUri, server, () => Now);
+        var service = new MasterDataCacheService(cacheDirectory, BaseUri, nowProvider: () => Now);
 
         var beforePublished = await service.LoadExpeditionMasterAsync();
         PublishSet("2026.12.13");
         var stillWithinInterval = await service.LoadExpeditionMasterAsync();
-        var later = new MasterDataCacheService(cacheDirectory, BaseUri, server, () => Now + MasterDataCacheService.AutomaticCheckInterval);
+        var later = new MasterDataCacheService(cacheDirectory, BaseUri, nowProvider: () => Now + MasterDataCacheService.AutomaticCheckInterval);
         var fetched = await later.LoadExpeditionMasterAsync();
 
         Assert.Null(beforePublished);
@@ -129,34 +135,17 @@ public sealed class MasterDataCacheServiceTests : IDisposable
         foreach (var (name, text) in documents)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
-            File.WriteAllBytes(Path.Combine(serverDirectory, name), bytes);
+            File.WriteAllBytes(Path.Combine(server.MasterDirectory, name), bytes);
             files.Add(new { name, version, sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)), size = bytes.LongLength });
         }
 
         File.WriteAllText(
-            Path.Combine(serverDirectory, MasterDataCacheService.SetListFileName),
+            Path.Combine(server.MasterDirectory, MasterDataCacheService.SetListFileName),
             JsonSerializer.Serialize(new { version, generatedAt = "2026-12-13T00:00:00+09:00", files, sallyAreaNames = new Dictionary<int, string> { [1] = "鎮守府海域" } }));
     }
 
     private sealed class SynchronousProgress(Action<MasterDataRefreshProgress> report) : IProgress<MasterDataRefreshProgress>
     {
         public void Report(MasterDataRefreshProgress value) => report(value);
-    }
-
-    /// <summary>
-    /// Answers a GET with the file of the same name from a folder, or 404.
-    /// </summary>
-    private sealed class FolderHandler(string directory) : HttpMessageHandler
-    {
-        public int Requests { get; private set; }
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Requests++;
-            var path = Path.Combine(directory, Path.GetFileName(request.RequestUri!.AbsolutePath));
-            return Task.FromResult(File.Exists(path)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(File.ReadAllBytes(path)) }
-                : new HttpResponseMessage(HttpStatusCode.NotFound));
-        }
     }
 }

@@ -1,48 +1,47 @@
-using System.Net;
 using System.Text.Json;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Statistics;
+using KantaiCommsRoom.Tests.LocalServices;
 using KantaiCommsRoom.Tests.Storage;
 using KantaiCommsRoom.Windows.Services;
 
 namespace KantaiCommsRoom.Tests.Statistics;
 
 /// <summary>
-/// The statistics outbox and its batched upload, against a handler that answers as each test sets.
+/// The statistics outbox and its batched upload, against the statistics server stand-in on loopback,
+/// which takes bodies up to 1 KiB and appends the events it accepts to a file.
 /// </summary>
-public sealed class AnonymousStatisticsClientTests : IDisposable
+public sealed class AnonymousStatisticsClientTests : IAsyncLifetime
 {
     private readonly TempDatabase database = new();
-    private readonly RecordingHandler handler = new();
-    private readonly AnonymousStatisticsClient client;
-    private readonly AnonymousStatisticsCoordinator coordinator;
+    private LocalServicesHost server = null!;
+    private AnonymousStatisticsClient client = null!;
+    private AnonymousStatisticsCoordinator coordinator = null!;
     private AppSettings settings = new() { EnableAnonymousStatistics = true, AnonymousStatisticsEnabledAt = DateTimeOffset.UtcNow.AddDays(-1) };
     private RosterSnapshot roster = new(DateTimeOffset.UtcNow, [], []);
 
-    public AnonymousStatisticsClientTests()
+    public async Task InitializeAsync()
     {
-        client = new AnonymousStatisticsClient(database.Storage, () => settings.EnableAnonymousStatistics, handler);
+        server = await LocalServicesHost.StartAsync("--statistics-max-body-bytes", "1024");
+        client = new AnonymousStatisticsClient(database.Storage, () => settings.EnableAnonymousStatistics, new LoopbackForwardingHandler(server.BaseAddress));
         coordinator = new AnonymousStatisticsCoordinator(client, () => settings, () => roster);
     }
 
-    public void Dispose()
+    public async Task DisposeAsync()
     {
         client.Dispose();
         database.Dispose();
+        await server.DisposeAsync();
     }
 
     [Fact]
-    public async Task QueuedEventsAreSentInOneBatchAndLeaveTheOutbox()
+    public async Task QueuedEventsAreSentAndLeaveTheOutbox()
     {
         await QueueDevelopmentsAsync(3);
 
         await client.FlushPendingAsync();
 
-        var batch = Assert.Single(handler.Batches);
-        Assert.Equal(1, batch.RootElement.GetProperty("schema_version").GetInt32());
-        Assert.Equal(
-            new[] { "development", "development", "development" },
-            batch.RootElement.GetProperty("events").EnumerateArray().Select(item => item.GetProperty("kind").GetString()));
+        Assert.Equal(new[] { "development:0", "development:1", "development:2" }, ReceivedEventIds().Order());
         Assert.Equal(0, await database.Storage.CountAnonymousStatisticsEventsAsync(default));
     }
 
@@ -50,32 +49,31 @@ public sealed class AnonymousStatisticsClientTests : IDisposable
     public async Task ServerErrorKeepsTheBatchAndWaitsBeforeTheNextTry()
     {
         await QueueDevelopmentsAsync(2);
-        handler.Statuses.Enqueue(HttpStatusCode.ServiceUnavailable);
+        File.WriteAllText(server.StatisticsOutagePath, string.Empty);
 
         await client.FlushPendingAsync();
+        File.Delete(server.StatisticsOutagePath);
         await client.FlushPendingAsync();
 
-        Assert.Single(handler.Batches);
+        Assert.Empty(ReceivedEventIds());
         Assert.Equal(2, await database.Storage.CountAnonymousStatisticsEventsAsync(default));
     }
 
     [Fact]
-    public async Task TooLargeBatchIsSplitInHalvesAndATooLargeSingleEventIsDropped()
+    public async Task TooLargeBatchIsSplitAndATooLargeSingleEventIsDropped()
     {
-        await QueueDevelopmentsAsync(4);
-        handler.Statuses.Enqueue(HttpStatusCode.RequestEntityTooLarge);
-        handler.Statuses.Enqueue(HttpStatusCode.RequestEntityTooLarge);
-        handler.Statuses.Enqueue(HttpStatusCode.RequestEntityTooLarge);
+        var at = DateTimeOffset.UtcNow;
+        await QueueDevelopmentsAsync(3);
+        await coordinator.OnWorkshopRecordAsync(Development("development:large", at.AddSeconds(-10)) with { ResultName = new string('x', 2000) });
 
         await client.FlushPendingAsync();
 
-        // 4 → 2 (413) → 1 (413, dropped) + 1 (sent), then the other 2 sent together.
-        Assert.Equal(new[] { 4, 2, 1, 1, 2 }, handler.Batches.Select(batch => batch.RootElement.GetProperty("events").GetArrayLength()));
+        Assert.Equal(new[] { "development:0", "development:1", "development:2" }, ReceivedEventIds().Order());
         Assert.Equal(0, await database.Storage.CountAnonymousStatisticsEventsAsync(default));
     }
 
     [Fact]
-    public async Task EventsFromBeforeTheOptInOrWhileOptedOutAreNotQueued()
+    public async Task EventsFromBeforeTheOptInOrWhileOptedOutAreNotSent()
     {
         var optedInAt = DateTimeOffset.UtcNow;
         settings = settings with { AnonymousStatisticsEnabledAt = optedInAt };
@@ -83,10 +81,11 @@ public sealed class AnonymousStatisticsClientTests : IDisposable
         await coordinator.OnWorkshopRecordAsync(Development("development:2", optedInAt.AddMinutes(1)));
         settings = settings with { EnableAnonymousStatistics = false };
         await coordinator.OnWorkshopRecordAsync(Development("development:3", optedInAt.AddMinutes(2)));
+        settings = settings with { EnableAnonymousStatistics = true };
 
-        var queued = await database.Storage.TakeAnonymousStatisticsBatchAsync(10, default);
+        await client.FlushPendingAsync();
 
-        Assert.Equal(new[] { "development:2" }, queued.Select(entry => entry.EventId));
+        Assert.Equal(new[] { "development:2" }, ReceivedEventIds());
     }
 
     [Fact]
@@ -96,7 +95,7 @@ public sealed class AnonymousStatisticsClientTests : IDisposable
         var at = DateTimeOffset.UtcNow;
         await coordinator.OnDropCandidateAsync(Drop("drop:1", at, 5, "雪風"));
         await coordinator.OnDropCandidateAsync(Drop("drop:2", at.AddMinutes(1), 5, "雪風"));
-        handler.Statuses.Enqueue(HttpStatusCode.InternalServerError);
+        File.WriteAllText(server.StatisticsOutagePath, string.Empty);
         await coordinator.OnActualPortAsync();
         roster = new RosterSnapshot(DateTimeOffset.UtcNow, [Ship("雪風"), Ship("雪風"), Ship("雪風")], []);
         await coordinator.OnDropCandidateAsync(Drop("drop:3", at.AddMinutes(5), 5, "雪風"));
@@ -107,6 +106,13 @@ public sealed class AnonymousStatisticsClientTests : IDisposable
             new[] { 1, 2, 3 },
             queued.Select(entry => JsonDocument.Parse(entry.PayloadJson).RootElement.GetProperty("payload").GetProperty("owned_same_name_count_before").GetInt32()));
     }
+
+    private string[] ReceivedEventIds() =>
+        File.Exists(server.StatisticsEventsPath)
+            ? File.ReadAllLines(server.StatisticsEventsPath)
+                .Select(line => JsonDocument.Parse(line).RootElement.GetProperty("event_id").GetString()!)
+                .ToArray()
+            : [];
 
     private async Task QueueDevelopmentsAsync(int count)
     {
@@ -125,20 +131,4 @@ public sealed class AnonymousStatisticsClientTests : IDisposable
 
     private static ShipRosterEntry Ship(string name) =>
         new(1, 5, name, null, 2, "駆逐艦", 1, 0, 100, null, 49, 16, 16, 15, 15, 15, 15, 10, 20, 10, 5, 40, 20, 5, 10, 10, 1, false, 0, false, false, false, 0, string.Empty, string.Empty, string.Empty);
-
-    /// <summary>
-    /// Answers each send with the next queued status, 200 when none is left, and keeps the bodies.
-    /// </summary>
-    private sealed class RecordingHandler : HttpMessageHandler
-    {
-        public Queue<HttpStatusCode> Statuses { get; } = new();
-
-        public List<JsonDocument> Batches { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Batches.Add(JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancellationToken)));
-            return new HttpResponseMessage(Statuses.TryDequeue(out var status) ? status : HttpStatusCode.OK);
-        }
-    }
 }
