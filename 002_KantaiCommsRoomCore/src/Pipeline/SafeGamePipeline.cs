@@ -117,6 +117,14 @@ public sealed class SafeGamePipeline : IDisposable
 
     public int ResolveEquipmentIconType(int equipmentId) => reducer.ResolveEquipmentIconType(equipmentId);
 
+    public ShipFullArtPlacement? ResolveShipFullArtPlacement(
+        int shipId,
+        int currentHp = 1,
+        int maxHp = 1,
+        int shipOutwardOffsetPx = 0,
+        bool emulate2dShipIllustrationScale = false) =>
+        reducer.ResolveShipFullArtPlacement(shipId, currentHp, maxHp, shipOutwardOffsetPx, emulate2dShipIllustrationScale);
+
     public AkashiNameMaps GetAkashiNameMaps() => reducer.GetAkashiNameMaps();
 
     public IReadOnlyDictionary<int, string> GetUseItemNames() => reducer.GetUseItemNames();

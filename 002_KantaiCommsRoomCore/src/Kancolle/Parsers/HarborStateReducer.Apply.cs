@@ -170,6 +170,14 @@ public sealed partial class HarborStateReducer
                 !TryGet(item, "api_sortno", out _),
                 Int(item, "api_backs"));
         }
+        foreach (var item in Items(data, "api_mst_shipgraph"))
+        {
+            shipGraphs[Int(item, "api_id")] = new ShipGraphMaster(
+                Ints(item, "api_weda"),
+                Ints(item, "api_wedb"),
+                Ints(item, "api_boko_n"),
+                Ints(item, "api_boko_d"));
+        }
         foreach (var item in Items(data, "api_mst_slotitem"))
         {
             var id = Int(item, "api_id");

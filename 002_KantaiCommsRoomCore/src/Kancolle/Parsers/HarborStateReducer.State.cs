@@ -15,6 +15,7 @@ public sealed partial class HarborStateReducer
     private readonly Dictionary<int, EquipmentMaster> equipmentMasters = new();
     private readonly Dictionary<int, ShipTypeMaster> shipTypes = new();
     private readonly Dictionary<int, string> useItemNames = new();
+    private readonly Dictionary<int, ShipGraphMaster> shipGraphs = new();
     private readonly Dictionary<int, string> equipmentCategoryNames = new();
     private readonly Dictionary<int, MapAreaMasterSnapshot> mapAreas = new();
     private readonly Dictionary<int, string> mapNames = new();
@@ -104,6 +105,12 @@ public sealed partial class HarborStateReducer
         int Armor,
         int Range,
         int Distance);
+
+    /// <summary>
+    /// From api_mst_shipgraph: the face in the full art (api_weda x, y and api_wedb w, h) and where
+    /// the port draws the normal and the damaged art (api_boko_n, api_boko_d).
+    /// </summary>
+    private sealed record ShipGraphMaster(int[] FaceOrigin, int[] FaceSize, int[] PortNormal, int[] PortDamaged);
 
     private sealed record ShipTypeMaster(int ShipTypeId, string Name, IReadOnlySet<int> EquipTypes);
 
@@ -254,6 +261,65 @@ public sealed partial class HarborStateReducer
         {
             return equipmentMasters.TryGetValue(equipmentId, out var master) ? master.IconType : 0;
         }
+    }
+
+    /// <summary>
+    /// The face in the ship's full art, from the ship graph master; null before the master or for a
+    /// ship without a face. A ship at half its HP or less shows the damaged art, which the port
+    /// draws at another offset, so the face moves by the difference. shipOutwardOffsetPx widens the
+    /// cut on every side; emulate2dShipIllustrationScale makes it square around the face, as the
+    /// game frames its 2D illustrations.
+    /// </summary>
+    public ShipFullArtPlacement? ResolveShipFullArtPlacement(
+        int shipId,
+        int currentHp = 1,
+        int maxHp = 1,
+        int shipOutwardOffsetPx = 0,
+        bool emulate2dShipIllustrationScale = false)
+    {
+        ShipGraphMaster? graph;
+        lock (gate)
+        {
+            if (!shipGraphs.TryGetValue(shipId, out graph))
+            {
+                return null;
+            }
+        }
+
+        if (graph.FaceOrigin.Length < 2 || graph.FaceSize.Length < 2 || graph.FaceSize[0] <= 0 || graph.FaceSize[1] <= 0)
+        {
+            return null;
+        }
+
+        double x = graph.FaceOrigin[0];
+        double y = graph.FaceOrigin[1];
+        double width = graph.FaceSize[0];
+        double height = graph.FaceSize[1];
+        if (maxHp > 0 && currentHp * 2 <= maxHp && graph.PortNormal.Length >= 2 && graph.PortDamaged.Length >= 2)
+        {
+            x += graph.PortNormal[0] - graph.PortDamaged[0];
+            y += graph.PortNormal[1] - graph.PortDamaged[1];
+        }
+
+        if (emulate2dShipIllustrationScale && width != height)
+        {
+            var side = Math.Max(width, height);
+            x -= (side - width) / 2;
+            y -= (side - height) / 2;
+            width = height = side;
+        }
+
+        x -= shipOutwardOffsetPx;
+        y -= shipOutwardOffsetPx;
+        width += shipOutwardOffsetPx * 2;
+        height += shipOutwardOffsetPx * 2;
+        var left = Math.Max(0, (int)Math.Round(x));
+        var top = Math.Max(0, (int)Math.Round(y));
+        return new ShipFullArtPlacement(
+            left,
+            top,
+            (int)Math.Round(x + width) - left,
+            (int)Math.Round(y + height) - top);
     }
 
     /// <summary>
