@@ -23,6 +23,13 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
     private const string RootTargetLabel = "root";
     private const int MaxDiagnosticEvents = 120;
     private const int MaxCoverageFrames = 24;
+    private const string PreciseCoverageParameters = "{\"callCount\":true,\"detailed\":true}";
+    private const string CoverageDiagnosticMode = "block";
+    private const int CoveragePollIntervalMilliseconds = 250;
+    private const int DiagnosticCoveragePollIntervalMilliseconds = 100;
+    private const string TracingStartParameters = "{\"categories\":\"v8,v8.execute,disabled-by-default-v8.runtime_stats\",\"transferMode\":\"ReportEvents\"}";
+    private const int MaxTraceEvents = 20000;
+    private static readonly TimeSpan TracingCompleteTimeout = TimeSpan.FromSeconds(3);
     /// <summary>
     /// Number of consecutive empty responses from the active target before a full rescan is forced.
     /// </summary>
@@ -43,7 +50,15 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
     private CoreWebView2DevToolsProtocolEventReceiver? targetAttachedReceiver;
     private CoreWebView2DevToolsProtocolEventReceiver? targetDetachedReceiver;
     private CoreWebView2DevToolsProtocolEventReceiver? runtimeBindingCalledReceiver;
+    private CoreWebView2DevToolsProtocolEventReceiver? tracingDataCollectedReceiver;
+    private CoreWebView2DevToolsProtocolEventReceiver? tracingCompleteReceiver;
     private ActiveProfileWindow? activeWindow;
+    private int nextProfileId;
+    /// <summary>
+    /// The trace being collected; trace chunks keep coming after the window is cleared, until
+    /// Tracing.tracingComplete.
+    /// </summary>
+    private TraceCapture? collectingTrace;
     private int nextTargetIndex;
     private bool attached;
     private int diagnosticBudget = MaxDiagnosticEvents;
@@ -61,6 +76,18 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
 
     public event EventHandler<PixiProbeResultEventArgs>? BattleObservationPushReceived;
 
+    /// <summary>
+    /// One poll of main.js precise coverage per running target while a battle window is open, and a
+    /// last one with reason "stop" when it completes.
+    /// </summary>
+    public event EventHandler<V8ExecutionCoverageCapturedEventArgs>? ExecutionCoverageCaptured;
+
+    /// <summary>
+    /// The V8 trace of a battle window, raised when the window completes; only with diagnostic
+    /// capture.
+    /// </summary>
+    public event EventHandler<V8ExecutionTraceCapturedEventArgs>? ExecutionTraceCaptured;
+
     public async Task AttachAsync()
     {
         await gate.WaitAsync().ConfigureAwait(true);
@@ -77,6 +104,10 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
             targetDetachedReceiver.DevToolsProtocolEventReceived += OnTargetDetachedFromTarget;
             runtimeBindingCalledReceiver = coreWebView.GetDevToolsProtocolEventReceiver("Runtime.bindingCalled");
             runtimeBindingCalledReceiver.DevToolsProtocolEventReceived += OnRuntimeBindingCalled;
+            tracingDataCollectedReceiver = coreWebView.GetDevToolsProtocolEventReceiver("Tracing.dataCollected");
+            tracingDataCollectedReceiver.DevToolsProtocolEventReceived += OnTracingDataCollected;
+            tracingCompleteReceiver = coreWebView.GetDevToolsProtocolEventReceiver("Tracing.tracingComplete");
+            tracingCompleteReceiver.DevToolsProtocolEventReceived += OnTracingComplete;
             coreWebView.NavigationStarting += OnNavigationStarting;
             // The root target is registered and attached is set before auto-attach is enabled.
             // Attach events raised by that call wait on the gate, and by the time they get it the
@@ -118,7 +149,14 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
                 return;
             }
 
-            activeWindow = new ActiveProfileWindow(routeName);
+            var window = new ActiveProfileWindow(
+                Interlocked.Increment(ref nextProfileId),
+                routeName,
+                kind,
+                observedAt,
+                observedTimestamp,
+                new CancellationTokenSource());
+            activeWindow = window;
             var startedCount = 0;
             foreach (var target in targets.Values.ToArray())
             {
@@ -129,8 +167,16 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
                 if (TryStartObservationTarget(target))
                 {
                     startedCount++;
+                    await TryStartCoverageAsync(target).ConfigureAwait(true);
                 }
             }
+
+            if (diagnosticCapture)
+            {
+                await TryStartTracingAsync(window).ConfigureAwait(true);
+            }
+
+            _ = PollCoverageAsync(window);
 
             ReportLifecycle(
                 "v8 execution observation started: " +
@@ -142,6 +188,7 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
         }
         catch (Exception exception)
         {
+            activeWindow?.PollCancellation.Cancel();
             activeWindow = null;
             ReportDiagnostic("v8 execution observation start failed: " + exception.GetType().Name);
 
@@ -170,6 +217,8 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
 
             var completedWindow = activeWindow;
             activeWindow = null;
+            completedWindow.PollCancellation.Cancel();
+            var stoppingTargets = targets.Values.Where(target => target.CoverageActive).ToArray();
 
             // Every target is marked not running before any await, so later attach events see a
             // consistent state even while the disable calls are in progress.
@@ -178,9 +227,21 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
                 target.Running = false;
             }
 
+            // The last poll takes what ran since the previous one, up to the battle's end.
+            foreach (var target in stoppingTargets)
+            {
+                await TryTakeCoverageAsync(completedWindow, target, "stop", observedAt, observedTimestamp).ConfigureAwait(true);
+                await TryStopCoverageAsync(target).ConfigureAwait(true);
+            }
+
             foreach (var target in targets.Values.ToArray())
             {
                 await TryDisableTargetInstrumentationAsync(target).ConfigureAwait(true);
+            }
+
+            if (completedWindow.Trace is not null)
+            {
+                await CompleteTracingAsync(completedWindow, routeName, kind, observedAt, observedTimestamp).ConfigureAwait(true);
             }
 
             ReportLifecycle(
@@ -518,10 +579,12 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
                 return;
             }
 
+            activeWindow?.PollCancellation.Cancel();
             activeWindow = null;
             foreach (var target in targets.Values.ToArray())
             {
                 target.Running = false;
+                await TryStopCoverageAsync(target).ConfigureAwait(true);
                 await TryDisableTargetInstrumentationAsync(target).ConfigureAwait(true);
             }
 
@@ -577,7 +640,10 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
             if (activeWindow is not null)
             {
                 await TryEnableTargetInstrumentationAsync(target).ConfigureAwait(true);
-                TryStartObservationTarget(target);
+                if (TryStartObservationTarget(target))
+                {
+                    await TryStartCoverageAsync(target).ConfigureAwait(true);
+                }
             }
 
             // A new frame may be the one carrying battle data. A full scan is requested but the
@@ -873,6 +939,16 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
                 runtimeBindingCalledReceiver.DevToolsProtocolEventReceived -= OnRuntimeBindingCalled;
             }
 
+            if (tracingDataCollectedReceiver is not null)
+            {
+                tracingDataCollectedReceiver.DevToolsProtocolEventReceived -= OnTracingDataCollected;
+            }
+
+            if (tracingCompleteReceiver is not null)
+            {
+                tracingCompleteReceiver.DevToolsProtocolEventReceived -= OnTracingComplete;
+            }
+
             coreWebView.NavigationStarting -= OnNavigationStarting;
         }
         catch (InvalidOperationException)
@@ -882,7 +958,287 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
         targetAttachedReceiver = null;
         targetDetachedReceiver = null;
         runtimeBindingCalledReceiver = null;
+        tracingDataCollectedReceiver = null;
+        tracingCompleteReceiver = null;
     }
+
+    /// <summary>
+    /// Summarises one Profiler.takePreciseCoverage result against the counts of the previous poll
+    /// (updated in place): the main-script functions that ran, one frame each, and their ranges.
+    /// </summary>
+    internal static CoveragePollSummary SummarizeCoveragePoll(
+        string resultJson,
+        IDictionary<string, int> functionCounts,
+        IDictionary<string, int> rangeCounts)
+    {
+        var frameDetails = SummarizePreciseCoverageFrameDetails(resultJson, functionCounts);
+        var functions = ReadPreciseCoverageFunctions(resultJson, rangeCounts);
+        return new CoveragePollSummary(FormatTopCoverageFrames(frameDetails), frameDetails, functions);
+    }
+
+    private async Task TryStartCoverageAsync(ProfileTarget target)
+    {
+        try
+        {
+            await CallForTargetAsync(target, "Profiler.enable", EmptyParameters).ConfigureAwait(true);
+            await CallForTargetAsync(target, "Profiler.startPreciseCoverage", PreciseCoverageParameters).ConfigureAwait(true);
+            target.FunctionCounts.Clear();
+            target.RangeCounts.Clear();
+            target.CoverageActive = true;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or COMException or ArgumentException)
+        {
+            ReportDiagnostic("v8 coverage start failed: " + target.Scope + " " + exception.GetType().Name);
+        }
+    }
+
+    private async Task TryStopCoverageAsync(ProfileTarget target)
+    {
+        if (!target.CoverageActive)
+        {
+            return;
+        }
+
+        target.CoverageActive = false;
+        try
+        {
+            await CallForTargetAsync(target, "Profiler.stopPreciseCoverage", EmptyParameters).ConfigureAwait(true);
+            await CallForTargetAsync(target, "Profiler.disable", EmptyParameters).ConfigureAwait(true);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or COMException or ArgumentException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Polls every running target until the window completes. It runs on the UI context, like the
+    /// DevTools calls it makes, and waits on the gate so a poll never overlaps a window change.
+    /// </summary>
+    private async Task PollCoverageAsync(ActiveProfileWindow window)
+    {
+        var interval = diagnosticCapture ? DiagnosticCoveragePollIntervalMilliseconds : CoveragePollIntervalMilliseconds;
+        try
+        {
+            while (!window.PollCancellation.IsCancellationRequested)
+            {
+                await Task.Delay(interval, window.PollCancellation.Token).ConfigureAwait(true);
+                await gate.WaitAsync(window.PollCancellation.Token).ConfigureAwait(true);
+                try
+                {
+                    if (!ReferenceEquals(activeWindow, window))
+                    {
+                        return;
+                    }
+
+                    foreach (var target in targets.Values.Where(target => target.Running && target.CoverageActive).ToArray())
+                    {
+                        await TryTakeCoverageAsync(window, target, "timer", DateTimeOffset.Now, System.Diagnostics.Stopwatch.GetTimestamp()).ConfigureAwait(true);
+                    }
+                }
+                finally
+                {
+                    gate.Release();
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A timer poll that found nothing new raises no event; the stop poll always does.
+    /// </summary>
+    private async Task TryTakeCoverageAsync(
+        ActiveProfileWindow window,
+        ProfileTarget target,
+        string reason,
+        DateTimeOffset observedAt,
+        long observedTimestamp)
+    {
+        CoveragePollSummary summary;
+        try
+        {
+            var resultJson = await CallForTargetAsync(target, "Profiler.takePreciseCoverage", EmptyParameters).ConfigureAwait(true);
+            summary = SummarizeCoveragePoll(resultJson, target.FunctionCounts, target.RangeCounts);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or COMException or ArgumentException or JsonException)
+        {
+            ReportDiagnostic("v8 coverage poll failed: " + target.Scope + " " + exception.GetType().Name);
+            return;
+        }
+
+        if (summary.FrameDetails.Count == 0 && summary.Functions.Count == 0 && reason != "stop")
+        {
+            return;
+        }
+
+        var offsetMilliseconds = (long)System.Diagnostics.Stopwatch.GetElapsedTime(window.StartedTimestamp, observedTimestamp).TotalMilliseconds;
+        ExecutionCoverageCaptured?.Invoke(this, new V8ExecutionCoverageCapturedEventArgs(
+            window.ProfileId,
+            target.Scope,
+            target.Label,
+            window.StartRouteName,
+            window.StartKind,
+            window.StartedAt,
+            window.StartedTimestamp,
+            observedAt,
+            observedTimestamp,
+            offsetMilliseconds,
+            reason,
+            summary.Frames,
+            summary.FrameDetails,
+            summary.Functions,
+            CoverageDiagnosticMode,
+            diagnosticCapture ? DiagnosticCoveragePollIntervalMilliseconds : CoveragePollIntervalMilliseconds));
+    }
+
+    private Task<string> CallForTargetAsync(ProfileTarget target, string method, string parameters) =>
+        string.IsNullOrEmpty(target.SessionId)
+            ? coreWebView.CallDevToolsProtocolMethodAsync(method, parameters)
+            : coreWebView.CallDevToolsProtocolMethodForSessionAsync(target.SessionId, method, parameters);
+
+    /// <summary>
+    /// Tracing is a browser-wide domain, so it runs on the root session only. A failure leaves the
+    /// window with a trace that reports why it is unavailable.
+    /// </summary>
+    private async Task TryStartTracingAsync(ActiveProfileWindow window)
+    {
+        window.Trace = new TraceCapture();
+        try
+        {
+            await coreWebView.CallDevToolsProtocolMethodAsync("Tracing.start", TracingStartParameters).ConfigureAwait(true);
+            Volatile.Write(ref collectingTrace, window.Trace);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or COMException or ArgumentException)
+        {
+            window.Trace.Completed.TrySetResult(false);
+            ReportDiagnostic("v8 tracing start failed: " + exception.GetType().Name);
+        }
+    }
+
+    private async Task CompleteTracingAsync(
+        ActiveProfileWindow window,
+        string stopRouteName,
+        string stopKind,
+        DateTimeOffset stoppedAt,
+        long stoppedTimestamp)
+    {
+        var trace = window.Trace!;
+        var available = !trace.Completed.Task.IsCompleted;
+        var unavailableReason = available ? string.Empty : "tracing-start-failed";
+        if (available)
+        {
+            try
+            {
+                await coreWebView.CallDevToolsProtocolMethodAsync("Tracing.end", EmptyParameters).ConfigureAwait(true);
+                if (await Task.WhenAny(trace.Completed.Task, Task.Delay(TracingCompleteTimeout)).ConfigureAwait(true) != trace.Completed.Task)
+                {
+                    unavailableReason = "tracing-complete-timeout";
+                }
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or COMException or ArgumentException)
+            {
+                available = false;
+                unavailableReason = "tracing-end-failed: " + exception.GetType().Name;
+            }
+        }
+
+        Volatile.Write(ref collectingTrace, null);
+        V8ExecutionTraceEvent[] events;
+        lock (trace)
+        {
+            events = trace.Events.ToArray();
+        }
+
+        ExecutionTraceCaptured?.Invoke(this, new V8ExecutionTraceCapturedEventArgs(
+            window.ProfileId,
+            window.StartRouteName,
+            window.StartKind,
+            window.StartedAt,
+            window.StartedTimestamp,
+            stopRouteName,
+            stopKind,
+            stoppedAt,
+            stoppedTimestamp,
+            available,
+            unavailableReason,
+            trace.DroppedEventCount,
+            events));
+    }
+
+    private void OnTracingDataCollected(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
+    {
+        try
+        {
+            var trace = Volatile.Read(ref collectingTrace);
+            if (trace is null)
+            {
+                return;
+            }
+
+            using var document = JsonDocument.Parse(e.ParameterObjectAsJson);
+            if (!document.RootElement.TryGetProperty("value", out var value) || value.ValueKind != JsonValueKind.Array)
+            {
+                return;
+            }
+
+            lock (trace)
+            {
+                foreach (var item in value.EnumerateArray())
+                {
+                    if (trace.Events.Count >= MaxTraceEvents)
+                    {
+                        trace.DroppedEventCount++;
+                        continue;
+                    }
+
+                    trace.Events.Add(ReadTraceEvent(item));
+                }
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    private void OnTracingComplete(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs e)
+    {
+        Volatile.Read(ref collectingTrace)?.Completed.TrySetResult(true);
+    }
+
+    private static V8ExecutionTraceEvent ReadTraceEvent(JsonElement item)
+    {
+        Dictionary<string, string>? args = null;
+        if (item.TryGetProperty("args", out var argsElement) && argsElement.ValueKind == JsonValueKind.Object)
+        {
+            args = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var property in argsElement.EnumerateObject())
+            {
+                args[property.Name] = Limit(
+                    property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.GetRawText(),
+                    256);
+            }
+        }
+
+        return new V8ExecutionTraceEvent(
+            ReadString(item, "name", string.Empty),
+            ReadString(item, "cat", string.Empty),
+            ReadString(item, "ph", string.Empty),
+            ReadLong(item, "ts"),
+            item.TryGetProperty("dur", out _) ? ReadLong(item, "dur") : null,
+            ReadInt(item, "pid"),
+            ReadInt(item, "tid"),
+            args);
+    }
+
+    private static long ReadLong(JsonElement parent, string propertyName) =>
+        parent.TryGetProperty(propertyName, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
+            ? number
+            : 0;
 
     private static IReadOnlyList<string> SummarizePreciseCoverage(
         string resultJson,
@@ -1392,7 +1748,38 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
         return value.Length <= maxLength ? value : value[..maxLength] + "...";
     }
 
-    private sealed record ActiveProfileWindow(string StartRouteName);
+    private sealed record ActiveProfileWindow(
+        int ProfileId,
+        string StartRouteName,
+        string StartKind,
+        DateTimeOffset StartedAt,
+        long StartedTimestamp,
+        CancellationTokenSource PollCancellation)
+    {
+        public TraceCapture? Trace { get; set; }
+    }
+
+    /// <summary>
+    /// The events of one trace as Tracing.dataCollected delivers them; events past the cap are only
+    /// counted.
+    /// </summary>
+    private sealed class TraceCapture
+    {
+        public List<V8ExecutionTraceEvent> Events { get; } = [];
+
+        public int DroppedEventCount { get; set; }
+
+        public TaskCompletionSource<bool> Completed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+
+    /// <summary>
+    /// What one coverage poll of a target gives: the text frames, the frames and the function
+    /// ranges executed since the previous poll.
+    /// </summary>
+    internal sealed record CoveragePollSummary(
+        IReadOnlyList<string> Frames,
+        IReadOnlyList<V8MainScriptCoverageFrame> FrameDetails,
+        IReadOnlyList<V8MainScriptCoverageFunction> Functions);
 
     internal sealed record DrainTargetCandidate(string SessionId, string Label);
 
@@ -1658,6 +2045,16 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
         public bool Enabled { get; set; }
 
         public bool Running { get; set; }
+
+        public bool CoverageActive { get; set; }
+
+        /// <summary>
+        /// Cumulative counts of the last coverage poll, by function and by range, so each poll
+        /// reports only what ran since the previous one.
+        /// </summary>
+        public Dictionary<string, int> FunctionCounts { get; } = new(StringComparer.Ordinal);
+
+        public Dictionary<string, int> RangeCounts { get; } = new(StringComparer.Ordinal);
 
         /// <summary>
         /// Scope is "root" for the empty session id and "child" otherwise.
