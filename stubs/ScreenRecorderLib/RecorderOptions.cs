@@ -96,13 +96,13 @@ public abstract class RecordingSourceBase
     public bool IsCursorCaptureEnabled { get; set; }
 
     public bool IsBorderRequired { get; set; }
+
+    public ScreenRect? SourceRect { get; set; }
 }
 
 public sealed class DisplayRecordingSource(string deviceName) : RecordingSourceBase
 {
     public string DeviceName { get; } = deviceName;
-
-    public ScreenRect? SourceRect { get; set; }
 }
 
 public sealed class WindowRecordingSource(nint handle) : RecordingSourceBase
