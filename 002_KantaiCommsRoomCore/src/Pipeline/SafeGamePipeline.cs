@@ -4,6 +4,7 @@ using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Battle.Data;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
+using KantaiCommsRoom.Core.Kancolle;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
 using KantaiCommsRoom.Core.QuestTracking;
@@ -138,6 +139,28 @@ public sealed class SafeGamePipeline : IDisposable
     {
         var (owned, unequipped) = reducer.DescribeEquipmentStock(equipmentId);
         return string.Create(CultureInfo.InvariantCulture, $"所持 {owned} (未装備 {unequipped})");
+    }
+
+    /// <summary>
+    /// Each fleet requirement of a quest against the fleet: how many of its ships (only the
+    /// flagship when the requirement says so) are of one of the ship types and one of the names
+    /// asked for (a remodel counts for its base name), against the count needed.
+    /// </summary>
+    public IReadOnlyList<FleetRequirementLine> DescribeFleetRequirements(
+        IReadOnlyList<QuestFleetRequirement> requirements,
+        FleetSnapshot? fleet)
+    {
+        var ships = fleet?.Ships ?? [];
+        return requirements.Select(requirement =>
+        {
+            var count = (requirement.FlagshipOnly ? ships.Take(1) : ships).Count(ship =>
+                (requirement.ShipTypeIds is not { Count: > 0 } || requirement.ShipTypeIds.Contains(ship.ShipTypeId))
+                && (requirement.ShipNames is not { Count: > 0 }
+                    || requirement.ShipNames.Any(name => ship.Name.StartsWith(name, StringComparison.Ordinal))));
+            return new FleetRequirementLine(
+                string.Create(CultureInfo.InvariantCulture, $"{requirement.Label} {count}/{requirement.MinCount}"),
+                count >= requirement.MinCount);
+        }).ToArray();
     }
 
     /// <summary>
