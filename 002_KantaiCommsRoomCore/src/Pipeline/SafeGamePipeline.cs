@@ -3,8 +3,8 @@ using System.Text.Json;
 using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Battle.Data;
 using KantaiCommsRoom.Core.Battle.Events;
-using KantaiCommsRoom.Core.Kancolle;
 using KantaiCommsRoom.Core.Browser;
+using KantaiCommsRoom.Core.Kancolle;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
 using KantaiCommsRoom.Core.QuestTracking;
@@ -117,6 +117,14 @@ public sealed class SafeGamePipeline : IDisposable
     public int ResolvePlayerCombinedFleetType() => reducer.ResolveCombinedFleetType();
 
     public int ResolveEquipmentIconType(int equipmentId) => reducer.ResolveEquipmentIconType(equipmentId);
+
+    public ShipFullArtPlacement? ResolveShipFullArtPlacement(
+        int shipId,
+        int currentHp = 1,
+        int maxHp = 1,
+        int shipOutwardOffsetPx = 0,
+        bool emulate2dShipIllustrationScale = false) =>
+        reducer.ResolveShipFullArtPlacement(shipId, currentHp, maxHp, shipOutwardOffsetPx, emulate2dShipIllustrationScale);
 
     public AkashiNameMaps GetAkashiNameMaps() => reducer.GetAkashiNameMaps();
 
