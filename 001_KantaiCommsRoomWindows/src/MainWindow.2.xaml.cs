@@ -1,3 +1,4 @@
+using System.IO;
 using KantaiCommsRoom.Core;
 using KantaiCommsRoom.Core.Akashi;
 using KantaiCommsRoom.Core.Kancolle;

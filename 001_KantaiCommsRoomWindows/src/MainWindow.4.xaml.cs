@@ -10,21 +10,14 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
-using KantaiCommsRoom.Core.Environment;
 using KantaiCommsRoom.Core.Kancolle;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Diagnostics;
-using KantaiCommsRoom.Core.Imaging;
-using KantaiCommsRoom.Core.Llm;
-using KantaiCommsRoom.Core.Network;
-using KantaiCommsRoom.Core.ShipImages;
 using KantaiCommsRoom.Core.Narration;
 using KantaiCommsRoom.Windows.Browser;
 using KantaiCommsRoom.Windows.Common;
-using KantaiCommsRoom.Windows.Media;
 using KantaiCommsRoom.Windows.RemoteAccess;
 using KantaiCommsRoom.Windows.Services;
-using KantaiCommsRoom.Windows.Wpf;
 using Serilog;
 
 namespace KantaiCommsRoom.Windows;
@@ -419,7 +412,7 @@ public partial class MainWindow
         var entry = LogEntryViewModel.Create(log.ObservedAt, badge, log.Text)
             .WithGroup(groupKey, headerTitle, headerTimeText, BattleTimelineLogFormatting.BuildSortKey(sequence, 0, 0))
             .WithPhase(string.Create(CultureInfo.InvariantCulture, $"{groupKey}#00-{phaseHeader}"), phaseHeader, badge)
-            .WithSortieNode(log.NodeNo)
+            .WithSortieNode(log.NodeNo ?? 0)
             .WithEnemyPreviewShipRows(shipRows);
         entry.Channels = LogChannel.FleetTimeline;
         AppendLogEntry(TimelineItems, entry, MaxTimelineEntries);

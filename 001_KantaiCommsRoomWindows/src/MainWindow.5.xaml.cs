@@ -10,31 +10,23 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Threading;
 using System.Threading.Channels;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 using KantaiCommsRoom.Core.Battle.Events;
-using KantaiCommsRoom.Core.Battle.Replay;
 using KantaiCommsRoom.Core.Battle.Presentation;
-using KantaiCommsRoom.Core.Battle.Calculations;
 using KantaiCommsRoom.Core.Battle.Timeline;
 using KantaiCommsRoom.Core.Browser;
-using KantaiCommsRoom.Core.Credentials;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
-using KantaiCommsRoom.Core.Kancolle.OperationLogging;
 using KantaiCommsRoom.Core.Pipeline;
 using KantaiCommsRoom.Core.QuestTracking;
 using KantaiCommsRoom.Core.Security.Sanitizer;
-using KantaiCommsRoom.Core.Voyages;
 using KantaiCommsRoom.Windows.Browser;
 using KantaiCommsRoom.Windows.ViewModels;
 using KantaiCommsRoom.Windows.Services;
-using KantaiCommsRoom.Windows.Charting;
 using LiveChartsCore.SkiaSharpView.Painting;
 using SkiaSharp;
 using CommunityToolkit.Mvvm.Messaging;
-using AppToast = KantaiCommsRoom.Windows.Services.ToastNotificationService;
 using Serilog;
 using Velopack;
 
@@ -619,16 +611,16 @@ public partial class MainWindow : FluentWindow
 
         return new BattleLogBundleRuntimeSnapshot(
             CapturedAt: DateTimeOffset.Now,
-            InstalledReleaseId: releaseId,
-            ExecutablePath: Environment.ProcessPath ?? string.Empty,
-            AssemblyBaseDirectory: AppContext.BaseDirectory,
+            RunningReleaseId: releaseId,
+            ProcessPath: Environment.ProcessPath ?? string.Empty,
+            AppBaseDirectory: AppContext.BaseDirectory,
             GitCommit: ResolveGitCommitHash(),
             LoadedKcrCommon: new BattleLogBundleLoadedKcrCommonSnapshot(
-                LocalFile: "kcr_common.dat",
+                Name: "kcr_common.dat",
                 DataVersion: FirstNonEmpty(document.DataVersion, loaded?.Version),
-                LocalSha256: loaded?.Sha256 ?? string.Empty,
+                Sha256: loaded?.Sha256 ?? string.Empty,
                 SourceContentHash: document.SourceContentHash,
-                Source: loaded?.Source ?? "embedded-default",
+                MasterSource: loaded?.Source ?? "embedded-default",
                 Size: loaded?.Size,
                 MainJsSha256: document.MainJsSha256,
                 RuleCount: document.Rules.Count));

@@ -14,19 +14,13 @@ using System.Windows.Media;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;
 using KantaiCommsRoom.Core.Common;
-using KantaiCommsRoom.Core.Communication;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
-using KantaiCommsRoom.Core.Kancolle.Reference;
-using KantaiCommsRoom.Core.Notifications;
 using KantaiCommsRoom.Core.QuestTracking;
 using KantaiCommsRoom.Core.Pipeline;
-using KantaiCommsRoom.Core.Packet;
-using KantaiCommsRoom.Core.Proxy;
 using KantaiCommsRoom.Core.Storage;
 using KantaiCommsRoom.Windows.Browser;
 using KantaiCommsRoom.Windows.Common;
-using KantaiCommsRoom.Windows.Notifications;
 using KantaiCommsRoom.Windows.Services;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
@@ -683,6 +677,7 @@ public partial class MainWindow : FluentWindow
         string formationValue)
     {
         SortieNextNodeText.Text = SortieNodeHintFormatter.FormatNodeLabel(node);
+        MapNodeLabelCache.Set(node.NodeLabel);
         SortieNodeCategoryText.Text = SortieNodeHintFormatter.FormatNodeCategoryLabel(node);
         SortieFormationRow.Visibility = showFormation ? Visibility.Visible : Visibility.Collapsed;
         SortieFormationKindText.Text = formationKind;
@@ -701,6 +696,7 @@ public partial class MainWindow : FluentWindow
     {
         SortieStatusText.Text = "出撃待機";
         ShowSortieFlatHint("出撃待機");
+        MapNodeLabelCache.Set(null);
         SortieNodeHintText.Foreground = (Brush)FindResource("TextBrush");
         EnemyCandidateShips.Clear();
         EnemyPreviewShips.Clear();

@@ -8,6 +8,7 @@ using Microsoft.Web.WebView2.Wpf;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using System.Windows;
 using System.Windows.Input;
 
 namespace KantaiCommsRoom.Windows;
@@ -158,7 +159,7 @@ public partial class MainWindow
             ConstructionDockRows,
             ExpeditionRows,
             completedExpeditionDisplays,
-            () => settings.EnableExtendedSnapshotDiagnostics);
+            () => settings.ShowConstructionResultBeforeCompletion);
         questList = new QuestListView(
             QuestRows,
             HomeQuestRows,

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using Microsoft.Toolkit.Uwp.Notifications;
 using WebViewBrowser = KantaiCommsRoom.Windows.Browser.RemoteInputWebView2;

@@ -132,7 +132,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void DisposeAnonymousStatisticsClient() => anonymousStatisticsClient?.Dispose();
 
     private void ResetSessionButtonStatesForShutdown() {
-        SetLlamaButtonState(busy: false, available: false);
+        SetLlamaButtonState(false, false);
         SetMobileCastButtonState(new MobileCastStatus(false, false, null, "停止中"));
     }
 

@@ -5,14 +5,8 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Toolkit.Uwp.Notifications;
 using KantaiCommsRoom.Core.Browser;
-using KantaiCommsRoom.Core.DevTools;
-using KantaiCommsRoom.Core.Audio;
 using KantaiCommsRoom.Core.Kancolle.Models;
-using KantaiCommsRoom.Core.Kancolle.Profiles;
-using KantaiCommsRoom.Core.Kancolle.State;
 using KantaiCommsRoom.Core.QuestTracking;
-using KantaiCommsRoom.Core.Voice;
-using KantaiCommsRoom.Windows.Settings;
 using KantaiCommsRoom.Windows.Services;
 using Serilog;
 

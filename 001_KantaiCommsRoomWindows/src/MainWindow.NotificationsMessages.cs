@@ -238,9 +238,9 @@ public partial class MainWindow
         // Outside a battle the entry falls back to an "alert" group with a "警告" header.
         var key = string.IsNullOrEmpty(currentBattleKey) ? "alert" : currentBattleKey;
         var header = string.IsNullOrEmpty(currentBattleHeader) ? "警告" : currentBattleHeader;
-        // phaseRank 99 sorts the warning after the battle's other phase entries within the same
+        // phase 99 sorts the warning after the battle's other phase entries within the same
         // sequence.
-        var seq = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phaseRank: 99);
+        var seq = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phase: 99, sub: 0);
         AppendLogEntry(NarrationItems, LogEntryViewModel.Create(DateTimeOffset.Now, "警告", warning)
             .WithGroup(key, header, currentBattleTimeText, seq), MaxNarrationEntries);
     }
@@ -320,12 +320,12 @@ public partial class MainWindow
         }).ToArray();
 
         var content = new NotificationToastContent(
-            Category: "hammer",
+            IconKey: "hammer",
             Label: "近代化改修成功",
-            Title: result.ShipName,
-            Body: null,
+            Subject: result.ShipName,
+            Message: null,
             Chips: chips,
-            DisplayDurationSeconds: null);
+            HoldSeconds: null);
         // The toast text is also written to fleet communication, stamped with the time the result
         // was observed.
         AppendFleetCommunication($"[{content.Label}] {NotificationToastText.Format(content)}", result.ObservedAt);
@@ -382,10 +382,10 @@ public partial class MainWindow
         }
 
         ShowNotificationToast(new NotificationToastContent(
-            Category: "info",
+            IconKey: "info",
             Label: "補給未完了",
-            Title: string.Join("・", unsupplied) + "が補給されていません",
-            Body: null));
+            Subject: string.Join("・", unsupplied) + "が補給されていません",
+            Message: null));
     }
 
     private IReadOnlyDictionary<int, DateTimeOffset> UpdateNozakiSupplyTargets(

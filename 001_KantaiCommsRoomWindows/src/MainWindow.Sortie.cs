@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using KantaiCommsRoom.Core.BattleEndpoint;
 using KantaiCommsRoom.Core.Battle;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Browser;

@@ -32,7 +32,7 @@ public partial class MainWindow
             main,
             BattleMvpResolver.ResolveMain(
                 result?.MvpSlot ?? 0,
-                voyage?.StartingFleet,
+                voyage?.StartingFleet.Select(static ship => ship.Name),
                 latestHarborSnapshot,
                 voyage?.FleetId ?? 1));
         var escort = battle?.MvpEscortShipName;
@@ -368,10 +368,19 @@ public partial class MainWindow
 
         await Dispatcher.InvokeAsync(() =>
         {
+            // Enemy rows follow the release only when the future member mode is off; that mode
+            // fills the final hit points at once.
+            if (!settings.EnableFutureCommsMember)
+            {
+                ApplyReleasedEnemyCombatShipState(segment, item);
+            }
+
             if (shouldDisplay)
             {
-                AppendLogEntry(TimelineItems, CreateBattleTimelineItemLog(segment, item, battleSeq, battleKey, battleHeader, battleTimeText, evt, presentationOrder));
+                AppendLogEntry(TimelineItems, CreateBattleTimelineItemLog(segment, item, battleSeq, battleKey, battleHeader, battleTimeText, evt, presentationOrder), MaxTimelineEntries);
             }
+
+            ApplyReleasedBattleEventFleetState(segment, item, liveGuard);
         }, System.Windows.Threading.DispatcherPriority.Background, cancellationToken);
     }
 

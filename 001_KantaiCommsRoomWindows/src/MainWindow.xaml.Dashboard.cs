@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using KantaiCommsRoom.Core.Kancolle.Calculations;
 using KantaiCommsRoom.Core.Kancolle.Models;
-using KantaiCommsRoom.Core.Kancolle.Notifications;
 using KantaiCommsRoom.Windows.Browser;
 using KantaiCommsRoom.Windows.Controls;
 using KantaiCommsRoom.Windows.Services;

@@ -7,41 +7,21 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using KantaiCommsRoom.Core.Akashi;
-using KantaiCommsRoom.Core.Audio;
-using KantaiCommsRoom.Core.Analytics;
-using KantaiCommsRoom.Core.Assets;
 using KantaiCommsRoom.Core.Battle.Events;
 using KantaiCommsRoom.Core.Battle.Presentation;
 using KantaiCommsRoom.Core.Battle.Timeline;
 using KantaiCommsRoom.Windows.BattleVoice;
-using KantaiCommsRoom.Applications;
 using KantaiCommsRoom.Core.Browser;
-using KantaiCommsRoom.Core.Kancolle.Coach;
-using KantaiCommsRoom.Core.Kancolle.Equipment;
-using KantaiCommsRoom.Core.Kancolle.Export;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.Kancolle.Parsers;
-using KantaiCommsRoom.Core.Llm;
-using KantaiCommsRoom.Core.Master;
-using KantaiCommsRoom.Core.Observability;
 using KantaiCommsRoom.Core.Pipeline;
-using KantaiCommsRoom.Core.Quest;
-using KantaiCommsRoom.Core.Recommendations;
-using KantaiCommsRoom.Core.Resources;
-using KantaiCommsRoom.Core.Routing;
-using KantaiCommsRoom.Core.Routing.Probabilities;
 using KantaiCommsRoom.Core.Storage;
-using KantaiCommsRoom.Windows.Apix;
 using KantaiCommsRoom.Windows.Browser;
-using KantaiCommsRoom.Windows.Kancolle;
-using KantaiCommsRoom.Windows.LifeCycle;
 using KantaiCommsRoom.Windows.Overlays;
 using KantaiCommsRoom.Windows.RemoteAccess;
 using KantaiCommsRoom.Windows.Services;
-using KantaiCommsRoom.Windows.Views;
 using Microsoft.Web.WebView2.Core;
 using Serilog;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
 namespace KantaiCommsRoom.Windows;
@@ -54,7 +34,7 @@ public partial class MainWindow : FluentWindow
     private string? battleMissDisplayTextureKey;
     private BattleVisualTextureFrame? battleMissDisplayTextureFrame;
     private BattleTimelineLiveReleaseSession? activeTimelineReleaseSession;
-    private BattlePresentationOrderMap battlePresentationOrderMap = BattlePresentationOrderMap.Empty;
+    private BattlePresentationOrderMap? battlePresentationOrderMap;
 
     private int currentBattleSeq;
     private bool currentBattleIsDay;
@@ -70,7 +50,7 @@ public partial class MainWindow : FluentWindow
     private MapGaugeWindow? mapGaugeWindow;
     private AkashiWindow? akashiWindow;
     private FleetDetailWindow? fleetDetailWindow;
-    private readonly ExpeditionSidePanelController expeditionSidePanelController = new();
+    private readonly ExpeditionSidePanelController expeditionSidePanelController;
     private CancellationTokenSource? delayedFleetImageRefreshCancellationSource;
     private CancellationTokenSource? imageCacheUiRefreshCancellationSource;
     private int? lastRosterSignature;
@@ -119,7 +99,7 @@ public partial class MainWindow : FluentWindow
     private const string PixiProbeExpression =
         "(function(){try{var tc=0;var tw=[];if('createjs' in window&&createjs.Tween){var tweens=createjs.Tween._tweens||[];tc=tweens.length;for(var i=0;i<tweens.length&&i<60;i++){var t=tweens[i];if(!t)continue;var tgt=t._target;if(!tgt)continue;var p=tgt.parent;var pp=p&&p.parent?p.parent:null;tw.push({tt:tgt.constructor?tgt.constructor.name:'?',tv:!!tgt.visible,tx:tgt.x,ty:tgt.y,ta:tgt.alpha,pt:p&&p.constructor?p.constructor.name:'?',pv:p?!!p.visible:null,pp:pp&&pp.constructor?pp.constructor.name:'?',pc:p&&p.children?p.children.length:0});}}return JSON.stringify({tc:tc,tw:tw});}catch(e2){return JSON.stringify({err:e2.message});}})()";
 
-    private readonly QuestProgressCoordinator questProgressCoordinator = new();
+    private readonly QuestProgressCoordinator questProgressCoordinator;
     private int questProgressPeriodCheckElapsedSeconds;
     private readonly MobileCastController mobileCastController;
     private readonly RemoteWebViewPointerReceiver remoteWebViewPointerReceiver;
@@ -143,7 +123,7 @@ public partial class MainWindow : FluentWindow
     private const int WmExitSizeMove = 0x0232;
     private bool gameFitFailureLogged;
     private bool captureMode;
-    private readonly VoyageJournalBuilder voyageJournalBuilder = new();
+    private readonly VoyageJournalBuilder voyageJournalBuilder;
     private const int AbyssalShipIdThreshold = 1500;
     private const string NarrationPlaceholder = "ナレーション待機";
     private const string TimelinePlaceholder = "艦隊通信を待機";
@@ -164,8 +144,8 @@ public partial class MainWindow : FluentWindow
     private SqliteStorage? storage;
     private AnonymousStatisticsClient? anonymousStatisticsClient;
     private AnonymousStatisticsCoordinator? anonymousStatistics;
-    private readonly LlmSessionController llmController = new();
-    private readonly HarborNotificationRules harborNotificationRules = new();
+    private readonly LlmSessionController llmController;
+    private readonly HarborNotificationRules harborNotificationRules;
     private BattleTtsDirector? battleTtsDirector;
     private int cachedImageCount;
     private bool isClosing;

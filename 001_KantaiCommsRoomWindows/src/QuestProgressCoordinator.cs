@@ -1,3 +1,4 @@
+using System.IO;
 using KantaiCommsRoom.Core.Kancolle.Models;
 using KantaiCommsRoom.Core.QuestTracking;
 using KantaiCommsRoom.Core.Storage;

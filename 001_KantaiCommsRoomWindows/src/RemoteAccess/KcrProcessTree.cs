@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace KantaiCommsRoom.Windows.RemoteAccess;
 
 /// <summary>
-/// Finds a child process by executable name through a Toolhelp snapshot of all processes.
+/// Finds child processes (by executable name, or all of them) through a Toolhelp snapshot of all
+/// processes.
 /// </summary>
 internal static class KcrProcessTree
 {
@@ -29,6 +30,32 @@ internal static class KcrProcessTree
                 }
             }
             return null;
+        }
+        finally
+        {
+            CloseHandle(snapshot);
+        }
+    }
+
+    public static HashSet<uint> FindDirectChildren(uint parentProcessId)
+    {
+        var children = new HashSet<uint>();
+        var snapshot = CreateToolhelp32Snapshot(Th32csSnapProcess, 0);
+        if (snapshot == InvalidHandle)
+        {
+            return children;
+        }
+        try
+        {
+            var entry = new ProcessEntry32 { Size = (uint)Marshal.SizeOf<ProcessEntry32>() };
+            for (var found = Process32First(snapshot, ref entry); found; found = Process32Next(snapshot, ref entry))
+            {
+                if (entry.ParentProcessId == parentProcessId)
+                {
+                    children.Add(entry.ProcessId);
+                }
+            }
+            return children;
         }
         finally
         {

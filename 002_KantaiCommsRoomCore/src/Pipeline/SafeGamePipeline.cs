@@ -67,6 +67,9 @@ public sealed class SafeGamePipeline : IDisposable
         var update = reducer.Apply(classification.RouteName, data, request?.Fields, receivedAt);
         var after = reducer.Resources;
         var route = classification.RouteName;
+        var battleResult = BattleResponseParser.IsResultRoute(route) && data.ValueKind == JsonValueKind.Object
+            ? BattleResponseParser.ParseResult(data)
+            : null;
         return new PipelineResult(
             classification,
             update,
@@ -75,11 +78,21 @@ public sealed class SafeGamePipeline : IDisposable
             BattleSegments = BattleResponseParser.IsBattleRoute(route) && data.ValueKind == JsonValueKind.Object
                 ? [battleParser.ParseSegment(route, data, receivedAt)]
                 : [],
-            BattleResult = BattleResponseParser.IsResultRoute(route) && data.ValueKind == JsonValueKind.Object
-                ? BattleResponseParser.ParseResult(data)
-                : null,
+            BattleResult = battleResult,
+            MapGimmickCleared = battleResult?.GimmickCleared == true
+                || (route == "api_req_map/next" && FlagIsSet(data, "api_m1")),
+            PortGimmickCleared = route == "api_port/port"
+                && data.ValueKind == JsonValueKind.Object
+                && data.TryGetProperty("api_event_object", out var eventObject)
+                && FlagIsSet(eventObject, "api_m_flag2"),
         };
     }
+
+    private static bool FlagIsSet(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object
+        && element.TryGetProperty(name, out var flag)
+        && flag.ValueKind == JsonValueKind.Number
+        && flag.GetInt32() == 1;
 
     /// <summary>
     /// Takes an update on the UI thread and returns the harbor to show: the update's snapshot, or
@@ -168,6 +181,35 @@ public sealed class SafeGamePipeline : IDisposable
 
     public void SetCurrentEventAreaNameOverrides(IReadOnlyDictionary<int, string> names) =>
         reducer.SetCurrentEventAreaNameOverrides(names);
+
+    /// <summary>
+    /// The enemy ships a battle response shows (api_ship_ke, then api_ship_ke_combined), before
+    /// any of its events are revealed. A body without them gives an empty preview.
+    /// </summary>
+    public EnemyDeckPreviewSnapshot BuildEnemyDeckPreview(string body)
+    {
+        var json = body.StartsWith(ResponsePrefix, StringComparison.Ordinal) ? body[ResponsePrefix.Length..] : body;
+        using var document = JsonDocument.Parse(json);
+        if (document.RootElement.ValueKind != JsonValueKind.Object
+            || !document.RootElement.TryGetProperty("api_data", out var data)
+            || data.ValueKind != JsonValueKind.Object)
+        {
+            return EnemyDeckPreviewSnapshot.Empty;
+        }
+
+        var ids = new List<int>();
+        foreach (var name in new[] { "api_ship_ke", "api_ship_ke_combined" })
+        {
+            if (data.TryGetProperty(name, out var ships) && ships.ValueKind == JsonValueKind.Array)
+            {
+                ids.AddRange(ships.EnumerateArray()
+                    .Where(static id => id.ValueKind == JsonValueKind.Number && id.GetInt32() > 0)
+                    .Select(static id => id.GetInt32()));
+            }
+        }
+
+        return ids.Count == 0 ? EnemyDeckPreviewSnapshot.Empty : new EnemyDeckPreviewSnapshot(ids);
+    }
 
     public string? ResolveEnemyShipName(int masterShipId) => reducer.ResolveShipName(masterShipId);
 

@@ -130,7 +130,10 @@ public sealed class BattleResponseParser(
             string.IsNullOrWhiteSpace(enemy) ? null : enemy,
             Int(data, "api_mvp") ?? 0,
             Int(data, "api_mvp_combined") ?? 0,
-            Int(data, "api_m1") == 1);
+            Int(data, "api_m1") == 1,
+            data.TryGetProperty("api_escape", out var escape) && escape.ValueKind == JsonValueKind.Object
+                ? [.. Ints(Child(escape, "api_escape_idx")), .. Ints(Child(escape, "api_tow_idx"))]
+                : []);
     }
 
     private static string DamageStateLabel(int hp, int maxHp)

@@ -2,7 +2,8 @@ namespace KantaiCommsRoom.Core.Battle.Events;
 
 /// <summary>
 /// A battle result. MvpSlot and MvpCombinedSlot are 1-based (0 when none); GimmickCleared is the
-/// result's map gimmick flag.
+/// result's map gimmick flag. EscapeIndices are the 1-based positions the result offers to
+/// evacuate (api_escape_idx and api_tow_idx; 7-12 are the escort fleet), empty when none.
 /// </summary>
 public sealed record BattleResult(
     string? Rank,
@@ -10,4 +11,5 @@ public sealed record BattleResult(
     string? EnemyFleetName,
     int MvpSlot,
     int MvpCombinedSlot,
-    bool GimmickCleared);
+    bool GimmickCleared,
+    IReadOnlyList<int>? EscapeIndices = null);

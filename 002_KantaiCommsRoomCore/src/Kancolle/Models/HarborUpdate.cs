@@ -72,4 +72,10 @@ public sealed record NewShipEncounterSnapshot(DateTimeOffset ObservedAt, string 
 
 public sealed record SallyAreaAssignedSnapshot(DateTimeOffset ObservedAt, int FleetId, int SallyArea, string ShipName);
 
-public sealed record SortieLogSnapshot(DateTimeOffset ObservedAt, string Badge, string Text, int? NodeNo = null);
+public sealed record SortieLogSnapshot(DateTimeOffset ObservedAt, string Badge, string Text, int? NodeNo = null)
+{
+    /// <summary>The enemy candidates a node shows (master ship ids); one list per enemy fleet pattern.</summary>
+    public IReadOnlyList<IReadOnlyList<int>> EnemyShipIdGroups { get; init; } = [];
+
+    public IReadOnlyList<int> EnemyShipIds { get; init; } = [];
+}
