@@ -42,8 +42,12 @@ public partial class MainWindow
             // Phase 98 sorts the result lines after every battle phase of the same group.
             var entry = LogEntryViewModel.Create(DateTimeOffset.Now, "結果", text)
                 .WithGroup(battleKey, battleHeader, battleTimeText, BattleTimelineLogFormatting.BuildSortKey(battleSeq, 98, item.Seq))
-                .WithPhase(string.Create(CultureInfo.InvariantCulture, $"{battleKey}#98-結果"), "戦闘結果", "結果")
-                .WithCombatantBadge(FleetFormat.ToFleetBadgeHeader(fleetId));
+                .WithPhase(string.Create(CultureInfo.InvariantCulture, $"{battleKey}#98-結果"), "戦闘結果", "結果");
+            if (fleetId > 0)
+            {
+                entry.WithCombatantBadge(FleetFormat.ToFleetBadgeHeader(fleetId));
+            }
+
             IEnumerable<LogNameHighlight> highlights = part switch
             {
                 "mvp" => mvpShipNames.Select(static name => new LogNameHighlight(name, LogCombatantTextSide.Friendly)),

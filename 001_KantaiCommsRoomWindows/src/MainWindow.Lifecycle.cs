@@ -43,7 +43,9 @@ public partial class MainWindow
         RunShutdownStep("navigation-handler", DetachBrowserNavigationHandler);
         RunShutdownStep("image-index", BeginReceivedImageIndexShutdown);
         RunShutdownStep("webview2", DisposeWebView2Host);
-        // isClosing is set, so the Closing handler lets this close go ahead.
+        // Close is not allowed while the Closing event that started this is still running, so the
+        // close waits for the dispatcher; isClosing is set, so the handler then lets it go ahead.
+        await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         Close();
         RunShutdownStep("timers", DisposeOwnedStateAfterMessageLoop);
         Application.Current?.Shutdown();

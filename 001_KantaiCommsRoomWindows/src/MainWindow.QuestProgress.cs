@@ -62,7 +62,7 @@ public partial class MainWindow
 
             Log.Information("[任務] 保留中の戦闘進捗を反映: {Count} 件 ({Reason})", events.Count, reason);
             await ApplyQuestProgressEventsCoreAsync(events);
-        }).Task.Unwrap().ConfigureAwait(false);
+        }).Task.Unwrap();
     }
 
     private void QueueQuestProgressBattleSpoilerFlush(string reason)
