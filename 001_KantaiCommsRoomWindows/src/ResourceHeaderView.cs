@@ -32,13 +32,8 @@ public sealed class ResourceHeaderView
         this.gameImages = gameImages;
     }
 
-    public void Apply(HarborSnapshot snapshot)
+    public void Apply(ResourceSnapshot resources)
     {
-        if (snapshot.Resources is not { } resources)
-        {
-            return;
-        }
-
         baseline ??= resources;
         latest = resources;
         foreach (var pill in pills)
