@@ -121,7 +121,11 @@ public partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
             ScheduleHarborDashboardUpdate(latestSnapshot, classification?.RouteName);
             QueueStorageWrite(() => storage.SaveHarborSnapshotAsync(latestSnapshot), "harbor-snapshot");
             if (latestSnapshot.Admiral.Senka is { } senkaValue)
-                voyageJournalWindow?.UpsertSenkaObservation(new SenkaObservation(latestSnapshot.ObservedAt, senkaValue));
+            {
+                var senkaObservation = new SenkaObservation(latestSnapshot.ObservedAt, senkaValue);
+                QueueStorageWrite(() => storage.UpsertSenkaObservationAsync(senkaObservation), "senka-observation");
+                voyageJournalWindow?.UpsertSenkaObservation(senkaObservation);
+            }
             // Expedition-idle narration is allowed only for the literal port route; other snapshot
             // routes check narration without it.
             CheckNonCombatVoiceNarration(firstFleetConditionRecoveryCompleted: false, allowExpeditionIdleNarration: string.Equals(classification?.RouteName, "api_port/port", StringComparison.Ordinal));

@@ -113,6 +113,7 @@ public partial class VoyageJournalWindow : FluentWindow
             var loaded = await storage.GetVoyagesAsync(MaxVoyages);
             var rewards = await storage.GetQuestSenkaRewardsAsync(period.SortieStart);
             var harbor = await storage.LoadLatestHarborSnapshotAsync();
+            var observations = await storage.GetSenkaObservationsAsync(period.RankingObservationStart);
 
             voyages.Clear();
             foreach (var voyage in loaded)
@@ -121,6 +122,10 @@ public partial class VoyageJournalWindow : FluentWindow
             }
             questSenkaRewards.Clear();
             questSenkaRewards.AddRange(rewards);
+            foreach (var observation in observations)
+            {
+                AddSenkaObservation(observation);
+            }
             // The last harbor state seen gives one ranking value until the port reports a new one.
             if (harbor?.Admiral.Senka is int senka)
             {

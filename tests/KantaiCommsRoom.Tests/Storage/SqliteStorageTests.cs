@@ -45,5 +45,21 @@ public sealed class SqliteStorageTests : IDisposable
         Assert.Equal(Resources(now, 300), day[^1]);
     }
 
+    [Fact]
+    public async Task SenkaObservationsKeepTheLatestValueOfEachRankingCutoff()
+    {
+        var day = new DateTimeOffset(2026, 12, 13, 0, 0, 0, TimeSpan.FromHours(9));
+        await database.Storage.UpsertSenkaObservationAsync(new SenkaObservation(day.AddDays(-2).AddHours(10), 900));
+        await database.Storage.UpsertSenkaObservationAsync(new SenkaObservation(day.AddHours(10), 1200));
+        await database.Storage.UpsertSenkaObservationAsync(new SenkaObservation(day.AddHours(4), 1100));
+        await database.Storage.UpsertSenkaObservationAsync(new SenkaObservation(day.AddHours(16), 1500));
+
+        var loaded = await database.Storage.GetSenkaObservationsAsync(day);
+
+        Assert.Equal(
+            new[] { new SenkaObservation(day.AddHours(10), 1200), new SenkaObservation(day.AddHours(16), 1500) },
+            loaded);
+    }
+
     private static ResourceSnapshot Resources(DateTimeOffset at, int fuel) => new(at, fuel, fuel + 1, fuel + 2, fuel + 3, 4, 5, 6, 7);
 }
