@@ -526,6 +526,13 @@ public partial class MainWindow
 
     private void SetStatus(string text)
     {
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(() => SetStatus(text));
+            return;
+        }
+
+        StatusBarText.Text = text;
     }
 
     private async void OnMobileCastClick(object sender, RoutedEventArgs e)

@@ -245,6 +245,8 @@ public partial class MainWindow
             GameWebView.CoreWebView2,
             settings.EnableBattleTimelineDetailedDiagnostics);
         v8ExecutionProfileObserver.DiagnosticMessage += OnV8ExecutionProfileDiagnosticMessage;
+        v8ExecutionProfileObserver.ExecutionCoverageCaptured += OnV8ExecutionCoverageCaptured;
+        v8ExecutionProfileObserver.ExecutionTraceCaptured += OnV8ExecutionTraceCaptured;
 
         // Unlike the network observer, a profiler attach failure is not fatal, and startup
         // continues.
@@ -390,6 +392,13 @@ public partial class MainWindow
         // The map is set before the rule check, so the once-only guard is satisfied even for a
         // document without rules.
         battlePresentationOrderMap = new KantaiCommsRoom.Core.Battle.Presentation.BattlePresentationOrderMap(document);
+        // The master's coverage anchors replace the built-in ones, so the live release matches
+        // the main.js the game now serves.
+        if (document.BattleTimelineCoverage is { } coverageContract)
+        {
+            KantaiCommsRoom.Core.Battle.Timeline.BattleAnimationDurations.Use(
+                KantaiCommsRoom.Core.Battle.Timeline.BattleAnimationDurations.Current.WithCoverage(coverageContract));
+        }
         // With no rules in the document, the current rule set stays as it is.
         if (document.BattlePresentationRules.Rules.Count == 0)
         {

@@ -158,5 +158,6 @@ public partial class MainWindow
         clockTimer.Stop();
         fitReapplyTimer.Stop();
         gameVolumeTimer.Stop();
+        uiHangProbeTimer?.Stop();
     }
 }

@@ -143,6 +143,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private async Task DisposeV8ExecutionProfileObserverAsync() {
         if (v8ExecutionProfileObserver is not null) {
             v8ExecutionProfileObserver.DiagnosticMessage -= OnV8ExecutionProfileDiagnosticMessage;
+            v8ExecutionProfileObserver.ExecutionCoverageCaptured -= OnV8ExecutionCoverageCaptured;
+            v8ExecutionProfileObserver.ExecutionTraceCaptured -= OnV8ExecutionTraceCaptured;
             await v8ExecutionProfileObserver.DisposeAsync();
             v8ExecutionProfileObserver = null;
         }

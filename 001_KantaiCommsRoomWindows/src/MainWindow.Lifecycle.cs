@@ -34,6 +34,9 @@ public partial class MainWindow
         await RunShutdownStepAsync("storage", FlushStorageBeforeShutdownAsync);
         RunShutdownStep("statistics", DisposeAnonymousStatisticsClient);
         RunShutdownStep("session-buttons", ResetSessionButtonStatesForShutdown);
+        await RunShutdownStepAsync("fps-probe", StopGameFrameRateProbeAsync);
+        RunShutdownStep("pixi-probe", () => pixiProbeCancellation?.Cancel());
+        await RunShutdownStepAsync("v8-queued-completion", () => queuedV8CompletionTask ?? Task.CompletedTask);
         await RunShutdownStepAsync("v8-profile", DisposeV8ExecutionProfileObserverAsync);
         await RunShutdownStepAsync("network-observer", DisposeNetworkObserverAsync);
         RunShutdownStep("battle-log", CloseActiveBattleLogForShutdown);
@@ -93,7 +96,7 @@ public partial class MainWindow
     {
         try
         {
-            var result = await appUpdateService.CheckAndPrepareAsync(AppUpdateService.DefaultManifestUrl);
+            var result = await appUpdateService.CheckAndPrepareAsync(settings.AppUpdateManifestUrl);
             if (isClosing || !result.UpdateAvailable || !result.RestartRequired)
             {
                 return;

@@ -221,6 +221,7 @@ public partial class MainWindow
                 battlePresentationRuleSet,
                 battleTimelineFlowLogWriter,
                 realTimeSync: true,
+                pinDrivenShelling: BattleTimelinePinDrivenShellingEnabled,
                 traceReleaseLock: true,
                 onRealTimeSyncDegraded: ReportBattleTimelineLiveSyncDegraded,
                 cancellationToken: cancellationToken);
@@ -378,6 +379,10 @@ public partial class MainWindow
             if (shouldDisplay)
             {
                 AppendLogEntry(TimelineItems, CreateBattleTimelineItemLog(segment, item, battleSeq, battleKey, battleHeader, battleTimeText, evt, presentationOrder), MaxTimelineEntries);
+            }
+            else
+            {
+                battleTimelineFlowLogWriter?.WriteUiSuppressed(segment, item, "display-collapsed");
             }
 
             ApplyReleasedBattleEventFleetState(segment, item, liveGuard);

@@ -30,6 +30,12 @@ public sealed class BattleAnimationDurations
 
     public static void Use(BattleAnimationDurations durations) => Volatile.Write(ref current, durations);
 
+    /// <summary>
+    /// The same durations with the coverage anchors of a newer master (kcr_common).
+    /// </summary>
+    public BattleAnimationDurations WithCoverage(BattleTimelineCoverageContract coverage) =>
+        new(Document with { BattleTimelineCoverage = coverage });
+
     public int SegmentIntroMilliseconds(bool night) =>
         night ? Document.NightIntroMilliseconds : Document.DayIntroMilliseconds;
 
