@@ -615,7 +615,8 @@ public partial class MainWindow
             return;
         }
 
-        if (e.Key == Key.F10)
+        // With WPF focus F10 arrives as the system key.
+        if (e.Key == Key.F10 || e.SystemKey == Key.F10)
         {
             e.Handled = true;
             await CaptureGameScreenshotAsync();

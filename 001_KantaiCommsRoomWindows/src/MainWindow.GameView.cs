@@ -46,6 +46,11 @@ public partial class MainWindow
         fitReapplyTimer.Start();
     }
 
+    /// <summary>
+    /// A window resize or a splitter drag moves the pane; the fit follows once it settles.
+    /// </summary>
+    private void OnGamePaneSizeChanged(object sender, SizeChangedEventArgs e) => ScheduleGameFit();
+
     private async void OnFitReapplyTimerTick(object? sender, EventArgs e)
     {
         fitReapplyTimer.Stop();
