@@ -188,8 +188,8 @@ public partial class MainWindow
                 sortieMapImageProvider,
                 pipeline.ResolveShipRarity,
                 pipeline.ResolveEnemyShipName,
-                ResolveShipFullArtPlacement,
-                ResolveShipFullArtSource,
+                shipId => pipeline.ResolveShipFullArtPlacement(shipId, shipOutwardOffsetPx: 1, emulate2dShipIllustrationScale: true),
+                shipId => receivedImageCache?.GetCachedShipFullArtSource(shipId, allowLiveFallback: false),
                 pipeline.ResolveMapAreaName,
                 pipeline.ResolveMapName);
             // Filters are applied before LoadAsync so the first load already uses the saved

@@ -78,7 +78,6 @@ public partial class MainWindow
         if (settings.EnableBattleTimelineDetailedDiagnostics)
         {
             battleTimelineFlowLogWriter = new BattleTimelineFlowLogWriter(
-                System.IO.Path.Combine(AppRuntimePaths.BattleLogDirectory, "battle-timeline-flow.jsonl"),
                 battleLogBundleWriter: battleLogBundleWriter);
         }
 

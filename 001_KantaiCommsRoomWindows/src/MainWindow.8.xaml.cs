@@ -158,6 +158,5 @@ public partial class MainWindow
         clockTimer.Stop();
         fitReapplyTimer.Stop();
         gameVolumeTimer.Stop();
-        uiHangProbeTimer?.Stop();
     }
 }
