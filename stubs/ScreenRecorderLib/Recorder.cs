@@ -1,23 +1,16 @@
 // Stand-in for ScreenRecorderLib's Recorder: screen capture and H.264 encoding are a Windows device
-// service, so Record only raises OnRecordingFailed.
+// service, so Record reports the Idle status and then raises OnRecordingFailed.
 namespace ScreenRecorderLib;
 
 public sealed class Recorder : IDisposable
 {
-    private Recorder(RecorderOptions options)
-    {
-        Options = options;
-    }
-
-    public RecorderOptions Options { get; }
-
     public event EventHandler<RecordingFailedEventArgs>? OnRecordingFailed;
 
     public event EventHandler<RecordingCompleteEventArgs>? OnRecordingComplete;
 
     public event EventHandler<RecordingStatusEventArgs>? OnStatusChanged;
 
-    public static Recorder CreateRecorder(RecorderOptions options) => new(options);
+    public static Recorder CreateRecorder(RecorderOptions options) => new();
 
     public void Record(Stream stream)
     {
@@ -45,9 +38,6 @@ public sealed class Recorder : IDisposable
 public enum RecorderStatus
 {
     Idle,
-    Recording,
-    Paused,
-    Finishing,
 }
 
 public sealed class RecordingFailedEventArgs(string error) : EventArgs

@@ -1,4 +1,5 @@
-// Stand-in for ScreenRecorderLib's option types: plain settable holders for the values the cast host sets.
+// Stand-in for ScreenRecorderLib's option types: plain settable holders for the values the cast host and
+// the game recorder set.
 namespace ScreenRecorderLib;
 
 public sealed class RecorderOptions
@@ -22,8 +23,6 @@ public sealed class SourceOptions
 public enum RecorderMode
 {
     Video,
-    Slideshow,
-    Screenshot,
 }
 
 public sealed class OutputOptions
@@ -51,12 +50,10 @@ public enum H264BitrateControlMode
 {
     CBR,
     Quality,
-    UnconstrainedVBR,
 }
 
 public enum H264Profile
 {
-    Baseline,
     Main,
     High,
 }
