@@ -107,8 +107,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The header of a battle's log group: the map and node when a sortie is known, then the
-    /// enemy fleet's formation side, e.g. "1-1 Aマス 第1艦隊".
+    /// The header of a battle's log group: 演習 or the map and node when a sortie is known, then
+    /// the player's fleet, e.g. "1-1 Aマス 第1艦隊".
     /// </summary>
     private string BuildBattleGroupHeader(BattleSegment segment)
     {

@@ -5,7 +5,7 @@ namespace KantaiCommsRoom.LocalServices;
 
 /// <summary>
 /// The voice server's speech endpoint: a 16 kHz mono 16-bit WAV of a soft tone, 80 ms per character of
-/// the input (at least 200 ms).
+/// the input.
 /// </summary>
 internal static class VoiceEndpoints
 {
@@ -17,18 +17,13 @@ internal static class VoiceEndpoints
         {
             var body = await JsonNode.ParseAsync(request.Body) ?? new JsonObject();
             var text = body["input"]?.GetValue<string>() ?? string.Empty;
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return Results.BadRequest(new { error = "input is empty" });
-            }
-
             return Results.Bytes(BuildWav(text), "audio/wav");
         });
     }
 
     internal static byte[] BuildWav(string text)
     {
-        var milliseconds = Math.Max(200, text.Length * 80);
+        var milliseconds = text.Length * 80;
         var sampleCount = SampleRate * milliseconds / 1000;
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream, Encoding.ASCII);
