@@ -8,8 +8,6 @@ public sealed record AkashiMasterDocument
 {
     public string DataVersion { get; init; } = string.Empty;
 
-    public string GeneratedAt { get; init; } = string.Empty;
-
     public IReadOnlyList<AkashiEquipment> AkashiImprovements { get; init; } = [];
 }
 

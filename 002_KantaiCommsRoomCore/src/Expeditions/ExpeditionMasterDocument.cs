@@ -8,7 +8,5 @@ public sealed record ExpeditionMasterDocument
 {
     public string DataVersion { get; init; } = string.Empty;
 
-    public string GeneratedAt { get; init; } = string.Empty;
-
     public IReadOnlyList<ExpeditionMasterRecord> Expeditions { get; init; } = [];
 }

@@ -2,4 +2,4 @@ using KantaiCommsRoom.Core.Kancolle.Models;
 
 namespace KantaiCommsRoom.Core.Nozaki;
 
-public sealed record NozakiSupplyCandidate(ShipSnapshot Ship, int MissingCondition);
+public sealed record NozakiSupplyCandidate(ShipSnapshot Ship);

@@ -33,7 +33,7 @@ public static class NozakiSupplyEstimator
     public static IReadOnlyList<NozakiSupplyCandidate> GetNozakiSupplyCandidates(FleetSnapshot fleet, ShipSnapshot supplyShip) =>
         fleet.Ships
             .Where(ship => ship.RosterId > 0 && ship.Condition < TargetCondition && !ship.Evacuated)
-            .Select(ship => new NozakiSupplyCandidate(ship, TargetCondition - ship.Condition))
+            .Select(ship => new NozakiSupplyCandidate(ship))
             .ToArray();
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class NozakiSupplyEstimator
         var passedTicks = observedAt > timerStartedAt
             ? (long)Math.Floor((observedAt - timerStartedAt) / TickInterval)
             : 0;
-        var neededTicks = (long)Math.Ceiling(Math.Max(0, TargetCondition - condition) / (double)Math.Max(1, step));
+        var neededTicks = (long)Math.Ceiling((TargetCondition - condition) / (double)step);
         return timerStartedAt + TickInterval * (passedTicks + neededTicks);
     }
 

@@ -141,7 +141,7 @@ public sealed class QuestProgressTracker
                     && quest.Counters.All(counter => Current(questId, counter.CounterId, periodKey) >= counter.Required)
                     && completed.Add((questId, periodKey)))
                 {
-                    newlyCompleted.Add(new QuestCompletionSignal(questId, quest.Code, quest.Name, progressEvent.ObservedAt));
+                    newlyCompleted.Add(new QuestCompletionSignal(quest.Code, quest.Name, progressEvent.ObservedAt));
                 }
             }
         }
@@ -207,7 +207,7 @@ public sealed record QuestCompletionState(int QuestId, string PeriodKey);
 
 public sealed record QuestProgressApplyResult(bool Changed, IReadOnlyList<QuestCompletionSignal> NewlyCompleted);
 
-public sealed record QuestCompletionSignal(int QuestId, string Code, string Name, DateTimeOffset ObservedAt);
+public sealed record QuestCompletionSignal(string Code, string Name, DateTimeOffset ObservedAt);
 
 public sealed record QuestCounterResetRecord(
     int QuestId,

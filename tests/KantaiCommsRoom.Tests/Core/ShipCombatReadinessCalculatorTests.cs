@@ -7,7 +7,7 @@ namespace KantaiCommsRoom.Tests.Core;
 public sealed class ShipCombatReadinessCalculatorTests
 {
     private static FittedEquipment Equipment(int id, int category, int iconType = 0, int antiAir = 0, int antiSubmarine = 0) =>
-        new(id, "装備", category, iconType, 0, 0, antiAir, antiSubmarine, 0, 0, 0, 0, false);
+        new(id, "装備", category, iconType, antiAir, antiSubmarine, 0, 0, 0, 0);
 
     private static readonly FittedEquipment Sonar = Equipment(46, 14, 18, antiSubmarine: 6);
     private static readonly FittedEquipment DepthCharge = Equipment(226, 15, 17, antiSubmarine: 5);

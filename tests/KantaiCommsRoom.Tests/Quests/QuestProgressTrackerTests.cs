@@ -41,7 +41,7 @@ public sealed class QuestProgressTrackerTests
 
         var afterSecond = Feed(new VoyageJournalUpdate(true, Voyage("v1", At, "1-4", first, second), null, null));
         var afterPort = Feed(new VoyageJournalUpdate(true, null, Voyage("v1", At, "1-4", first, second), null));
-        Assert.Equal(101, Assert.Single(afterSecond.NewlyCompleted).QuestId);
+        Assert.Equal("Bd1", Assert.Single(afterSecond.NewlyCompleted).Code);
         Assert.Empty(afterPort.NewlyCompleted);
         Assert.Equal([(101, "win", 2), (201, "win", 2)], Counters());
 

@@ -11,20 +11,13 @@ public sealed class BattlePresentationOrderMap
     private readonly BattlePresentationRuleSet ruleSet;
 
     public BattlePresentationOrderMap(KcrCommonDocument document)
-        : this(new BattlePresentationRuleSet(new BattlePresentationRuleSetDocument(
+    {
+        ruleSet = new BattlePresentationRuleSet(new BattlePresentationRuleSetDocument(
             document.DataVersion,
             document.SourceContentHash,
             document.MainJsSha256,
-            document.BattlePresentationRules.Rules)))
-    {
+            document.BattlePresentationRules.Rules));
     }
-
-    private BattlePresentationOrderMap(BattlePresentationRuleSet ruleSet)
-    {
-        this.ruleSet = ruleSet;
-    }
-
-    public static BattlePresentationOrderMap Empty { get; } = new(BattlePresentationRuleSet.Empty);
 
     /// <summary>
     /// The same instance when the order does not change, otherwise a copy with the timeline

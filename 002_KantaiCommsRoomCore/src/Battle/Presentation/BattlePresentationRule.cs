@@ -12,7 +12,4 @@ public sealed record BattlePresentationRule(
     string StepKind,
     string Visibility);
 
-public sealed record BattlePresentationRules(IReadOnlyList<BattlePresentationRule> Rules)
-{
-    public static BattlePresentationRules Empty { get; } = new([]);
-}
+public sealed record BattlePresentationRules(IReadOnlyList<BattlePresentationRule> Rules);

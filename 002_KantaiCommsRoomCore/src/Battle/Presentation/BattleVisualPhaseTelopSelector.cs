@@ -15,7 +15,4 @@ public sealed record BattleVisualPhaseTelopSelector(
 public sealed record BattleVisualSelectors(
     string MissDisplayTextureKey,
     BattleVisualTextureFrame? MissDisplayTextureFrame,
-    IReadOnlyList<BattleVisualPhaseTelopSelector> PhaseTelops)
-{
-    public static BattleVisualSelectors Empty { get; } = new(string.Empty, null, []);
-}
+    IReadOnlyList<BattleVisualPhaseTelopSelector> PhaseTelops);

@@ -16,12 +16,9 @@ public sealed record FittedEquipment(
     string Name,
     int CategoryId,
     int IconType,
-    int Firepower,
-    int Torpedo,
     int AntiAir,
     int AntiSubmarine,
     int LineOfSight,
     int ImprovementLevel,
     int AircraftLevel,
-    int AircraftCount,
-    bool IsExSlot);
+    int AircraftCount);

@@ -18,4 +18,4 @@ public sealed record SallyMisdeployEvaluation(
 /// <summary>
 /// A ship of a sortie fleet that already carries the tag of an area.
 /// </summary>
-public sealed record SallyReservedShip(int FleetId, int RosterId, string ShipName, int SallyArea);
+public sealed record SallyReservedShip(string ShipName, int SallyArea);

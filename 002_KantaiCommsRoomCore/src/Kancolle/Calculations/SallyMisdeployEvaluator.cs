@@ -47,7 +47,7 @@ public static class SallyMisdeployEvaluator
             .Where(fleet => fleet is not null)
             .SelectMany(fleet => fleet!.Ships
                 .Where(ship => ship.SallyArea > 0)
-                .Select(ship => new SallyReservedShip(fleet.FleetId, ship.RosterId, ship.Name, ship.SallyArea)))
+                .Select(ship => new SallyReservedShip(ship.Name, ship.SallyArea)))
             .ToArray();
         if (reservedShips.Length == 0)
         {

@@ -18,8 +18,6 @@ public interface IShipVitals
     int FuelCapacity { get; }
 
     int AmmoCapacity { get; }
-
-    bool InRepair { get; }
 }
 
 public static class ShipVitalsExtensions

@@ -14,4 +14,4 @@ public sealed record MissionMasterSnapshot(
 
 public sealed record MissionRewardItemSnapshot(int UseItemId, int Count, string Name);
 
-public sealed record MapAreaMasterSnapshot(int MapAreaId, string Name, int Type);
+public sealed record MapAreaMasterSnapshot(int MapAreaId, string Name);

@@ -151,7 +151,7 @@ public sealed partial class HarborStateReducer
                     .Select(property => int.TryParse(property.Name, NumberStyles.None, CultureInfo.InvariantCulture, out var id) ? id : 0)
                     .ToHashSet()
                 : new HashSet<int>();
-            shipTypes[Int(item, "api_id")] = new ShipTypeMaster(Int(item, "api_id"), Text(item, "api_name"), equipTypes);
+            shipTypes[Int(item, "api_id")] = new ShipTypeMaster(Text(item, "api_name"), equipTypes);
         }
         foreach (var item in Items(data, "api_mst_ship"))
         {
@@ -183,7 +183,6 @@ public sealed partial class HarborStateReducer
             var id = Int(item, "api_id");
             var type = Ints(item, "api_type");
             equipmentMasters[id] = new EquipmentMaster(
-                id,
                 Text(item, "api_name"),
                 type.Length > 2 ? type[2] : 0,
                 type.Length > 3 ? type[3] : 0,
@@ -213,7 +212,7 @@ public sealed partial class HarborStateReducer
         }
         foreach (var item in Items(data, "api_mst_maparea"))
         {
-            var area = new MapAreaMasterSnapshot(Int(item, "api_id"), Text(item, "api_name"), Int(item, "api_type"));
+            var area = new MapAreaMasterSnapshot(Int(item, "api_id"), Text(item, "api_name"));
             mapAreas[area.MapAreaId] = area;
         }
         foreach (var item in Items(data, "api_mst_mapinfo"))

@@ -141,15 +141,12 @@ public sealed partial class HarborStateReducer
                     slot.Name,
                     slot.CategoryId,
                     slot.IconType,
-                    stats?.Firepower ?? 0,
-                    stats?.Torpedo ?? 0,
                     stats?.AntiAir ?? 0,
                     stats?.AntiSubmarine ?? 0,
                     stats?.LineOfSight ?? 0,
                     slot.ImprovementLevel,
                     slot.AircraftLevel,
-                    slot.AircraftCount,
-                    slot.IsExSlot);
+                    slot.AircraftCount);
             })
             .ToArray();
         var snapshot = new ShipSnapshot(

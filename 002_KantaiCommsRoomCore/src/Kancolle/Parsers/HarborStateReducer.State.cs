@@ -90,7 +90,6 @@ public sealed partial class HarborStateReducer
         int Rarity);
 
     private sealed record EquipmentMaster(
-        int EquipmentId,
         string Name,
         int CategoryId,
         int IconType,
@@ -112,7 +111,7 @@ public sealed partial class HarborStateReducer
     /// </summary>
     private sealed record ShipGraphMaster(int[] FaceOrigin, int[] FaceSize, int[] PortNormal, int[] PortDamaged);
 
-    private sealed record ShipTypeMaster(int ShipTypeId, string Name, IReadOnlySet<int> EquipTypes);
+    private sealed record ShipTypeMaster(string Name, IReadOnlySet<int> EquipTypes);
 
     private sealed record EquipmentState(int InstanceId, int EquipmentId, int Level, int AircraftLevel, bool Locked);
 
