@@ -12,7 +12,7 @@ internal static class QuestPeriod
     private static readonly TimeSpan JapanOffset = TimeSpan.FromHours(9);
     private static readonly TimeSpan ResetHour = TimeSpan.FromHours(5);
 
-    public static string Key(string periodicity, DateTimeOffset at, int yearlyResetMonth = 1)
+    public static string Key(string periodicity, DateTimeOffset at, int yearlyResetMonth)
     {
         // Shifting by the offset and the reset hour makes every period start at midnight.
         var day = DateOnly.FromDateTime(at.ToOffset(JapanOffset).Subtract(ResetHour).DateTime);
@@ -22,7 +22,7 @@ internal static class QuestPeriod
             "weekly" => "W" + day.AddDays(-(((int)day.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             "monthly" => day.ToString("yyyy-MM", CultureInfo.InvariantCulture),
             "quarterly" => "Q" + StartOfCycle(day, 3, 3).ToString("yyyy-MM", CultureInfo.InvariantCulture),
-            "yearly" => "Y" + StartOfCycle(day, Math.Clamp(yearlyResetMonth, 1, 12), 12).ToString("yyyy-MM", CultureInfo.InvariantCulture),
+            "yearly" => "Y" + StartOfCycle(day, yearlyResetMonth, 12).ToString("yyyy-MM", CultureInfo.InvariantCulture),
             _ => string.Empty,
         };
     }

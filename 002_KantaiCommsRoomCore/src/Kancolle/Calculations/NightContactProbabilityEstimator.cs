@@ -7,11 +7,11 @@ namespace KantaiCommsRoom.Core.Kancolle.Calculations;
 public static class NightContactProbabilityEstimator
 {
     public static double Estimate(int shipLevel, int scoutLineOfSight) =>
-        Math.Min(100, Math.Floor(Math.Sqrt(Math.Max(0, shipLevel)) * Math.Max(0, scoutLineOfSight)) * 4);
+        Math.Min(100, Math.Floor(Math.Sqrt(shipLevel) * scoutLineOfSight) * 4);
 
     /// <summary>
     /// The chance that at least one of the rolls succeeds; no rolls give 0.
     /// </summary>
     public static double Combine(IEnumerable<double> probabilities) =>
-        100 * (1 - probabilities.Aggregate(1.0, (miss, probability) => miss * (1 - Math.Clamp(probability, 0, 100) / 100)));
+        100 * (1 - probabilities.Aggregate(1.0, (miss, probability) => miss * (1 - probability / 100)));
 }
