@@ -20,7 +20,6 @@ public sealed partial class BattleTimelineLiveReleaseSession
     /// </summary>
     private static readonly TimeSpan PixiPullForwardWindow = TimeSpan.FromMilliseconds(1500);
 
-    private readonly BattleSegment segment;
     private readonly IReadOnlyList<BattleTimelineItem> items;
     private readonly BattlePresentationRuleSet ruleSet;
     private readonly BattleTimelineFlowLogWriter? flowLog;
@@ -29,7 +28,6 @@ public sealed partial class BattleTimelineLiveReleaseSession
     private readonly IBattleTimelineRuntimeScheduler runtimeScheduler;
     private readonly bool pinDrivenShelling;
     private readonly Action<string>? onRealTimeSyncDegraded;
-    private readonly bool traceReleaseLock;
     private readonly long originTimestamp;
     private readonly Channel<BattleRevealDecision> decisions = Channel.CreateUnbounded<BattleRevealDecision>(
         new UnboundedChannelOptions { SingleReader = true });
@@ -54,7 +52,6 @@ public sealed partial class BattleTimelineLiveReleaseSession
         CancellationToken cancellationToken = default,
         bool traceReleaseLock = false)
     {
-        this.segment = segment;
         items = segment.Timeline;
         this.ruleSet = ruleSet ?? BattlePresentationRuleSet.Empty;
         this.flowLog = flowLog;
@@ -63,7 +60,6 @@ public sealed partial class BattleTimelineLiveReleaseSession
         this.runtimeScheduler = runtimeScheduler ?? ThreadPoolRuntimeScheduler.Instance;
         this.pinDrivenShelling = pinDrivenShelling;
         this.onRealTimeSyncDegraded = onRealTimeSyncDegraded;
-        this.traceReleaseLock = traceReleaseLock;
         // A network origin is a TimeProvider.System timestamp; without one the clock starts now.
         originTimestamp = releaseOrigin?.Timestamp ?? this.timeProvider.GetTimestamp();
         BattleId = segment.Timeline.FirstOrDefault()?.BattleId ?? segment.SegmentId;
@@ -71,7 +67,7 @@ public sealed partial class BattleTimelineLiveReleaseSession
         SessionId = Guid.NewGuid().ToString("N");
         SegmentKind = segment.Kind.ToString();
         flowLog?.WriteSessionStart(segment);
-        cancellationRegistration = cancellationToken.Register(() => Close("cancelled"));
+        cancellationRegistration = cancellationToken.Register(() => Close());
         this.runtimeScheduler.Run(() =>
         {
             ReleaseDue();
@@ -266,7 +262,7 @@ public sealed partial class BattleTimelineLiveReleaseSession
         }
 
         Publish(released);
-        Close("release-remaining");
+        Close();
     }
 
     /// <summary>
@@ -294,7 +290,7 @@ public sealed partial class BattleTimelineLiveReleaseSession
             true,
             true);
         Publish(released);
-        Close("segment-close-drain");
+        Close();
     }
 
     public async ValueTask DisposeAsync()
@@ -306,7 +302,7 @@ public sealed partial class BattleTimelineLiveReleaseSession
         }
 
         flowLog?.WriteLiveSessionCleanup(BattleId, SegmentId, SessionId, "dispose", pending);
-        Close("dispose");
+        Close();
         uiDrain.TrySetResult();
         await cancellationRegistration.DisposeAsync().ConfigureAwait(false);
     }
@@ -457,7 +453,7 @@ public sealed partial class BattleTimelineLiveReleaseSession
         }
     }
 
-    private void Close(string reason)
+    private void Close()
     {
         lock (gate)
         {
@@ -574,6 +570,4 @@ public sealed partial class BattleTimelineLiveReleaseSession
         public CombatantSide? AirWarPlaneSide { get; init; }
         public bool? AirWarPlaneCrashed { get; init; }
     }
-
-    private sealed partial record PixiBannerLookupTarget;
 }

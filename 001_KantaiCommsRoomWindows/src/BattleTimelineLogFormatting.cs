@@ -21,13 +21,11 @@ internal static class BattleTimelineLogFormatting
     };
 
     /// <summary>
-    /// Orders groups by sequence, then phase (-1, a group's start marker, first; up to 98), then
-    /// the position inside the phase (up to 999,999).
+    /// Orders groups by sequence, then phase (-1, a group's start marker, first; 98 the battle
+    /// report, 99 what follows it), then the position inside the phase (below 1,000,000).
     /// </summary>
     public static long BuildSortKey(int battleSeq, int phase, int sub) =>
-        battleSeq * 100_000_000L
-        + (Math.Clamp(phase, -1, 98) + 1) * 1_000_000L
-        + Math.Clamp(sub, 0, 999_999);
+        battleSeq * 1_000_000_000L + (phase + 1) * 1_000_000L + sub;
 
     /// <summary>
     /// The phase group a battle event belongs to in its battle group, with the phase's rank as the

@@ -7,15 +7,12 @@ namespace KantaiCommsRoom.Windows;
 /// ToString gives the whole line.
 /// </summary>
 public sealed record ExpeditionFleetStatusViewModel(
-    int FleetId,
     string Header,
     string StatusText,
-    IReadOnlyList<string> DetailLines,
-    bool IsSuccessReady,
-    bool IsGreatSuccessReady)
+    IReadOnlyList<string> DetailLines)
 {
     public static ExpeditionFleetStatusViewModel MissingMaster(int fleetId) =>
-        new(fleetId, FleetFormat.ToFleetHeader(fleetId), "遠征マスタ 未読込", [], false, false);
+        new(FleetFormat.ToFleetHeader(fleetId), "遠征マスタ 未読込", []);
 
     /// <summary>
     /// A fleet that cannot leave shows why; otherwise the status texts of the evaluation. The lines
@@ -33,13 +30,7 @@ public sealed record ExpeditionFleetStatusViewModel(
             .Concat(evaluation.MissingGreatSuccess.Select(line => "大成功: " + line))
             .Concat(evaluation.Warnings)
             .ToArray();
-        return new ExpeditionFleetStatusViewModel(
-            fleetId,
-            FleetFormat.ToFleetHeader(fleetId),
-            statusText,
-            lines,
-            evaluation.IsSuccessReady,
-            evaluation.IsGreatSuccessReady);
+        return new ExpeditionFleetStatusViewModel(FleetFormat.ToFleetHeader(fleetId), statusText, lines);
     }
 
     public override string ToString() =>

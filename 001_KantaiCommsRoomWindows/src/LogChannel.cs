@@ -6,7 +6,6 @@ namespace KantaiCommsRoom.Windows;
 [Flags]
 public enum LogChannel
 {
-    None = 0,
     FleetTimeline = 1,
     Narration = 2,
 }

@@ -4,21 +4,16 @@ using System.Text.Json;
 namespace KantaiCommsRoom.Windows.Browser;
 
 /// <summary>
-/// What a node map's info JSON says about the map, without its images: the size, the frames of
+/// What a node map's info JSON says about the map, without its images: the frames of
 /// the image atlas that make the background, the spots by cell number (a spot with no route line
 /// to it is a start point) and the marker offsets by cell and colour.
 /// </summary>
 public sealed record MapRouteDocument(
-    int Width,
-    int Height,
     IReadOnlyList<string> BackgroundFrames,
     IReadOnlyDictionary<int, MapRoutePoint> Spots,
     IReadOnlyList<MapRoutePoint> StartPoints,
     IReadOnlyDictionary<int, IReadOnlyDictionary<int, MapRoutePoint>> MarkerOffsets)
 {
-    public const int DefaultWidth = 1200;
-    public const int DefaultHeight = 720;
-
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>
@@ -92,7 +87,7 @@ public sealed record MapRouteDocument(
                 .OfType<string>()
                 .ToArray()
             : [];
-        return new MapRouteDocument(DefaultWidth, DefaultHeight, background, spots, starts, offsets);
+        return new MapRouteDocument(background, spots, starts, offsets);
     }
 
     public byte[] ToJson() => JsonSerializer.SerializeToUtf8Bytes(this, JsonOptions);

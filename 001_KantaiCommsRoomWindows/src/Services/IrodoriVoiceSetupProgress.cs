@@ -5,4 +5,4 @@ namespace KantaiCommsRoom.Windows.Services;
 /// </summary>
 public sealed record IrodoriVoiceSetupProgress(string Message, double Percent);
 
-public sealed record IrodoriVoiceSetupResult(string PackVersion, string InstallDirectory, long InstalledBytes);
+public sealed record IrodoriVoiceSetupResult(string PackVersion, long InstalledBytes);

@@ -62,7 +62,7 @@ public sealed class IrodoriVoiceSetupService
         await File.WriteAllTextAsync(Path.Combine(PackRootDirectory, CurrentVersionFileName), manifest.Version, cancellationToken)
             .ConfigureAwait(false);
         progress?.Report(new IrodoriVoiceSetupProgress("セットアップが完了しました。", 100));
-        return new IrodoriVoiceSetupResult(manifest.Version, installDirectory, totalBytes);
+        return new IrodoriVoiceSetupResult(manifest.Version, totalBytes);
     }
 
     private sealed record IrodoriVoiceManifest(string Version, IReadOnlyList<IrodoriVoiceFile> Files);
