@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using KantaiCommsRoom.Core.Battle.Events;
 
 namespace KantaiCommsRoom.Windows.Services;
 
@@ -121,19 +120,6 @@ public sealed record AppSettings
     // Diagnostics opt-ins.
     public bool EnableBattleTimelineDetailedDiagnostics { get; init; }
     public bool EnableCombinedFleetDebug { get; init; }
-    public bool EnableExtendedSnapshotDiagnostics { get; init; }
-
-    /// <summary>
-    /// Image cache folder named in diagnostics logs; null when unset.
-    /// </summary>
-    public string? ImageCacheDir { get; init; }
-
-    /// <summary>
-    /// The friendly fleet as it stood when a battle timeline was last released, with the instant
-    /// it was taken; both stay null until something records them.
-    /// </summary>
-    public IReadOnlyList<FriendlyShipState>? FriendlyShipsWhenReleased { get; init; }
-    public DateTimeOffset? FriendlyShipsWhenReleasedAt { get; init; }
 
     public bool DisclaimerAcknowledged { get; init; }
 

@@ -2,8 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using KantaiCommsRoom.Core.Narration.Clients;
+using KantaiCommsRoom.Windows.RemoteAccess;
 using Serilog;
 
 namespace KantaiCommsRoom.Windows.Services;
@@ -285,7 +285,7 @@ internal sealed class LlmSessionController : IAsyncDisposable
                 "llama-server が見つかりません。設定の LLM セットアップを実行してください。");
         }
 
-        var port = FindFreeLoopbackPort();
+        var port = MobileCastController.FindFreeLoopbackPort();
         var baseAddress = new Uri($"http://127.0.0.1:{port}/");
         var startInfo = new ProcessStartInfo(executablePath)
         {
@@ -396,13 +396,6 @@ internal sealed class LlmSessionController : IAsyncDisposable
         {
             Log.Debug("llama-server: {Line}", line);
         }
-    }
-
-    private static int FindFreeLoopbackPort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     private static string EnsureTrailingSlash(string url) => url.EndsWith('/') ? url : url + "/";
