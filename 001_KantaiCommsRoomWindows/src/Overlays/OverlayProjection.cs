@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Media;
 using KantaiCommsRoom.Core.Layout;
 
 namespace KantaiCommsRoom.Windows.Overlays;
