@@ -46,11 +46,6 @@ public sealed class BrowserCacheMapImageProvider
     /// </summary>
     public CachedMapRoute? LoadRoute(int area, int map)
     {
-        if (area <= 0 || map <= 0)
-        {
-            return null;
-        }
-
         if (routes.TryGetValue((area, map), out var known))
         {
             return known;

@@ -125,11 +125,6 @@ public sealed class ReceivedImageCache : IDisposable
         bool allowLiveFallback = true,
         bool includeDiskProbe = true)
     {
-        if (shipId <= 0)
-        {
-            return null;
-        }
-
         if (damaged && GetImageSource(ShipFullArtPrefix(shipId, damaged: true), includeDiskProbe) is { } damagedArt)
         {
             return damagedArt;

@@ -26,7 +26,6 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
     private const string PreciseCoverageParameters = "{\"callCount\":true,\"detailed\":true}";
     private const string CoverageDiagnosticMode = "block";
     private const int CoveragePollIntervalMilliseconds = 250;
-    private const int DiagnosticCoveragePollIntervalMilliseconds = 100;
     private const string TracingStartParameters = "{\"categories\":\"v8,v8.execute,disabled-by-default-v8.runtime_stats\",\"transferMode\":\"ReportEvents\"}";
     private const int MaxTraceEvents = 20000;
     private static readonly TimeSpan TracingCompleteTimeout = TimeSpan.FromSeconds(3);
@@ -1016,12 +1015,11 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
     /// </summary>
     private async Task PollCoverageAsync(ActiveProfileWindow window)
     {
-        var interval = diagnosticCapture ? DiagnosticCoveragePollIntervalMilliseconds : CoveragePollIntervalMilliseconds;
         try
         {
             while (!window.PollCancellation.IsCancellationRequested)
             {
-                await Task.Delay(interval, window.PollCancellation.Token).ConfigureAwait(true);
+                await Task.Delay(CoveragePollIntervalMilliseconds, window.PollCancellation.Token).ConfigureAwait(true);
                 await gate.WaitAsync(window.PollCancellation.Token).ConfigureAwait(true);
                 try
                 {
@@ -1093,7 +1091,7 @@ public sealed class V8ExecutionProfileObserver : IAsyncDisposable
             summary.FrameDetails,
             summary.Functions,
             CoverageDiagnosticMode,
-            diagnosticCapture ? DiagnosticCoveragePollIntervalMilliseconds : CoveragePollIntervalMilliseconds));
+            CoveragePollIntervalMilliseconds));
     }
 
     private Task<string> CallForTargetAsync(ProfileTarget target, string method, string parameters) =>
