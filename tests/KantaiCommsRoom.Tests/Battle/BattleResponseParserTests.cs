@@ -61,9 +61,9 @@ public sealed class BattleResponseParserTests
         const string body = """
             svdata={"api_result":1,"api_data":{
               "api_deck_id":1,"api_formation":[11,14,2],
-              "api_f_nowhps":[16,26,30,30,30,30],"api_f_maxhps":[16,26,30,30,30,30],
+              "api_f_nowhps":[16,26,30,30],"api_f_maxhps":[16,26,30,30],
               "api_f_nowhps_combined":[20,20,20,20,20,20],"api_f_maxhps_combined":[20,20,20,20,20,20],
-              "api_ship_ke":[1501,1501,1501,1501,1501,1501],"api_e_nowhps":[20,20,20,20,20,20],"api_e_maxhps":[20,20,20,20,20,20],
+              "api_ship_ke":[1501,1501,1501,1501,1501],"api_e_nowhps":[20,20,20,20,20],"api_e_maxhps":[20,20,20,20,20],
               "api_ship_ke_combined":[1501,1501],"api_e_nowhps_combined":[8,8],"api_e_maxhps_combined":[8,8],
               "api_hougeki1":{"api_at_eflag":[1,0],"api_at_list":[7,6],"api_at_type":[0,0],
                 "api_df_list":[[6],[7]],"api_si_list":[[-1],[-1]],"api_cl_list":[[1],[1]],"api_damage":[[6],[8]]}}}
@@ -79,7 +79,7 @@ public sealed class BattleResponseParserTests
              (CombatantSide.Friendly, CombatantFleetRole.Escort, 1, CombatantSide.Enemy, CombatantFleetRole.Escort, 2, 0)],
             hits.Select(e => (e.Attacker!.Side, e.Attacker.FleetRole, e.Attacker.Slot, e.Target!.Side, e.Target.FleetRole, e.Target.Slot, e.HpAfter!.Value)));
         Assert.True(hits[1].Sunk);
-        Assert.Equal(12, segment.FriendlyStates.Count);
+        Assert.Equal(10, segment.FriendlyStates.Count);
     }
 
     [Fact]

@@ -96,7 +96,7 @@ public sealed class BattleResponseParser(
         var kind = night ? BattleSegmentKind.Night : BattleSegmentKind.Day;
         var segmentId = battleId + "-" + (night ? "night" : "day");
         var context = new SegmentContext(this, battleId, segmentId, data);
-        context.Parse(route, night);
+        context.Parse(night);
 
         var events = context.Events;
         return new BattleSegment(
@@ -277,7 +277,7 @@ public sealed class BattleResponseParser(
         public bool PlayerCombined { get; private set; }
         public bool EnemyCombined { get; private set; }
 
-        public void Parse(string route, bool night)
+        public void Parse(bool night)
         {
             FleetId = Int(data, "api_deck_id") ?? Int(data, "api_dock_id") ?? 1;
             var formation = Ints(Child(data, "api_formation"));
@@ -314,11 +314,6 @@ public sealed class BattleResponseParser(
                 {
                     unparsedSections.Add(section);
                 }
-            }
-
-            if (route.StartsWith("api_req_practice/", StringComparison.Ordinal) && Events.Any(static e => e.Sunk))
-            {
-                warnings.Add("practice-sunk");
             }
         }
 
@@ -406,9 +401,9 @@ public sealed class BattleResponseParser(
             }
         }
 
-        private Ship? FriendlyAt(int index) => At<Ship?>(friendly, index, null);
+        private Ship? FriendlyAt(int index) => At<Ship?>(friendly, PlayerCombined && index >= 6 ? friendlyMainCount + index - 6 : index, null);
 
-        private Ship? EnemyAt(int index) => At<Ship?>(enemy, index, null);
+        private Ship? EnemyAt(int index) => At<Ship?>(enemy, EnemyCombined && index >= 6 ? enemyMainCount + index - 6 : index, null);
 
         private void AddEngagement(int[] formation, bool night)
         {
@@ -480,7 +475,7 @@ public sealed class BattleResponseParser(
                     tags["attackIndex"] = attack.ToString(CultureInfo.InvariantCulture);
                     tags["subHitIndex"] = hit.ToString(CultureInfo.InvariantCulture);
                     tags["actionApi"] = night ? "api_sp_list" : "api_at_type";
-                    if (type > 0 && !(night && type == 0))
+                    if (type > 0)
                     {
                         tags["specialType"] = type.ToString(CultureInfo.InvariantCulture);
                         tags["special"] = SpecialAttackLabel(night, type);
@@ -623,7 +618,7 @@ public sealed class BattleResponseParser(
                         continue;
                     }
 
-                    var offset = escort ? (targetsEnemy ? enemyMainCount : friendlyMainCount) : 0;
+                    var offset = escort ? 6 : 0;
                     var targetShip = targetsEnemy ? EnemyAt(offset + index) : FriendlyAt(offset + index);
                     var tags = NewTags(source, attackKind);
                     tags["attackIndex"] = "0";
