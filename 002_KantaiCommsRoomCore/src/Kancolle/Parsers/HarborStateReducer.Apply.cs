@@ -24,7 +24,6 @@ public sealed partial class HarborStateReducer
         request ??= NoRequest;
         lock (gate)
         {
-            ObjectDisposedException.ThrowIf(disposed, this);
             var context = new UpdateContext(route, observedAt);
             var handled = route switch
             {
@@ -119,7 +118,7 @@ public sealed partial class HarborStateReducer
                 {
                     continue;
                 }
-                ships[ship.RosterId] = ship with { CurrentHp = Math.Clamp(state.CurrentHp, 0, ship.MaxHp) };
+                ships[ship.RosterId] = ship with { CurrentHp = state.CurrentHp };
                 if (state.Evacuated)
                 {
                     evacuatedShipIds.Add(ship.RosterId);

@@ -190,7 +190,7 @@ public sealed partial class HarborStateReducer
 
     private EquipmentSlotSnapshot ToSlot(int instanceId, int aircraftCount, bool isExSlot)
     {
-        if (instanceId <= 0 || !equipment.TryGetValue(instanceId, out var item))
+        if (!equipment.TryGetValue(instanceId, out var item))
         {
             return new EquipmentSlotSnapshot(0, 0, string.Empty, 0, 0, 0, aircraftCount, isExSlot);
         }
@@ -251,7 +251,7 @@ public sealed partial class HarborStateReducer
             fleet?.FleetId ?? 0,
             fleet?.Name ?? string.Empty,
             string.Join(" / ", ship.Slots.Append(ship.ExSlot)
-                .Where(id => id > 0 && equipment.ContainsKey(id))
+                .Where(equipment.ContainsKey)
                 .Select(id => EquipmentName(equipment[id].EquipmentId))),
             BannerPath(ship.ShipId));
     }

@@ -45,7 +45,6 @@ public sealed partial class HarborStateReducer
     private HarborSnapshot? seededSnapshot;
     private IReadOnlyList<int> pendingEscapeRosterIds = [];
     private PendingConstruction? pendingConstruction;
-    private bool disposed;
 
     private sealed partial record ShipState(
         int RosterId,
@@ -423,11 +422,6 @@ public sealed partial class HarborStateReducer
     {
         lock (gate)
         {
-            if (disposed)
-            {
-                return;
-            }
-            disposed = true;
             ships.Clear();
             equipment.Clear();
             fleets.Clear();

@@ -47,13 +47,7 @@ public sealed partial class VoyageJournalBuilder
             return VoyageJournalUpdate.None;
         }
 
-        var route = classification.RouteName;
-        if (route.StartsWith("api_req_practice/", StringComparison.Ordinal))
-        {
-            return VoyageJournalUpdate.None;
-        }
-
-        return route switch
+        return classification.RouteName switch
         {
             "api_req_map/start" => Start(data, receivedAt, request, snapshot),
             "api_req_map/next" => Next(data, receivedAt, request, snapshot),
