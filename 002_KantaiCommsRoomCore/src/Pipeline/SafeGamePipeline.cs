@@ -169,7 +169,7 @@ public sealed class SafeGamePipeline : IDisposable
             var matching = candidates.Count(ship =>
                 (requirement.ShipTypeIds is not { Count: > 0 } || requirement.ShipTypeIds.Contains(ship.ShipTypeId))
                 && (requirement.ShipNames is not { Count: > 0 } || requirement.ShipNames.Any(name => ship.Name.StartsWith(name, StringComparison.Ordinal))));
-            var required = Math.Max(1, requirement.MinCount);
+            var required = requirement.MinCount;
             return new FleetRequirementLine(
                 string.Create(CultureInfo.InvariantCulture, $"{requirement.Label} {Math.Min(matching, required)}/{required}"),
                 matching >= required);

@@ -490,11 +490,7 @@ public sealed partial class HarborStateReducer
         {
             if (item.ValueKind == JsonValueKind.Number)
             {
-                if (index < values.Length)
-                {
-                    values[index] = item.GetInt32();
-                }
-                index++;
+                values[index++] = item.GetInt32();
             }
             else if (Int(item, "api_id") is var id and >= 1 and <= 8)
             {
