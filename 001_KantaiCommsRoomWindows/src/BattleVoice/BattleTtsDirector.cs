@@ -61,15 +61,10 @@ internal sealed partial class BattleTtsDirector
         string? effect = null,
         CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            return;
-        }
-
         await speechGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var wav = await backend.SynthesizeAsync(text.Trim(), tone, effect, cancellationToken).ConfigureAwait(false);
+            var wav = await backend.SynthesizeAsync(text, tone, effect, cancellationToken).ConfigureAwait(false);
             await player.PlayAsync(wav, getSettings().BattleVoiceVolume, cancellationToken).ConfigureAwait(false);
         }
         finally
@@ -83,20 +78,11 @@ internal sealed partial class BattleTtsDirector
     /// </summary>
     public Task SpeakRetreatAdvisoryAsync(
         IReadOnlyList<string> heavilyDamagedShipNames,
-        CancellationToken cancellationToken = default)
-    {
-        var names = heavilyDamagedShipNames.Where(static name => !string.IsNullOrWhiteSpace(name)).ToArray();
-        if (names.Length == 0)
-        {
-            return Task.CompletedTask;
-        }
-
-        Log.Information("BattleVoice: 意見具申 {Ships}", string.Join(",", names));
-        return SpeakTextAsync(
-            $"提督、意見具申します。{string.Join("、", names)}が大破しています。これ以上の進撃は危険です、撤退を進言します。",
+        CancellationToken cancellationToken = default) =>
+        SpeakTextAsync(
+            $"提督、意見具申します。{string.Join("、", heavilyDamagedShipNames)}が大破しています。これ以上の進撃は危険です、撤退を進言します。",
             "大破",
             cancellationToken: cancellationToken);
-    }
 
     /// <summary>
     /// Converts hiragana to katakana so the voice reads a ship's reading as a name; other characters

@@ -16,10 +16,9 @@ internal sealed class BattleVoicePlayer : IDisposable
 
     public async Task PlayAsync(byte[] wav, double volume, CancellationToken cancellationToken = default)
     {
-        cancellationToken.ThrowIfCancellationRequested();
         using var reader = new WaveFileReader(new MemoryStream(wav, writable: false));
         using var output = new WasapiOut(AudioClientShareMode.Shared, 100);
-        var samples = new SampleChannel(reader) { Volume = (float)Math.Clamp(volume, 0, 1) };
+        var samples = new SampleChannel(reader) { Volume = (float)volume };
         output.Init(samples);
         var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         output.PlaybackStopped += (_, e) =>

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using KantaiCommsRoom.Windows.Services;
-using Serilog;
 
 namespace KantaiCommsRoom.Windows.BattleVoice;
 
@@ -23,23 +22,21 @@ internal sealed class OnnxHttpBattleVoiceBackend
     private readonly LlmGenerationGateway generationGateway;
     private readonly Uri serverAddress;
     private readonly Func<CancellationToken, Task<bool>> ensureLlmStartedAsync;
-    private readonly HttpClient httpClient;
+    private readonly HttpClient httpClient = new();
 
     public OnnxHttpBattleVoiceBackend(
         LlmGenerationGateway generationGateway,
         Uri? serverAddress,
-        Func<CancellationToken, Task<bool>> ensureLlmStartedAsync,
-        HttpClient? httpClient = null)
+        Func<CancellationToken, Task<bool>> ensureLlmStartedAsync)
     {
         this.generationGateway = generationGateway;
         this.serverAddress = serverAddress ?? DefaultServerAddress;
         this.ensureLlmStartedAsync = ensureLlmStartedAsync;
-        this.httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     }
 
     public static Uri DefaultServerAddress { get; } = string.IsNullOrWhiteSpace(ExternalServerUrl)
         ? new Uri($"http://127.0.0.1:{DefaultPort}/")
-        : new Uri(ExternalServerUrl.Trim().TrimEnd('/') + "/");
+        : new Uri(ExternalServerUrl);
 
     public static bool UsesExternalServer => !string.IsNullOrWhiteSpace(ExternalServerUrl);
 
@@ -72,7 +69,6 @@ internal sealed class OnnxHttpBattleVoiceBackend
                 attempt > 0 ||
                 !await ensureLlmStartedAsync(cancellationToken).ConfigureAwait(false))
             {
-                Log.Debug("BattleVoice: セリフ生成をスキップ status={Status}", generated.Status);
                 return null;
             }
         }

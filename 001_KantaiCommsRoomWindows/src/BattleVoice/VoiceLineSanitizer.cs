@@ -4,13 +4,10 @@ namespace KantaiCommsRoom.Windows.BattleVoice;
 
 /// <summary>
 /// Cuts an LLM reply down to the line to be spoken: the first non-empty line without a speaker label,
-/// quotes, bullets, markdown marks or emoji, ending at its first sentence unless more are allowed, and
-/// capped in length.
+/// quotes, bullets, markdown marks or emoji, ending at its first sentence unless more are allowed.
 /// </summary>
 internal static class VoiceLineSanitizer
 {
-    internal const int MaxLength = 60;
-
     private static readonly string[] LabelPrefixes = ["セリフ", "台詞", "士官", "通信", "返答", "応答"];
 
     public static string Sanitize(string? raw, bool allowMultipleSentences)
@@ -66,6 +63,6 @@ internal static class VoiceLineSanitizer
             }
         }
 
-        return text.Length > MaxLength ? text[..MaxLength] : text;
+        return text;
     }
 }

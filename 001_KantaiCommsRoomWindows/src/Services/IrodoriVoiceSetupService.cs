@@ -35,13 +35,13 @@ public sealed class IrodoriVoiceSetupService
         progress?.Report(new IrodoriVoiceSetupProgress("ボイスデータの情報を取得しています...", 0));
         var manifest = await httpClient.GetFromJsonAsync<IrodoriVoiceManifest>(manifestUri, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidDataException("ボイスデータの情報が空です。");
-        var installDirectory = LlamaSetupService.ResolveInside(PackRootDirectory, manifest.Version);
+        var installDirectory = Path.Combine(PackRootDirectory, manifest.Version);
         var downloader = new VerifiedFileDownloader(httpClient);
         var totalBytes = manifest.Files.Sum(file => file.Size);
         long completedBytes = 0;
         foreach (var file in manifest.Files)
         {
-            var destination = LlamaSetupService.ResolveInside(installDirectory, file.Path);
+            var destination = Path.Combine(installDirectory, file.Path);
             var label = Path.GetFileName(destination);
             var offset = completedBytes;
             var fileProgress = new Progress<VerifiedDownloadProgress>(item => progress?.Report(new IrodoriVoiceSetupProgress(

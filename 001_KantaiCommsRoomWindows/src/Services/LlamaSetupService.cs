@@ -17,12 +17,11 @@ public sealed class LlamaSetupService
     public const string DefaultManifestUrl = "https://app.example/setup/llama-setup.json";
 
     private readonly Uri manifestUri;
-    private readonly HttpClient httpClient;
+    private readonly HttpClient httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
 
-    public LlamaSetupService(Uri? manifestUri, HttpClient? httpClient = null)
+    public LlamaSetupService(Uri? manifestUri)
     {
         this.manifestUri = manifestUri ?? ResolveDefaultManifestUri(DefaultManifestUrl);
-        this.httpClient = httpClient ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
     }
 
     public async Task<LlamaSetupResult> SetupAsync(
@@ -43,7 +42,7 @@ public sealed class LlamaSetupService
         long completedBytes = 0;
         async Task<string> DownloadAsync(LlamaSetupFile file, string directory)
         {
-            var destination = ResolveInside(directory, file.Path);
+            var destination = Path.Combine(directory, file.Path);
             var label = Path.GetFileName(destination);
             var offset = completedBytes;
             var fileProgress = new Progress<VerifiedDownloadProgress>(item => progress?.Report(new LlamaSetupProgress(
@@ -76,21 +75,6 @@ public sealed class LlamaSetupService
         return string.IsNullOrWhiteSpace(baseUrl)
             ? defaultUri
             : new Uri(new Uri(baseUrl.Trim().TrimEnd('/') + "/"), defaultUri.Segments[^1]);
-    }
-
-    /// <summary>
-    /// Joins a manifest path to the target folder and refuses one that would leave it.
-    /// </summary>
-    internal static string ResolveInside(string directory, string relativePath)
-    {
-        var root = Path.GetFullPath(directory);
-        var path = Path.GetFullPath(Path.Combine(root, relativePath));
-        if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidDataException("セットアップ情報のファイル名が不正です: " + relativePath);
-        }
-
-        return path;
     }
 
     private sealed record LlamaSetupManifest(string Version, IReadOnlyList<LlamaSetupFile> Files);

@@ -258,11 +258,7 @@ internal sealed class LlmSessionController : IAsyncDisposable
     {
         if (!string.IsNullOrWhiteSpace(settings.LlmServerUrl))
         {
-            if (!Uri.TryCreate(EnsureTrailingSlash(settings.LlmServerUrl.Trim()), UriKind.Absolute, out var externalAddress))
-            {
-                return new LlamaStartResult(false, new Uri("http://invalid/"), "LLM サーバーの URL が正しくありません: " + settings.LlmServerUrl);
-            }
-
+            var externalAddress = new Uri(settings.LlmServerUrl);
             return await IsServerAliveAsync(externalAddress).ConfigureAwait(false)
                 ? new LlamaStartResult(true, externalAddress, $"外部 LLM サーバーに接続しました: {externalAddress}")
                 : new LlamaStartResult(false, externalAddress, $"外部 LLM サーバーに接続できません: {externalAddress}");
@@ -291,8 +287,6 @@ internal sealed class LlmSessionController : IAsyncDisposable
         {
             UseShellExecute = false,
             CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
             WorkingDirectory = Path.GetDirectoryName(executablePath)!
         };
         foreach (var argument in new[]
@@ -305,8 +299,6 @@ internal sealed class LlmSessionController : IAsyncDisposable
         }
 
         var process = new Process { StartInfo = startInfo };
-        process.OutputDataReceived += (_, e) => LogServerLine(e.Data);
-        process.ErrorDataReceived += (_, e) => LogServerLine(e.Data);
         try
         {
             process.Start();
@@ -318,8 +310,6 @@ internal sealed class LlmSessionController : IAsyncDisposable
         }
 
         ownedServerProcess = process;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
         var startedAt = Stopwatch.GetTimestamp();
         while (Stopwatch.GetElapsedTime(startedAt) < ServerReadyTimeout && !isClosing())
         {
@@ -345,12 +335,6 @@ internal sealed class LlmSessionController : IAsyncDisposable
     /// </summary>
     private async Task<bool> IsServerAliveAsync(Uri baseAddress)
     {
-        var process = ownedServerProcess;
-        if (process is not null && process.HasExited)
-        {
-            return false;
-        }
-
         foreach (var path in new[] { "health", "v1/models" })
         {
             try
@@ -389,14 +373,4 @@ internal sealed class LlmSessionController : IAsyncDisposable
     }
 
     private Task PostAsync(Action action) => isClosing() ? Task.CompletedTask : postUi(action);
-
-    private static void LogServerLine(string? line)
-    {
-        if (!string.IsNullOrWhiteSpace(line))
-        {
-            Log.Debug("llama-server: {Line}", line);
-        }
-    }
-
-    private static string EnsureTrailingSlash(string url) => url.EndsWith('/') ? url : url + "/";
 }

@@ -31,12 +31,11 @@ public sealed class MasterDataCacheService
     public static readonly TimeSpan ManualRefreshCooldown = TimeSpan.FromMinutes(10);
     public static readonly TimeSpan AutomaticCheckInterval = TimeSpan.FromHours(6);
     private static readonly Uri DefaultBaseUri = new("https://masterdata.example/kcr/");
-    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly string cacheDirectory;
     private readonly Uri baseUri;
-    private readonly HttpClient httpClient;
+    private readonly HttpClient httpClient = new();
     private readonly Func<DateTimeOffset> nowProvider;
     private readonly SemaphoreSlim cacheGate = new(1, 1);
     private readonly ConcurrentDictionary<string, LoadedMasterDataFileInfo> loadedFiles = new(StringComparer.Ordinal);
@@ -57,17 +56,10 @@ public sealed class MasterDataCacheService
     /// <summary>
     /// Tests point the cache at a temporary folder and the server at a stand-in.
     /// </summary>
-    internal MasterDataCacheService(
-        string cacheDirectory,
-        Uri baseUri,
-        HttpMessageHandler? handlerForTests = null,
-        Func<DateTimeOffset>? nowProvider = null)
+    internal MasterDataCacheService(string cacheDirectory, Uri baseUri, Func<DateTimeOffset>? nowProvider = null)
     {
         this.cacheDirectory = cacheDirectory;
-        // A base without a trailing slash would drop its last segment when file names are resolved.
-        this.baseUri = baseUri.AbsoluteUri.EndsWith('/') ? baseUri : new Uri(baseUri.AbsoluteUri + "/");
-        HttpMessageHandler handler = handlerForTests ?? new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false };
-        httpClient = new HttpClient(handler) { Timeout = RequestTimeout };
+        this.baseUri = baseUri;
         this.nowProvider = nowProvider ?? (() => DateTimeOffset.Now);
     }
 
@@ -214,8 +206,7 @@ public sealed class MasterDataCacheService
         }
 
         var bytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
-        var document = JsonSerializer.Deserialize<T>(bytes, JsonOptions)
-            ?? throw new InvalidDataException($"{name} が空です");
+        var document = JsonSerializer.Deserialize<T>(bytes, JsonOptions);
         var entry = FindLocalFile(name);
         var fromServer = freshDownloads.TryRemove(name, out _);
         loadedFiles[name] = new LoadedMasterDataFileInfo(
@@ -255,7 +246,6 @@ public sealed class MasterDataCacheService
                 var file = setList.Files.FirstOrDefault(candidate => string.Equals(candidate.Name, name, StringComparison.Ordinal));
                 if (file is null)
                 {
-                    Log.Warning("マスターデータの一覧に {Name} がありません", name);
                     return;
                 }
 
@@ -280,15 +270,8 @@ public sealed class MasterDataCacheService
         using var response = await httpClient.GetAsync(new Uri(baseUri, SetListFileName), cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
-        var setList = JsonSerializer.Deserialize<MasterDataSetList>(bytes, JsonOptions);
-        // Names become cache paths, so only plain file names are accepted.
-        if (setList is null || setList.Files.Any(file =>
-                string.IsNullOrWhiteSpace(file.Name) || Path.GetFileName(file.Name) != file.Name || file.Name == SetListFileName))
-        {
-            throw new InvalidDataException("マスターデータの一覧が不正です");
-        }
-
-        return setList;
+        return JsonSerializer.Deserialize<MasterDataSetList>(bytes, JsonOptions)
+            ?? throw new InvalidDataException("マスターデータの一覧が空です");
     }
 
     /// <summary>
@@ -318,7 +301,7 @@ public sealed class MasterDataCacheService
 
     private static bool Matches(byte[] bytes, MasterDataSetFile file) =>
         bytes.LongLength == file.Size
-        && string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), file.Sha256.Trim(), StringComparison.OrdinalIgnoreCase);
+        && string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), file.Sha256, StringComparison.OrdinalIgnoreCase);
 
     private MasterDataSetSnapshot? ReadSetSnapshot()
     {
@@ -342,26 +325,18 @@ public sealed class MasterDataCacheService
     private MasterDataSetList? ReadSetList()
     {
         var path = Path.Combine(cacheDirectory, SetListFileName);
-        try
+        if (!File.Exists(path))
         {
-            if (!File.Exists(path))
-            {
-                return null;
-            }
-
-            var setList = JsonSerializer.Deserialize<MasterDataSetList>(File.ReadAllBytes(path), JsonOptions);
-            if (setList is not null)
-            {
-                Volatile.Write(ref sallyAreaNames, setList.SallyAreaNames);
-            }
-
-            return setList;
-        }
-        catch (Exception error) when (error is IOException or JsonException)
-        {
-            Log.Warning(error, "マスターデータの一覧を読めません: {Path}", path);
             return null;
         }
+
+        var setList = JsonSerializer.Deserialize<MasterDataSetList>(File.ReadAllBytes(path), JsonOptions);
+        if (setList is not null)
+        {
+            Volatile.Write(ref sallyAreaNames, setList.SallyAreaNames);
+        }
+
+        return setList;
     }
 
     private void WriteSetList(MasterDataSetList setList)
@@ -373,17 +348,9 @@ public sealed class MasterDataCacheService
     private MasterDataCacheState ReadState()
     {
         var path = Path.Combine(cacheDirectory, StateFileName);
-        try
-        {
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize<MasterDataCacheState>(File.ReadAllBytes(path), JsonOptions) ?? new MasterDataCacheState()
-                : new MasterDataCacheState();
-        }
-        catch (Exception error) when (error is IOException or JsonException)
-        {
-            Log.Warning(error, "マスターデータのキャッシュ状態を読めません: {Path}", path);
-            return new MasterDataCacheState();
-        }
+        return File.Exists(path)
+            ? JsonSerializer.Deserialize<MasterDataCacheState>(File.ReadAllBytes(path), JsonOptions) ?? new MasterDataCacheState()
+            : new MasterDataCacheState();
     }
 
     private void WriteState(MasterDataCacheState state) =>

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Globalization;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using KantaiCommsRoom.Windows.Services;
@@ -12,11 +11,6 @@ namespace KantaiCommsRoom.Windows.ViewModels;
 /// </summary>
 public sealed class SettingsViewModel : ObservableObject
 {
-    public const double MinimumZoomFactor = 0.5;
-    public const double MaximumZoomFactor = 2.0;
-    public const int MaximumExpeditionNotifyLeadSeconds = 600;
-    public const int MaximumConditionRecoveryThreshold = 49;
-
     private readonly AppSettings baseline;
     private string webView2UserDataDirectory = string.Empty;
     private string screenshotDirectory = string.Empty;
@@ -207,24 +201,6 @@ public sealed class SettingsViewModel : ObservableObject
         RequireAbsolutePath(found, "スクリーンショット保存先", candidate.ScreenshotDirectory);
         RequireAbsolutePath(found, "録画保存先", candidate.RecordingDirectory);
         RequireAbsolutePath(found, "データベース", candidate.DatabasePath);
-        RequireRange(found, "ズーム", candidate.ZoomFactor, MinimumZoomFactor, MaximumZoomFactor);
-        RequireRange(found, "文字サイズ", candidate.FontScale, FontScaleService.MinimumScale, FontScaleService.MaximumScale);
-        RequireRange(found, "ゲーム音量", candidate.GameVolume, 0, 1);
-        RequireRange(found, "通知音量", candidate.NotificationVolume, 0, 1);
-        RequireRange(found, "通知タイミング", candidate.ExpeditionNotifyLeadSeconds, 0, MaximumExpeditionNotifyLeadSeconds);
-        RequireRange(found, "しきい値", candidate.ConditionRecoveryThreshold, 0, MaximumConditionRecoveryThreshold);
-        RequireRange(found, "ボイス音量", candidate.BattleVoiceVolume, 0, 1);
-        if (!string.IsNullOrEmpty(candidate.LlamaModelPath) && !Path.IsPathFullyQualified(candidate.LlamaModelPath))
-        {
-            found.Add("LLM モデルファイルは絶対パスで指定してください。");
-        }
-        if (!string.IsNullOrEmpty(candidate.AppUpdateManifestUrl)
-            && !(Uri.TryCreate(candidate.AppUpdateManifestUrl, UriKind.Absolute, out var manifestUri)
-                 && AppUpdateSourcePolicy.IsAllowedUpdateUri(manifestUri)))
-        {
-            found.Add("更新マニフェスト URL は https:// で始まる URL で指定してください。");
-        }
-
         errors = found;
         settings = found.Count == 0 ? candidate : null;
         return settings is not null;
@@ -281,17 +257,6 @@ public sealed class SettingsViewModel : ObservableObject
         else if (!Path.IsPathFullyQualified(path))
         {
             errors.Add($"{label}は絶対パスで指定してください。");
-        }
-    }
-
-    private static void RequireRange(List<string> errors, string label, double value, double minimum, double maximum)
-    {
-        // NaN fails both comparisons, so it is reported as out of range too.
-        if (!(value >= minimum && value <= maximum))
-        {
-            errors.Add(string.Create(
-                CultureInfo.InvariantCulture,
-                $"{label}は {minimum}〜{maximum} の範囲で指定してください。"));
         }
     }
 

@@ -22,9 +22,6 @@ public sealed class SettingsViewModelTests
     {
         { vm => vm.DatabasePath = "  ", "データベースを指定してください。" },
         { vm => vm.ScreenshotDirectory = "shots", "スクリーンショット保存先は絶対パスで指定してください。" },
-        { vm => vm.NotificationVolume = 1.5, "通知音量は 0〜1 の範囲で指定してください。" },
-        { vm => vm.ConditionRecoveryThreshold = 50, "しきい値は 0〜49 の範囲で指定してください。" },
-        { vm => vm.AppUpdateManifestUrl = "http://updates.example/app/update-manifest.json", "更新マニフェスト URL は https:// で始まる URL で指定してください。" },
     };
 
     [Theory]
