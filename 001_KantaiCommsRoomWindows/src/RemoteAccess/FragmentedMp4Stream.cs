@@ -154,11 +154,6 @@ internal sealed class FragmentedMp4Stream : Stream
             size = box.Length,
         }));
         _boxOffset += box.Length;
-        // A random-access index written at the end is not part of any fragment.
-        if (type is "mfra")
-        {
-            return;
-        }
         _pending.Write(box);
         if (!_initPublished && type == "moov")
         {
