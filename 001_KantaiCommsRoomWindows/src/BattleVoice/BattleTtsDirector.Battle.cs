@@ -20,7 +20,7 @@ internal sealed partial class BattleTtsDirector
     {
         var settings = getSettings();
         var battleToken = StartBattle(segment.Timeline.FirstOrDefault()?.BattleId ?? segment.SegmentId);
-        if (!settings.EnableBattleVoice || segment.ResponseKind.StartsWith("api_req_practice/", StringComparison.Ordinal))
+        if (!settings.EnableBattleVoice)
         {
             return;
         }
