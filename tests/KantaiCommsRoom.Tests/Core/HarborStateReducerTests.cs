@@ -123,6 +123,19 @@ public sealed class HarborStateReducerTests
     }
 
     [Fact]
+    public void StrikePointsChosenBeforeTheSortieGoToTheBasesOfItsArea()
+    {
+        Send("api_get_member/base_air_corps", Ok("""[{"api_area_id":7,"api_rid":1,"api_name":"第1航空隊","api_action_kind":1,"api_distance":{"api_base":6,"api_bonus":1},"api_plane_info":[]}]"""));
+        Send("api_req_map/start_air_base", Ok("{}"), "api_strike_point_1=3,4");
+
+        var update = Send("api_req_map/start", Ok("""{"api_maparea_id":7,"api_mapinfo_no":2,"api_no":1,"api_cell_data":[{"api_id":3,"api_no":3,"api_color_no":4,"api_distance":5},{"api_id":4,"api_no":4,"api_color_no":5,"api_distance":8}]}"""));
+
+        var airBase = Assert.Single(update.Snapshot!.AirBases);
+        Assert.Equal(new[] { (3, (int?)5), (4, (int?)8) }, airBase.StrikeTargets!.Select(target => (target.EdgeId, target.Distance)));
+        Assert.Equal(new[] { 3 }, airBase.ReachableTargets!.Select(target => target.EdgeId));
+    }
+
+    [Fact]
     public void SupplyArrayKeepsTheConsumablesAndRefillsTheShips()
     {
         var result = pipeline.ProcessObservedResponse(

@@ -60,6 +60,7 @@ public sealed partial class HarborStateReducer
                 "api_req_air_corps/set_action" => ApplyAirCorpsActions(request),
                 "api_req_air_corps/supply" => ApplyAirCorpsPlanes(data, request),
                 "api_req_air_corps/change_name" => ApplyAirCorpsName(request),
+                "api_req_map/start_air_base" => ApplyStrikePoints(request),
                 "api_req_map/start" => ApplyMapCells(data, context, started: true),
                 "api_req_map/next" => ApplyMapCells(data, context, started: false),
                 "api_req_map/select_eventmap_rank" => ApplyEventMapRank(request),
@@ -826,8 +827,29 @@ public sealed partial class HarborStateReducer
         {
             context.UpdateKind = HarborUpdateKind.SortieStarted;
             evacuatedShipIds.Clear();
+            // The strike points chosen just before the sortie belong to the bases of its area.
+            foreach (var (baseId, edges) in pendingStrikePoints)
+            {
+                if (airBases.TryGetValue((area, baseId), out var airBase))
+                {
+                    airBases[(area, baseId)] = airBase with { StrikeTargetEdges = edges };
+                }
+            }
+            pendingStrikePoints = [];
         }
         return true;
+    }
+
+    /// <summary>
+    /// api_strike_point_N lists the cells base N strikes (two for a sortie base); the area comes with
+    /// the sortie start that follows.
+    /// </summary>
+    private bool ApplyStrikePoints(IReadOnlyDictionary<string, string> request)
+    {
+        pendingStrikePoints = Enumerable.Range(1, 3)
+            .Where(baseId => request.ContainsKey($"api_strike_point_{baseId}"))
+            .ToDictionary(baseId => baseId, baseId => (IReadOnlyList<int>)IdList(request, $"api_strike_point_{baseId}").ToArray());
+        return false;
     }
 
     /// <summary>

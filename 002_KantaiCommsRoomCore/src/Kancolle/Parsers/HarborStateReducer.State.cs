@@ -45,6 +45,7 @@ public sealed partial class HarborStateReducer
     private HarborSnapshot? seededSnapshot;
     private IReadOnlyList<int> pendingEscapeRosterIds = [];
     private PendingConstruction? pendingConstruction;
+    private Dictionary<int, IReadOnlyList<int>> pendingStrikePoints = [];
 
     private sealed partial record ShipState(
         int RosterId,
