@@ -12,7 +12,6 @@ namespace KantaiCommsRoom.Windows.Browser;
 /// </summary>
 public sealed class ReceivedImageCache : IDisposable
 {
-    private static readonly TimeSpan WatchDebounce = TimeSpan.FromMilliseconds(750);
 
     private readonly BrowserCacheIndex index;
     private readonly Func<byte[], ImageSource?> decoder;
@@ -20,8 +19,7 @@ public sealed class ReceivedImageCache : IDisposable
     private readonly Action<string>? debugLog;
     private readonly ConcurrentDictionary<string, ImageSource> decoded = new(StringComparer.Ordinal);
     private readonly object refreshGate = new();
-    private FileSystemWatcher? watcher;
-    private Timer? watchTimer;
+    private IDisposable? watcher;
     private DateTimeOffset lastRefreshedAt = DateTimeOffset.MinValue;
     private bool disposed;
 
@@ -148,16 +146,7 @@ public sealed class ReceivedImageCache : IDisposable
             return;
         }
 
-        watchTimer = new Timer(_ => Refresh(), null, Timeout.Infinite, Timeout.Infinite);
-        watcher = new FileSystemWatcher(index.CacheDirectory)
-        {
-            NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size
-        };
-        // A burst of cache writes leads to one rescan after it settles.
-        FileSystemEventHandler onChanged = (_, _) => watchTimer?.Change(WatchDebounce, Timeout.InfiniteTimeSpan);
-        watcher.Changed += onChanged;
-        watcher.Created += onChanged;
-        watcher.EnableRaisingEvents = true;
+        watcher = index.Watch(Refresh);
     }
 
     /// <summary>
@@ -192,8 +181,6 @@ public sealed class ReceivedImageCache : IDisposable
         disposed = true;
         watcher?.Dispose();
         watcher = null;
-        watchTimer?.Dispose();
-        watchTimer = null;
     }
 
     private void Refresh()
