@@ -33,17 +33,7 @@ public sealed class ReceivedImageCache : IDisposable
         this.decoder = decoder ?? DecodeFrozenBitmap;
         this.catalogPath = catalogPath;
         this.debugLog = debugLog;
-        if (catalogPath is not null)
-        {
-            try
-            {
-                index.LoadCatalog(catalogPath);
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
-            {
-                debugLog?.Invoke("image-cache catalog-unreadable " + exception.GetType().Name);
-            }
-        }
+        index.TryLoadCatalog(catalogPath, debugLog, "image-cache");
     }
 
     /// <summary>
@@ -195,17 +185,7 @@ public sealed class ReceivedImageCache : IDisposable
         {
             count = index.Refresh();
             lastRefreshedAt = DateTimeOffset.Now;
-            if (catalogPath is not null)
-            {
-                try
-                {
-                    index.SaveCatalog(catalogPath);
-                }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-                {
-                    debugLog?.Invoke("image-cache catalog-save-failed " + exception.GetType().Name);
-                }
-            }
+            index.TrySaveCatalog(catalogPath, debugLog, "image-cache");
         }
 
         debugLog?.Invoke("image-cache refreshed images=" + count);
