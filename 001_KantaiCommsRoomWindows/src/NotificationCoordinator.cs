@@ -5,28 +5,15 @@ namespace KantaiCommsRoom.Windows;
 public sealed class NotificationCoordinator
 {
     private readonly Func<AppSettings> currentSettings;
-    private readonly NotificationSoundPlayer soundPlayer;
-    private readonly Func<KantaiCommsRoom.Windows.Services.ToastNotifier> createOsToastNotifier;
+    private readonly NotificationSoundPlayer soundPlayer = new();
     private KantaiCommsRoom.Windows.Services.ToastNotifier? osToastNotifier;
     private bool soundSuppressed;
 
     public NotificationCoordinator(Func<AppSettings> currentSettings)
-        : this(currentSettings, new NotificationSoundPlayer(), () => new KantaiCommsRoom.Windows.Services.ToastNotifier(true))
-    {
-    }
-
-    internal NotificationCoordinator(
-        Func<AppSettings> currentSettings,
-        NotificationSoundPlayer soundPlayer,
-        Func<KantaiCommsRoom.Windows.Services.ToastNotifier> createOsToastNotifier)
-    {
-        this.currentSettings = currentSettings;
-        this.soundPlayer = soundPlayer;
-        this.createOsToastNotifier = createOsToastNotifier;
-    }
+        => this.currentSettings = currentSettings;
 
     public void EnableOsToasts()
-        => osToastNotifier = createOsToastNotifier();
+        => osToastNotifier = new KantaiCommsRoom.Windows.Services.ToastNotifier(true);
 
     public void SetSoundSuppressed(bool value)
         => soundSuppressed = value;

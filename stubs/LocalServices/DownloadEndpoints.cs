@@ -1,3 +1,4 @@
+// Stand-in for the download hosts of the GGUF model, llama.cpp and the voice pack.
 namespace KantaiCommsRoom.LocalServices;
 
 /// <summary>

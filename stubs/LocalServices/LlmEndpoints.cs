@@ -1,3 +1,4 @@
+// Stand-in for the local llama-server's OpenAI-style API: the chat reply is built from the prompt.
 using System.Text.Json.Nodes;
 
 namespace KantaiCommsRoom.LocalServices;

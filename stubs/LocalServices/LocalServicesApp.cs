@@ -1,3 +1,4 @@
+// Stand-in for the servers outside the app: builds the one loopback server that hosts every endpoint here.
 namespace KantaiCommsRoom.LocalServices;
 
 /// <summary>

@@ -1,3 +1,4 @@
+// Stand-in for the battle voice (TTS) server: a WAV whose length follows the text.
 using System.Text;
 using System.Text.Json.Nodes;
 

@@ -12,24 +12,14 @@ public sealed class NotificationSoundPlayer
 {
     private const int SampleRate = 44100;
     private static readonly Lazy<byte[]> Chime = new(CreateChimeWav);
-    private readonly Action<byte[], double> play;
+    private readonly AppWavePlayback playback = new();
 
-    public NotificationSoundPlayer()
-        : this(new AppWavePlayback().Play)
-    {
-    }
-
-    internal NotificationSoundPlayer(Action<byte[], double> play)
-    {
-        this.play = play;
-    }
-
-    public void Play(double volume) => play(Chime.Value, volume);
+    public void Play(double volume) => playback.Play(Chime.Value, volume);
 
     /// <summary>
     /// 16-bit mono PCM: a high note, then a lower one, each fading out, about 0.7 seconds in all.
     /// </summary>
-    internal static byte[] CreateChimeWav()
+    private static byte[] CreateChimeWav()
     {
         (double Frequency, double Seconds)[] notes = [(1318.51, 0.28), (987.77, 0.42)];
         using var stream = new MemoryStream();

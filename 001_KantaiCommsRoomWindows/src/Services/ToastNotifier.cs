@@ -10,18 +10,9 @@ namespace KantaiCommsRoom.Windows.Services;
 public sealed class ToastNotifier
 {
     private readonly bool enabled;
-    private readonly Action<ToastContentBuilder> show;
 
     public ToastNotifier(bool enabled)
-        : this(enabled, ShowOnWindows)
-    {
-    }
-
-    internal ToastNotifier(bool enabled, Action<ToastContentBuilder> show)
-    {
-        this.enabled = enabled;
-        this.show = show;
-    }
+        => this.enabled = enabled;
 
     /// <summary>
     /// A silent toast leaves the sound to the app itself, so it can follow the app's own volume.
@@ -45,7 +36,7 @@ public sealed class ToastNotifier
                 builder.AddAudio(new ToastAudio { Silent = true });
             }
 
-            show(builder);
+            ShowOnWindows(builder);
         }
         catch (Exception ex)
         {

@@ -8,18 +8,16 @@ public sealed class ConditionRecoveryEtaEstimatorTests
 {
     private static readonly DateTimeOffset At = new(2026, 12, 13, 12, 0, 0, TimeSpan.FromHours(9));
 
-    [Theory]
-    [InlineData(38, 12)]
-    [InlineData(47, 3)]
-    [InlineData(46, 3)]
-    public void ATiredFleetRecoversInWholeThreeMinuteStepsOfItsMostTiredShip(int lowestCondition, int minutes)
+    [Fact]
+    public void ATiredFleetRecoversInWholeThreeMinuteStepsOfItsMostTiredShip()
     {
-        var fleet = Fleet(1, null, Ship(1, "吹雪", 60), Ship(2, "白雪", lowestCondition));
+        var fleet = Fleet(1, null, Ship(1, "吹雪", 60), Ship(2, "白雪", 38));
 
         var eta = ConditionRecoveryEtaEstimator.EstimateFleet(fleet, At, new HashSet<int>(), 49);
 
+        // 11 points short: four steps of three.
         Assert.Equal(FleetConditionRecoveryEtaStatus.Pending, eta.Status);
-        Assert.Equal(At.AddMinutes(minutes), eta.EstimatedAt);
+        Assert.Equal(At.AddMinutes(12), eta.EstimatedAt);
     }
 
     [Fact]

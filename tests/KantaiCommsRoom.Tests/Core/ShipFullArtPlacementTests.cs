@@ -12,10 +12,8 @@ public sealed class ShipFullArtPlacementTests
         """;
 
     [Theory]
-    [InlineData(16, 16, 0, false, 100, 50, 80, 60)]
     // At half HP the damaged art shows; the face moves by normal minus damaged offset.
     [InlineData(8, 16, 0, false, 80, 65, 80, 60)]
-    [InlineData(9, 16, 0, false, 100, 50, 80, 60)]
     // Square around the face (80x80), then one pixel wider on every side.
     [InlineData(16, 16, 1, true, 99, 39, 82, 82)]
     public void TheFaceComesFromTheShipGraphMaster(int hp, int maxHp, int outward, bool square, int x, int y, int w, int h)

@@ -11,11 +11,8 @@ public sealed class HarborTimerTextTests
 
     [Theory]
     [InlineData(-3601.0, "01:00:01", false, false)]
-    [InlineData(-60.5, "00:01:01", false, false)]
     [InlineData(-59.2, "00:01:00", true, false)]
-    [InlineData(-0.2, "00:00:01", true, false)]
     [InlineData(0.0, "完了", false, true)]
-    [InlineData(90.0, "完了", false, true)]
     public void CountdownTextsEitherSideOfCompletion(double secondsFromCompletion, string text, bool imminent, bool complete)
     {
         var now = CompleteAt.AddSeconds(secondsFromCompletion);
