@@ -63,4 +63,15 @@ public sealed class SallyMisdeployWarningTests
         Assert.Same(SallyMisdeployEvaluation.None, thirdFleetSortied);
         Assert.False(regularMapsOnly.IsActive);
     }
+
+    [Fact]
+    public void WithNoSnapshotYetTheEventContextIsInactive()
+    {
+        var gate = new StateDerivedEventSortieContextGate();
+
+        gate.ObserveResponse(Route("api_get_member/sortie_conditions"), null!, At);
+
+        Assert.False(gate.IsInEventSortieContext);
+        Assert.Equal(EventSortieContextReason.Inactive, gate.Reason);
+    }
 }

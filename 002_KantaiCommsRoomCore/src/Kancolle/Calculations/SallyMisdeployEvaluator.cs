@@ -15,11 +15,11 @@ public static class SallyMisdeployEvaluator
 
     /// <summary>
     /// An event sortie is possible while the map list holds an event area; AreaId is the latest
-    /// (highest) one.
+    /// (highest) one. With no snapshot yet there is no map list, so the evaluation is inactive.
     /// </summary>
-    public static EventSortieContextEvaluation EvaluateEventContext(HarborSnapshot snapshot)
+    public static EventSortieContextEvaluation EvaluateEventContext(HarborSnapshot? snapshot)
     {
-        var eventAreas = snapshot.MapGauges
+        var eventAreas = (snapshot?.MapGauges ?? [])
             .Select(gauge => gauge.AreaId)
             .Where(areaId => areaId > LastRegularAreaId)
             .ToArray();
