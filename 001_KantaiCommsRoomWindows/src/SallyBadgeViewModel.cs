@@ -11,6 +11,8 @@ public sealed class SallyBadgeViewModel
 
     public ImageSource? PlateSource { get; init; }
 
+    public override string ToString() => DisplayName;
+
     /// <summary>
     /// One badge per distinct tagged area, in area order; untagged (0 or below) areas give none. A
     /// tag without a known name is shown by its number.
