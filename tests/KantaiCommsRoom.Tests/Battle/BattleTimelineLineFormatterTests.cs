@@ -43,4 +43,14 @@ public sealed class BattleTimelineLineFormatterTests
         Assert.Null(BattleTimelineLineFormatter.CombatantFromTags(tags, "target"));
         Assert.Equal([("friendly", 1), ("enemy", 3)], BattleTimelineLineFormatter.AttackerRefsFromVariables(tags).Select(c => (c.Side, c.Slot)));
     }
+
+    [Fact]
+    public void AnEventWithoutSpecialOrInfoStillFormats()
+    {
+        var display = BattleTimelineLineFormatter.Format(new BattleTimelineLineInput(
+            BattlePhase.Shelling, 7, false, false, false, BattleTimelineLineFormatter.AttackLine, new Dictionary<string, string>(),
+            "睦月", "駆逐イ級", Special: null!, Info: null!));
+
+        Assert.Equal("睦月 → 駆逐イ級 7ダメージ", display.Line);
+    }
 }

@@ -23,8 +23,8 @@ public static class BattleTimelineLineFormatter
         var names = input.ActorNames ?? new Dictionary<string, string>();
         var attacker = input.Attacker.Trim();
         var target = input.Target.Trim();
-        var special = input.Special.Trim();
-        var info = input.Info.Trim();
+        var special = input.Special?.Trim() ?? string.Empty;
+        var info = input.Info?.Trim() ?? string.Empty;
         var damageState = input.Sunk ? "撃沈" : input.DamageState.Trim();
 
         string line;
