@@ -4,13 +4,13 @@ using KantaiCommsRoom.Core.Kancolle.Models;
 namespace KantaiCommsRoom.Core.Nozaki;
 
 /// <summary>
-/// The supply ship Nozaki (野崎) in a fleet that is neither sortieing nor on an expedition raises
+/// The supply ship Nozaki (野埼) in a fleet that is neither sortieing nor on an expedition raises
 /// the condition of the fleet's ships every three minutes, by more than the harbor's own recovery,
 /// up to 49. The ticks count from the moment the fleet took its present form.
 /// </summary>
 public static class NozakiSupplyEstimator
 {
-    public const string SupplyShipName = "野崎";
+    public const string SupplyShipName = "野埼";
 
     public const int TargetCondition = 49;
 

@@ -11,8 +11,8 @@ public sealed class NozakiSupplyTrackerTests
     public void TargetCountsTicksFromTheTimerStartSoALaterObservationKeepsIt()
     {
         var tracker = new NozakiSupplyTracker();
-        var fleet = Fleet(Ship(1, "野崎", 49), Ship(2, "朝潮", 40));
-        var recovered = Fleet(Ship(1, "野崎", 49), Ship(2, "朝潮", 44));
+        var fleet = Fleet(Ship(1, "野埼", 49), Ship(2, "朝潮", 40));
+        var recovered = Fleet(Ship(1, "野埼", 49), Ship(2, "朝潮", 44));
 
         var first = tracker.UpdateTargets(2, fleet, false, Start);
         var afterOneTick = tracker.UpdateTargets(2, recovered, false, Start.AddMinutes(4));
@@ -27,7 +27,7 @@ public sealed class NozakiSupplyTrackerTests
     {
         var tracker = new NozakiSupplyTracker();
 
-        Assert.Empty(tracker.UpdateTargets(2, Fleet(Ship(1, "野崎", 49), Ship(2, "朝潮", 40)), true, Start));
+        Assert.Empty(tracker.UpdateTargets(2, Fleet(Ship(1, "野埼", 49), Ship(2, "朝潮", 40)), true, Start));
         Assert.Empty(tracker.UpdateTargets(2, Fleet(Ship(1, "間宮", 49), Ship(2, "朝潮", 40)), false, Start));
     }
 
