@@ -705,6 +705,7 @@ public partial class MainWindow : FluentWindow
             hash.Add(ship.Firepower + ship.Torpedo + ship.AntiAir + ship.Armor + ship.Evasion + ship.AntiSubmarine + ship.LineOfSight + ship.Luck);
             hash.Add(ship.Condition);
             hash.Add(ship.CurrentHp);
+            hash.Add((ship.MaxHp, ship.Fuel, ship.Ammo, ship.InRepair));
             hash.Add(ship.Locked);
             hash.Add(ship.SallyArea);
             hash.Add(ship.FleetId);
