@@ -28,16 +28,17 @@ internal static class BattleTimelineLogFormatting
         battleSeq * 1_000_000_000L + (phase + 1) * 1_000_000L + sub;
 
     /// <summary>
-    /// The phase group a battle event belongs to in its battle group, with the phase's rank as the
-    /// fallback sort priority. For example, battle-3 and a shelling event of the second round give
-    /// "battle-3#07-砲撃戦".
+    /// The phase group a battle event of a response kind belongs to in its battle group, with the
+    /// phase's rank as the fallback sort priority. For example, battle-3 and a shelling event of the
+    /// second round of a sortie battle give "battle-3#07-砲撃戦".
     /// </summary>
     public static (string PhaseItemKey, string PhaseGroupLabel, string PhaseLabel, int FallbackPriority) ResolvePhaseGroup(
         string battleKey,
-        BattleEvent battleEvent)
+        BattleEvent battleEvent,
+        string responseKind)
     {
         var source = battleEvent.Tags.TryGetValue("source", out var value) ? value : string.Empty;
-        var (rank, label) = BattlePhaseInfo.Describe(battleEvent.Phase, source);
+        var (rank, label) = BattlePhaseInfo.Describe(battleEvent.Phase, source, responseKind);
         return (string.Create(CultureInfo.InvariantCulture, $"{battleKey}#{rank:D2}-{label}"), label, label, rank);
     }
 

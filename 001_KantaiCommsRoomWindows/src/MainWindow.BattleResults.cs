@@ -75,7 +75,7 @@ public partial class MainWindow
         var line = formatted.Line;
         battleTimelineFlowLogWriter?.WriteUiAppend(segment, item, line);
         var (phaseItemKey, phaseGroupLabel, phaseLabel, fallbackPriority) =
-            BattleTimelineLogFormatting.ResolvePhaseGroup(battleKey, battleEvent);
+            BattleTimelineLogFormatting.ResolvePhaseGroup(battleKey, battleEvent, segment.ResponseKind);
         long groupSortKey;
         // When a presentation order exists, its rank decides both the sort key and the phase group
         // key, so rows group by rank and not by the phase formatter's fallback priority.

@@ -1,4 +1,5 @@
 using KantaiCommsRoom.Core.Battle.Events;
+using KantaiCommsRoom.Windows;
 using static KantaiCommsRoom.Tests.Battle.BattleFixtures;
 
 namespace KantaiCommsRoom.Tests.Battle;
@@ -52,6 +53,28 @@ public sealed class BattleResponseParserTests
         var hit = Assert.Single(night.Events, e => e.Phase == BattlePhase.NightAttack);
         Assert.Equal(("長良", 30, 9, 0, true, true), (hit.Attacker!.DisplayName, hit.Damage, hit.HpBefore, hit.HpAfter, hit.Critical, hit.Sunk));
         Assert.Equal("魚雷カットイン", hit.Tags["special"]);
+    }
+
+    [Theory]
+    [InlineData("api_req_combined_battle/battle", "hougeki1 raigeki hougeki2 hougeki3")]
+    [InlineData("api_req_combined_battle/ec_battle", "hougeki1 raigeki hougeki2 hougeki3")]
+    [InlineData("api_req_combined_battle/each_battle", "hougeki1 hougeki2 raigeki hougeki3")]
+    [InlineData("api_req_combined_battle/each_battle_water", "hougeki1 hougeki2 hougeki3 raigeki")]
+    public void ClosingTorpedoComesWhereTheRoutePlaysItAndTheLogRowsFollow(string route, string order)
+    {
+        using var pipeline = PipelineWithFleet();
+        const string rounds = """
+            "api_hougeki2":{"api_at_list":[0],"api_df_list":[[0]],"api_cl_list":[[1]],"api_damage":[[3]]},
+            "api_hougeki3":{"api_at_list":[1],"api_df_list":[[0]],"api_cl_list":[[1]],"api_damage":[[2]]},
+            "api_raigeki"
+            """;
+
+        var segment = pipeline.ProcessObservedResponse(Host + route, DayBattle.Replace("\"api_raigeki\"", rounds), At, null).BattleSegments[0];
+
+        var hits = segment.Events.Where(e => e.Target is not null).ToArray();
+        Assert.Equal(order, string.Join(" ", hits.Select(e => e.Tags["source"][4..]).Distinct()));
+        var ranks = segment.Events.Select(e => BattleTimelineLogFormatting.ResolvePhaseGroup("battle-1", e, route).FallbackPriority).ToArray();
+        Assert.Equal(ranks.Order(), ranks);
     }
 
     [Fact]

@@ -96,7 +96,7 @@ public sealed class BattleResponseParser(
         var kind = night ? BattleSegmentKind.Night : BattleSegmentKind.Day;
         var segmentId = battleId + "-" + (night ? "night" : "day");
         var context = new SegmentContext(this, battleId, segmentId, data);
-        context.Parse(night);
+        context.Parse(route, night);
 
         var events = context.Events;
         return new BattleSegment(
@@ -277,7 +277,7 @@ public sealed class BattleResponseParser(
         public bool PlayerCombined { get; private set; }
         public bool EnemyCombined { get; private set; }
 
-        public void Parse(bool night)
+        public void Parse(string route, bool night)
         {
             FleetId = Int(data, "api_deck_id") ?? Int(data, "api_dock_id") ?? 1;
             var formation = Ints(Child(data, "api_formation"));
@@ -302,10 +302,15 @@ public sealed class BattleResponseParser(
                 ParseSupport();
                 ParseShelling("api_opening_taisen", Child(data, "api_opening_taisen"), BattlePhase.OpeningAsw, "opening-asw", false);
                 ParseTorpedo("api_opening_atack", Child(data, "api_opening_atack"), BattlePhase.OpeningTorpedo, "opening-torpedo");
-                ParseShelling("api_hougeki1", Child(data, "api_hougeki1"), BattlePhase.Shelling, "shelling", false);
-                ParseShelling("api_hougeki2", Child(data, "api_hougeki2"), BattlePhase.Shelling, "shelling", false);
-                ParseShelling("api_hougeki3", Child(data, "api_hougeki3"), BattlePhase.Shelling, "shelling", false);
-                ParseTorpedo("api_raigeki", Child(data, "api_raigeki"), BattlePhase.Torpedo, "torpedo");
+                for (var round = 1; round <= 3; round++)
+                {
+                    var source = "api_hougeki" + round.ToString(CultureInfo.InvariantCulture);
+                    ParseShelling(source, Child(data, source), BattlePhase.Shelling, "shelling", false);
+                    if (round == BattlePhaseInfo.ShellingRoundsBeforeClosingTorpedo(route))
+                    {
+                        ParseTorpedo("api_raigeki", Child(data, "api_raigeki"), BattlePhase.Torpedo, "torpedo");
+                    }
+                }
             }
 
             foreach (var section in UnparsedSections)
