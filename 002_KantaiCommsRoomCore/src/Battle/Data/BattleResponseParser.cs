@@ -113,7 +113,7 @@ public sealed class BattleResponseParser(
             context.FriendlyStates(),
             context.EnemyStates(),
             events,
-            timelineBuilder.Build(battleId, segmentId, events));
+            timelineBuilder.Build(battleId, segmentId, events, night));
     }
 
     public static BattleResult ParseResult(JsonElement data)

@@ -17,7 +17,7 @@ public sealed class BattleTimelineBuilder
         this.durations = durations ?? (() => BattleAnimationDurations.Current);
     }
 
-    public IReadOnlyList<BattleTimelineItem> Build(string battleId, string segmentId, IReadOnlyList<BattleEvent> events)
+    public IReadOnlyList<BattleTimelineItem> Build(string battleId, string segmentId, IReadOnlyList<BattleEvent> events, bool night = false)
     {
         var contract = durations();
         var items = new List<BattleTimelineItem>(events.Count);
@@ -26,7 +26,6 @@ public sealed class BattleTimelineBuilder
             return items;
         }
 
-        var night = events[0].Phase == BattlePhase.NightAttack;
         var resultOnly = events.All(static e => e.Phase == BattlePhase.Result);
         var cursor = resultOnly ? 0 : contract.SegmentIntroMilliseconds(night);
         var lastHit = cursor;
