@@ -55,6 +55,20 @@ public sealed class BattleResponseParserTests
         Assert.Equal("魚雷カットイン", hit.Tags["special"]);
     }
 
+    [Fact]
+    public void NightEngagementLineJoinsTheNightPhaseGroup()
+    {
+        using var pipeline = PipelineWithFleet();
+        var day = pipeline.ProcessObservedResponse(Host + "api_req_sortie/battle", DayBattle, At, null).BattleSegments[0];
+        var night = pipeline.ProcessObservedResponse(Host + "api_req_battle_midnight/battle", NightBattle, At, null).BattleSegments[0];
+
+        var groups = night.Events.Select(e => BattleTimelineLogFormatting.ResolvePhaseGroup("battle-1", e, night.ResponseKind)).ToArray();
+
+        Assert.Equal(BattlePhase.Engagement, night.Events[0].Phase);
+        Assert.Single(groups.Select(g => g.PhaseItemKey).Distinct());
+        Assert.All(day.Events, e => Assert.True(BattleTimelineLogFormatting.ResolvePhaseGroup("battle-1", e, day.ResponseKind).FallbackPriority < groups[0].FallbackPriority));
+    }
+
     [Theory]
     [InlineData("api_req_combined_battle/battle", "hougeki1 raigeki hougeki2 hougeki3")]
     [InlineData("api_req_combined_battle/ec_battle", "hougeki1 raigeki hougeki2 hougeki3")]

@@ -5,12 +5,13 @@ namespace KantaiCommsRoom.Core.Battle.Timeline;
 /// <summary>
 /// Display rank and label of a phase. Opening and closing torpedo share the Torpedo phase name in
 /// the game's terms but not their place, so the source decides between them; the response kind
-/// places the closing torpedo among the shelling rounds.
+/// places the closing torpedo among the shelling rounds and a night battle's engagement in the night.
 /// </summary>
 public static class BattlePhaseInfo
 {
     public static (int Rank, string Label) Describe(BattlePhase phase, string source, string responseKind = "") => phase switch
     {
+        BattlePhase.Engagement when responseKind.Contains("midnight", StringComparison.Ordinal) => (11, "夜戦"),
         BattlePhase.Engagement => (0, "交戦"),
         BattlePhase.AirBase => (1, "基地航空隊"),
         BattlePhase.AirBattle => (2, "航空戦"),
