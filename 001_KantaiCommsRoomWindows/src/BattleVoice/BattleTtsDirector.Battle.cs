@@ -4,14 +4,7 @@ namespace KantaiCommsRoom.Windows.BattleVoice;
 
 internal sealed partial class BattleTtsDirector
 {
-    /// <summary>
-    /// At most this many damage lines are spoken in one battle, so speech never falls far behind the
-    /// timeline.
-    /// </summary>
-    internal const int MaxRevealLinesPerBattle = 3;
-
     private string? battleId;
-    private int revealLines;
 
     /// <summary>
     /// Starts a battle: earlier lines are dropped and the engagement line is spoken.
@@ -70,12 +63,11 @@ internal sealed partial class BattleTtsDirector
         CancellationToken battleToken;
         lock (battleGate)
         {
-            if (battleCancellation is null || item.BattleId != battleId || revealLines >= MaxRevealLinesPerBattle)
+            if (battleCancellation is null || item.BattleId != battleId)
             {
                 return;
             }
 
-            revealLines++;
             battleToken = battleCancellation.Token;
         }
 
@@ -89,7 +81,6 @@ internal sealed partial class BattleTtsDirector
         {
             battleCancellation = new CancellationTokenSource();
             battleId = id;
-            revealLines = 0;
             return battleCancellation.Token;
         }
     }

@@ -1,4 +1,9 @@
+using System.Threading.Channels;
+using KantaiCommsRoom.Core.Narration.Clients;
+using KantaiCommsRoom.Tests.LocalServices;
 using KantaiCommsRoom.Windows.BattleVoice;
+using KantaiCommsRoom.Windows.Services;
+using static KantaiCommsRoom.Tests.Battle.BattleFixtures;
 
 namespace KantaiCommsRoom.Tests.BattleVoice;
 
@@ -18,5 +23,47 @@ public sealed class VoiceLineSanitizerTests
     public void ReadingsBecomeKatakanaForTheVoice()
     {
         Assert.Equal("ナガト改二", BattleTtsDirector.ToKatakana("ながと改二"));
+    }
+
+    [Fact]
+    public async Task EveryDamageLineOfABattleIsWritten()
+    {
+        await using var voice = await LocalServicesHost.StartAsync();
+        var llm = new RecordingClient();
+        var director = Director(llm, voice.BaseAddress);
+        using var pipeline = PipelineWithFleet();
+        const string body = """
+            svdata={"api_result":1,"api_data":{"api_deck_id":1,"api_formation":[1,1,1],
+              "api_f_nowhps":[20,20,20,20],"api_f_maxhps":[20,20,20,20],"api_ship_ke":[1501],"api_e_nowhps":[30],"api_e_maxhps":[30],
+              "api_hougeki1":{"api_at_eflag":[1,1,1,1],"api_at_list":[0,0,0,0],"api_df_list":[[0],[1],[2],[3]],"api_damage":[[12],[12],[12],[12]]}}}
+            """;
+        var segment = pipeline.ProcessObservedResponse(Host + "api_req_sortie/battle", body, At, null).BattleSegments[0];
+
+        director.BeginBattle(segment);
+        await llm.NextAsync();
+        foreach (var item in segment.Timeline.Where(i => i.Event.Target is not null))
+        {
+            director.OnReveal(item);
+            Assert.Contains(item.Event.Target!.DisplayName + "が中破", await llm.NextAsync());
+        }
+    }
+
+    private static BattleTtsDirector Director(ILlmClient llm, Uri voice) => new(
+        () => AppSettings.Default with { EnableBattleVoice = true },
+        new OnnxHttpBattleVoiceBackend(new LlmGenerationGateway(() => llm), voice, _ => Task.FromResult(false)),
+        new BattleVoicePlayer(),
+        () => null);
+
+    private sealed class RecordingClient : ILlmClient
+    {
+        private readonly Channel<string> prompts = Channel.CreateUnbounded<string>();
+
+        public Task<string> CompleteAsync(string prompt, CancellationToken cancellationToken = default, string? systemPrompt = null, double? temperature = null, int? maxTokens = null)
+        {
+            prompts.Writer.TryWrite(prompt);
+            return Task.FromResult("了解");
+        }
+
+        public Task<string> NextAsync() => prompts.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
     }
 }
