@@ -30,7 +30,7 @@ public partial class MainWindow
     /// </summary>
     private async Task StopLlmServerAsync(string statusText)
     {
-        battleTtsDirector?.EndBattle();
+        battleTtsDirector?.EndBattle(dropQueuedLines: true);
         await Task.WhenAll(llmController.StopAsync(statusText), battleVoiceService.StopAsync());
     }
 

@@ -76,7 +76,7 @@ internal sealed partial class BattleTtsDirector
 
     private CancellationToken StartBattle(string id)
     {
-        EndBattle();
+        EndBattle(dropQueuedLines: true);
         lock (battleGate)
         {
             battleCancellation = new CancellationTokenSource();

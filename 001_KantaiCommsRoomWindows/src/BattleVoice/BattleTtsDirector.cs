@@ -6,7 +6,8 @@ namespace KantaiCommsRoom.Windows.BattleVoice;
 
 /// <summary>
 /// Speaks battle and port voice lines one at a time: text is synthesized by the voice backend and
-/// played at the battle voice volume. Lines queued for a battle are dropped when the battle ends.
+/// played at the battle voice volume. Lines queued for a battle still finish after it ends; they are
+/// dropped when the next battle starts or the LLM stops.
 /// </summary>
 internal sealed partial class BattleTtsDirector
 {
@@ -31,15 +32,20 @@ internal sealed partial class BattleTtsDirector
     }
 
     /// <summary>
-    /// Drops the lines still queued for the battle and stops the one playing.
+    /// Ends the battle for new lines; those already queued finish. With dropQueuedLines they are
+    /// dropped and the one playing stops.
     /// </summary>
-    public void EndBattle()
+    public void EndBattle(bool dropQueuedLines = false)
     {
-        CancellationTokenSource? ended;
+        CancellationTokenSource? ended = null;
         lock (battleGate)
         {
-            ended = battleCancellation;
-            battleCancellation = null;
+            battleId = null;
+            if (dropQueuedLines)
+            {
+                ended = battleCancellation;
+                battleCancellation = null;
+            }
         }
 
         if (ended is null)

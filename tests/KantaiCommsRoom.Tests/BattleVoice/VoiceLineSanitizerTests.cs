@@ -26,6 +26,25 @@ public sealed class VoiceLineSanitizerTests
     }
 
     [Fact]
+    public async Task LinesQueuedBeforeTheBattleEndsStillFinish()
+    {
+        await using var voice = await LocalServicesHost.StartAsync();
+        var release = new TaskCompletionSource();
+        var llm = new RecordingClient { Hold = release.Task };
+        var director = Director(llm, voice.BaseAddress);
+        using var pipeline = PipelineWithFleet();
+        var segment = pipeline.ProcessObservedResponse(Host + "api_req_sortie/battle", DayBattle, At, null).BattleSegments[0];
+
+        director.BeginBattle(segment);
+        await llm.NextAsync();
+        director.OnReveal(segment.Timeline.Last(i => i.Event is { Sunk: true, Target.Slot: 1 }));
+        director.EndBattle();
+        release.SetResult();
+
+        Assert.Contains("敵旗艦を撃沈", await llm.NextAsync());
+    }
+
+    [Fact]
     public async Task EveryDamageLineOfABattleIsWritten()
     {
         await using var voice = await LocalServicesHost.StartAsync();
@@ -58,10 +77,14 @@ public sealed class VoiceLineSanitizerTests
     {
         private readonly Channel<string> prompts = Channel.CreateUnbounded<string>();
 
-        public Task<string> CompleteAsync(string prompt, CancellationToken cancellationToken = default, string? systemPrompt = null, double? temperature = null, int? maxTokens = null)
+        public Task Hold { get; init; } = Task.CompletedTask;
+
+        public async Task<string> CompleteAsync(string prompt, CancellationToken cancellationToken = default, string? systemPrompt = null, double? temperature = null, int? maxTokens = null)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             prompts.Writer.TryWrite(prompt);
-            return Task.FromResult("了解");
+            await Hold.WaitAsync(cancellationToken);
+            return "了解";
         }
 
         public Task<string> NextAsync() => prompts.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
