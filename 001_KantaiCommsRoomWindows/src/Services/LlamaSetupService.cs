@@ -61,9 +61,16 @@ public sealed class LlamaSetupService
         progress?.Report(new LlamaSetupProgress("llama.cpp を展開しています...", 99));
         await Task.Run(() => ZipFile.ExtractToDirectory(runtimeArchive, AppRuntimePaths.LlamaRuntimeDirectory, overwriteFiles: true), cancellationToken)
             .ConfigureAwait(false);
+        await File.WriteAllTextAsync(DraftRecordPath(modelPath), draftPath ?? string.Empty, cancellationToken).ConfigureAwait(false);
         progress?.Report(new LlamaSetupProgress("セットアップが完了しました。", 100));
         return new LlamaSetupResult(modelPath, draftPath, manifest.Version);
     }
+
+    /// <summary>
+    /// The file beside an installed model that holds the path of the draft model installed with it
+    /// (empty when there is none).
+    /// </summary>
+    internal static string DraftRecordPath(string modelPath) => modelPath + ".draft";
 
     /// <summary>
     /// KCR_SETUP_MANIFEST_BASE_URL, when set, replaces the folder the default manifest is read from.

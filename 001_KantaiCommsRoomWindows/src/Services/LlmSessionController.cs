@@ -298,6 +298,15 @@ internal sealed class LlmSessionController : IAsyncDisposable
             startInfo.ArgumentList.Add(argument);
         }
 
+        // The draft model the setup installed with this model, if any, drafts for it.
+        var draftRecordPath = LlamaSetupService.DraftRecordPath(modelPath);
+        var draftModelPath = File.Exists(draftRecordPath) ? await File.ReadAllTextAsync(draftRecordPath).ConfigureAwait(false) : string.Empty;
+        if (File.Exists(draftModelPath))
+        {
+            startInfo.ArgumentList.Add("--model-draft");
+            startInfo.ArgumentList.Add(draftModelPath);
+        }
+
         var process = new Process { StartInfo = startInfo };
         try
         {

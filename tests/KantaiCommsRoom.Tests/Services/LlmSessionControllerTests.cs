@@ -1,5 +1,8 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
 using KantaiCommsRoom.Tests.LocalServices;
 using KantaiCommsRoom.Windows.Services;
 
@@ -51,6 +54,45 @@ public sealed class LlmSessionControllerTests
         Assert.Contains(ui.FleetCommunication, line => line.Contains("接続できません", StringComparison.Ordinal));
         Assert.True(ui.ButtonEnabled);
         Assert.False(test.Success);
+    }
+
+    [Fact]
+    public async Task StartsLlamaServerWithTheDraftModelTheSetupInstalled()
+    {
+        await using var server = await LocalServicesHost.StartAsync();
+        var root = Directory.CreateTempSubdirectory("kcr-install-");
+        Environment.SetEnvironmentVariable("KCR_INSTALL_ROOT", root.FullName);
+        try
+        {
+            using (var zip = ZipFile.Open(Path.Combine(server.FilesDirectory, "llama.zip"), ZipArchiveMode.Create))
+            {
+                var entry = zip.CreateEntry("llama-server");
+                entry.ExternalAttributes = Convert.ToInt32("755", 8) << 16;
+                using var script = new StreamWriter(entry.Open());
+                script.Write("#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+            }
+
+            File.WriteAllText(Path.Combine(server.FilesDirectory, "main.gguf"), "main");
+            File.WriteAllText(Path.Combine(server.FilesDirectory, "small.gguf"), "small");
+            var files = new[] { ("model", "main.gguf"), ("draft", "small.gguf"), ("runtime", "llama.zip") }.Select(file => new
+            {
+                role = file.Item1, path = file.Item2, url = file.Item2,
+                size = new FileInfo(Path.Combine(server.FilesDirectory, file.Item2)).Length,
+                sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(server.FilesDirectory, file.Item2)))),
+            });
+            File.WriteAllText(Path.Combine(server.FilesDirectory, "llama-setup.json"), JsonSerializer.Serialize(new { version = "b1", files }));
+            var installed = await new LlamaSetupService(new Uri(server.BaseAddress, "files/llama-setup.json")).SetupAsync(null, CancellationToken.None);
+            await using var controller = new RecordedUi().CreateController(AppSettings.Default with { LlamaModelPath = installed.ModelPath }, () => Task.CompletedTask);
+
+            Assert.False(await controller.StartAsync());
+            var arguments = File.ReadAllText(Path.Combine(AppRuntimePaths.LlamaRuntimeDirectory, "llama-server.args"));
+            Assert.Contains($"--model-draft {installed.DraftModelPath}", arguments);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("KCR_INSTALL_ROOT", null);
+            root.Delete(recursive: true);
+        }
     }
 
     private static int UnusedLoopbackPort()
