@@ -24,8 +24,8 @@ internal static class BattleTimelineLogFormatting
     /// Orders groups by sequence, then phase (-1, a group's start marker, first; 98 the battle
     /// report, 99 what follows it), then the position inside the phase (below 1,000,000).
     /// </summary>
-    public static long BuildSortKey(int battleSeq, int phase, int sub) =>
-        battleSeq * 1_000_000_000L + (phase + 1) * 1_000_000L + sub;
+    public static long BuildSortKey(int battleSeq, int phaseRank, int sub = 0) =>
+        battleSeq * 1_000_000_000L + (phaseRank + 1) * 1_000_000L + sub;
 
     /// <summary>
     /// The phase group a battle event of a response kind belongs to in its battle group, with the

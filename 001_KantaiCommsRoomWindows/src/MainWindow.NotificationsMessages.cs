@@ -238,9 +238,9 @@ public partial class MainWindow
         // Outside a battle the entry falls back to an "alert" group with a "警告" header.
         var key = string.IsNullOrEmpty(currentBattleKey) ? "alert" : currentBattleKey;
         var header = string.IsNullOrEmpty(currentBattleHeader) ? "警告" : currentBattleHeader;
-        // phase 99 sorts the warning after the battle's other phase entries within the same
+        // phaseRank 99 sorts the warning after the battle's other phase entries within the same
         // sequence.
-        var seq = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phase: 99, sub: 0);
+        var seq = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phaseRank: 99);
         AppendLogEntry(NarrationItems, LogEntryViewModel.Create(DateTimeOffset.Now, "警告", warning)
             .WithGroup(key, header, currentBattleTimeText, seq), MaxNarrationEntries);
     }

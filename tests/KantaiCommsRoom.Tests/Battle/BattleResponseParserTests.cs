@@ -69,6 +69,15 @@ public sealed class BattleResponseParserTests
         Assert.All(day.Events, e => Assert.True(BattleTimelineLogFormatting.ResolvePhaseGroup("battle-1", e, day.ResponseKind).FallbackPriority < groups[0].FallbackPriority));
     }
 
+    [Fact]
+    public void RowsAfterTheBattleReportSortAfterItAndBeforeTheNextBattle()
+    {
+        var afterReport = BattleTimelineLogFormatting.BuildSortKey(2, phaseRank: 99);
+
+        Assert.True(afterReport > BattleTimelineLogFormatting.BuildSortKey(2, 98, 999_999));
+        Assert.True(afterReport < BattleTimelineLogFormatting.BuildSortKey(3, -1, 0));
+    }
+
     [Theory]
     [InlineData("api_req_combined_battle/battle", "hougeki1 raigeki hougeki2 hougeki3")]
     [InlineData("api_req_combined_battle/ec_battle", "hougeki1 raigeki hougeki2 hougeki3")]
