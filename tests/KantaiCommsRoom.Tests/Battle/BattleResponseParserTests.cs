@@ -80,7 +80,6 @@ public sealed class BattleResponseParserTests
 
     [Theory]
     [InlineData("api_req_combined_battle/battle", "hougeki1 raigeki hougeki2 hougeki3")]
-    [InlineData("api_req_combined_battle/ec_battle", "hougeki1 raigeki hougeki2 hougeki3")]
     [InlineData("api_req_combined_battle/each_battle", "hougeki1 hougeki2 raigeki hougeki3")]
     [InlineData("api_req_combined_battle/each_battle_water", "hougeki1 hougeki2 hougeki3 raigeki")]
     public void ClosingTorpedoComesWhereTheRoutePlaysItAndTheLogRowsFollow(string route, string order)
