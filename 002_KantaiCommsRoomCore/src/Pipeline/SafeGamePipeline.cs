@@ -34,8 +34,6 @@ public sealed class SafeGamePipeline : IDisposable
 
     public HarborSnapshot? LatestHarborSnapshot => Volatile.Read(ref latestHarborSnapshot);
 
-    public ResourceSnapshot? LatestResourceSnapshot => reducer.Resources;
-
     /// <summary>
     /// Classifies, parses and folds one response. A body that is not JSON throws JsonException and
     /// leaves the state as it was; a game error (api_result other than 1) is not handled.
