@@ -160,9 +160,9 @@ public static class AttentionBlink
     private static void Remove(FrameworkElement element)
     {
         ActiveElements.Remove(element);
-        // ClearValue removes the SetCurrentValue override, so the element returns to its own
+        // InvalidateProperty removes the SetCurrentValue override, so the element returns to its own
         // Opacity binding or local value.
-        element.ClearValue(UIElement.OpacityProperty);
+        element.InvalidateProperty(UIElement.OpacityProperty);
         // The timer runs only while at least one element is registered.
         if (ActiveElements.Count == 0)
         {
