@@ -18,7 +18,7 @@ public sealed class BatchObservableCollection<T> : ObservableCollection<T>
 
         // Takes a snapshot before clearing, so a lazy source that reads this collection still sees
         // the old items.
-        IReadOnlyCollection<T> snapshot = items as IReadOnlyCollection<T> ?? items.ToArray();
+        IReadOnlyCollection<T> snapshot = items.ToArray();
 
         // Writing to Items directly skips the per-item notifications; the Count, indexer and Reset
         // events below stand in for all of them.
