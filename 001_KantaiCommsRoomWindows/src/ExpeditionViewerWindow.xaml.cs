@@ -461,7 +461,7 @@ public partial class ExpeditionViewerWindow : FluentWindow
         // with the row's readiness text.
         for (var fleetId = 2; fleetId <= 4; fleetId++)
         {
-            var fleet = this.harborSnapshot.GetFleet(fleetId);
+            var fleet = this.harborSnapshot?.GetFleet(fleetId);
             var evaluation = ExpeditionRequirementEvaluator.Evaluate(this.selectedExpedition.Master, fleet, this.rosterSnapshot);
             this.FleetStatuses.Add(ExpeditionFleetStatusViewModel.FromEvaluation(fleetId, evaluation));
         }
