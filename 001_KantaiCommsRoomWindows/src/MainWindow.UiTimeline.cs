@@ -97,9 +97,6 @@ public partial class MainWindow
             return;
         }
 
-        // Enemy slot state is applied here only when the future member mode is off.
-        if (!settings.EnableFutureCommsMember)
-            ApplyReleasedEnemyCombatShipState(segment, item);
         RemovePlaceholder(TimelineItems);
 
         var formatted = FormatBattleTimelineLine(segment, item.Event);
@@ -285,7 +282,7 @@ public partial class MainWindow
     /// </summary>
     private bool TryResolveReleasedEnemyEscort(BattleEvent battleEvent, out EscortSlotViewModel? escortSlot)
     {
-        escortSlot = EnemyEscortSlots.FirstOrDefault(slot =>
+        escortSlot = battleEvent.Target is null ? null : EnemyEscortSlots.FirstOrDefault(slot =>
             string.Equals(slot.Id, battleEvent.Target.Id, StringComparison.OrdinalIgnoreCase)
             || string.Equals(slot.Id, battleEvent.Target.Name, StringComparison.OrdinalIgnoreCase));
         if (escortSlot is not null)
