@@ -273,7 +273,14 @@ public partial class MainWindow
                 item.Tags.TryGetValue("actorPartType", out var typed) ? typed : item.Kind.ToString(),
                 item.ActorKey ?? item.ActorId?.ToString() ?? "?",
                 item.ActorShipId ?? item.Tags.GetValueOrDefault("typedShipId"),
-                item.ActorShipId is { Length: > 0 } ? targetKind : null,
+                item.ActorShipId is { Length: > 0 }
+                    ? item.Target.Side switch
+                    {
+                        CombatantSide.AllyMain or CombatantSide.AllyEscort => "enemyShip",
+                        CombatantSide.EnemyMain or CombatantSide.EnemyEscort => "friendlyShip",
+                        _ => null,
+                    }
+                    : null,
                 item.ActorShipId is { Length: > 0 } ? item.ActorKey ?? item.ActorJapaneseName ?? item.ActorEnglishName : item.ActorKey ?? item.ActorJapaneseName ?? item.ActorEnglishName,
                 0,
                 "",
