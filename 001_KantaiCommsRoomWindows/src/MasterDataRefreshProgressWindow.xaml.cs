@@ -16,6 +16,7 @@ namespace KantaiCommsRoom.Windows;
 public partial class MasterDataRefreshProgressWindow : FluentWindow
 {
     private readonly CancellationTokenSource cts = new();
+    private bool closed;
     private readonly Func<IProgress<MasterDataRefreshProgress>, CancellationToken, Task<MasterDataRefreshResult>> operation;
 
     /// <summary>処理完了後の結果。取得できなかった場合（例外・キャンセル）は null。</summary>
@@ -30,7 +31,12 @@ public partial class MasterDataRefreshProgressWindow : FluentWindow
         InitializeComponent();
         this.operation = operation;
         Loaded += OnLoaded;
-        Closed += (_, _) => cts.Dispose();
+        Closed += (_, _) =>
+        {
+            closed = true;
+            cts.Cancel();
+            cts.Dispose();
+        };
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -50,7 +56,10 @@ public partial class MasterDataRefreshProgressWindow : FluentWindow
         {
             // Setting DialogResult closes the dialog on every outcome, including cancellation and
             // failure; callers tell them apart through Result and Error.
-            DialogResult = true;
+            if (!closed)
+            {
+                DialogResult = true;
+            }
         }
     }
 
