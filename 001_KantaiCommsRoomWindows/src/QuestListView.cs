@@ -346,6 +346,23 @@ public sealed class QuestListView
             hash.Add(0);
         }
 
+        ResourceSnapshot? resources = snapshot.Resources;
+        if (resources is not null)
+        {
+            hash.Add(resources.Fuel);
+            hash.Add(resources.Ammo);
+            hash.Add(resources.Steel);
+            hash.Add(resources.Bauxite);
+            hash.Add(resources.InstantRepair);
+            hash.Add(resources.InstantBuild);
+            hash.Add(resources.DevelopmentMaterials);
+            hash.Add(resources.ImprovementMaterials);
+        }
+        else
+        {
+            hash.Add(-1);
+        }
+
         return hash.ToHashCode();
     }
 
