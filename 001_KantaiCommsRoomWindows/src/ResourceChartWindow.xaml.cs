@@ -83,6 +83,11 @@ public partial class ResourceChartWindow : FluentWindow
         }
 
         var time = snapshot.ObservedAt.LocalDateTime;
+        if (this.selectedRange.HasValue)
+        {
+            this.cutoff = DateTimeOffset.Now - this.selectedRange.Value;
+        }
+
         var border = this.cutoff?.LocalDateTime;
         for (var index = 0; index < Descriptors.Length; index++)
         {
@@ -223,7 +228,7 @@ public partial class ResourceChartWindow : FluentWindow
         // The cutoff is measured from the moment of loading, so a 6-hour range loaded at 12:00
         // keeps points from 06:00 on, and a null span means no lower bound.
         var since = this.selectedRange.HasValue ? DateTimeOffset.Now - this.selectedRange.Value : (DateTimeOffset?)null;
-        // This cutoff is also what AppendSnapshot trims against until the next load.
+        // AppendSnapshot moves this cutoff forward with the current time and trims against it.
         this.cutoff = since;
         this.UpdateTimeAxisFormat(this.selectedRange);
 
