@@ -1008,6 +1008,8 @@ public sealed partial class ShipRowViewModel : UiBindable
         RaisePropertyChanged(nameof(WarningText));
         RaisePropertyChanged(nameof(HasAkashiRepairText));
         RaisePropertyChanged(nameof(HasNozakiSupplyText));
+        RaisePropertyChanged(nameof(ShowCombatStats));
+        RaisePropertyChanged(nameof(HasFullArt));
     }
 
     /// <summary>
