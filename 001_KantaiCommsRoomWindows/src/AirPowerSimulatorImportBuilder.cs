@@ -114,7 +114,7 @@ public static class AirPowerSimulatorImportBuilder
 
         return new JsonObject
         {
-            ["mode"] = airBase.ActionKind is AirBaseSnapshot.ActionSortie or AirBaseSnapshot.ActionAirCombat ? airBase.ActionKind : 0,
+            ["mode"] = airBase.ActionKind is AirBaseSnapshot.ActionSortie or AirBaseSnapshot.ActionAirDefense ? airBase.ActionKind : 0,
             ["distance"] = airBase.Distance,
             ["items"] = items,
         };

@@ -187,7 +187,7 @@ namespace KantaiCommsRoom.Windows
             int rocketInterceptors = airBase.Squadrons.Count(squadron =>
                 squadron.State == AirBaseSquadronSnapshot.StateNormal &&
                 AirBaseFighterPowerCalculator.IsRocketInterceptor(squadron.EquipmentId));
-            bool airDefense = airBase.ActionKind == AirBaseSnapshot.ActionAirCombat;
+            bool airDefense = airBase.ActionKind == AirBaseSnapshot.ActionAirDefense;
             string strikeTargets = FormatTargets("目標", airBase.StrikeTargets ?? Array.Empty<AirBaseTargetSnapshot>());
             string reachableTargets = FormatTargets("到達", airBase.ReachableTargets ?? Array.Empty<AirBaseTargetSnapshot>());
 
@@ -198,8 +198,8 @@ namespace KantaiCommsRoom.Windows
                 {
                     AirBaseSnapshot.ActionStandby => "待機",
                     AirBaseSnapshot.ActionSortie => "出撃",
-                    AirBaseSnapshot.ActionAirCombat => "防空",
-                    AirBaseSnapshot.ActionNextSortie => "退避",
+                    AirBaseSnapshot.ActionAirDefense => "防空",
+                    AirBaseSnapshot.ActionRetreat => "退避",
                     4 => "休息",
                     _ => "--"
                 },
@@ -333,7 +333,7 @@ namespace KantaiCommsRoom.Windows
             if (empty > 0)
                 card.Warnings.Add(Chip($"空スロット {empty}", 138, 147, 160, darkText: false));
             if (airBase.ActionKind is not
-                (AirBaseSnapshot.ActionSortie or AirBaseSnapshot.ActionAirCombat))
+                (AirBaseSnapshot.ActionSortie or AirBaseSnapshot.ActionAirDefense))
                 card.Warnings.Add(Chip("行動未設定", 138, 147, 160, darkText: false));
             if (card.Warnings.Count == 0)
                 card.Warnings.Add(Chip("準備完了", 122, 217, 143));
@@ -468,9 +468,9 @@ namespace KantaiCommsRoom.Windows
             {
                 AirBaseSnapshot.ActionSortie =>
                     System.Windows.Media.Color.FromRgb(226, 138, 75),
-                AirBaseSnapshot.ActionAirCombat =>
+                AirBaseSnapshot.ActionAirDefense =>
                     System.Windows.Media.Color.FromRgb(90, 160, 224),
-                AirBaseSnapshot.ActionNextSortie =>
+                AirBaseSnapshot.ActionRetreat =>
                     System.Windows.Media.Color.FromRgb(216, 196, 85),
                 AirBaseSnapshot.ActionStandby =>
                     System.Windows.Media.Color.FromRgb(122, 217, 143),

@@ -21,8 +21,8 @@ public sealed record AirBaseSnapshot(
 {
     public const int ActionStandby = 0;
     public const int ActionSortie = 1;
-    public const int ActionAirCombat = 2;
-    public const int ActionNextSortie = 3;
+    public const int ActionAirDefense = 2;
+    public const int ActionRetreat = 3;
 }
 
 /// <summary>
