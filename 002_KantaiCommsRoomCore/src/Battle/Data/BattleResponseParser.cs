@@ -505,8 +505,7 @@ public sealed class BattleResponseParser(
                 return;
             }
 
-            var hit = 0;
-            hit = ParseTorpedoSide(source, section, phase, attackKind, "f", false, hit);
+            var hit = ParseTorpedoSide(source, section, phase, attackKind, "f", false, 0);
             ParseTorpedoSide(source, section, phase, attackKind, "e", true, hit);
             parsedSections.Add(source);
         }
@@ -530,8 +529,7 @@ public sealed class BattleResponseParser(
                 }
                 else
                 {
-                    var target = At(Ints(Child(section, $"api_{side}rai")), attacker, -1);
-                    targets = [target];
+                    targets = [At(Ints(Child(section, $"api_{side}rai")), attacker, -1)];
                     criticals = [At(Ints(Child(section, $"api_{side}cl")), attacker, 1)];
                     damages = [At(Doubles(Child(section, $"api_{side}ydam")), attacker, 0d)];
                 }
