@@ -203,7 +203,7 @@ public partial class MainWindow : FluentWindow
             // 分類は軽い文字列判定で UI スレッドで先に走らせ、結果から経路を確定する。
             // 正規化とパースは DispatcherObject 非依存（パースは差替え可能な静的変数を参照する）なので、
             // その2段をスレッドプールへ退避し、UI スレッドは永続化・描画など UI/状態依存の後段だけを担う。
-            var incomingClassification = responseClassifier.Classify(e.RawUrl);
+            var incomingClassification = responseClassifier.Classify(e.SafeUrl);
             PipelineResult? result = null;
             // Battle APIs take a separate path: they are parsed first so that segments can be
             // shown before the profile-window and timeline work below.
@@ -600,7 +600,7 @@ public partial class MainWindow : FluentWindow
 
         // The body is passed as a delegate so that redaction happens only if the writer actually
         // reads it.
-        apiLogWriter.Enqueue(e.ReceivedAt, e.RawUrl, e.RedactedRequestBody, () => redactedResponseBody.Value);
+        apiLogWriter.Enqueue(e.ReceivedAt, e.SafeUrl, e.RedactedRequestBody, () => redactedResponseBody.Value);
     }
 
     private BattleLogBundleRuntimeSnapshot CaptureBattleLogRuntimeSnapshot()
@@ -688,7 +688,7 @@ public partial class MainWindow : FluentWindow
             // Parsing runs on the thread pool; ConfigureAwait(false) means the caller resumes off
             // the UI thread until its own awaits return there.
             var result = await Task.Run(() => pipeline.ProcessObservedResponse(
-                e.RawUrl,
+                e.SafeUrl,
                 e.Body,
                 e.ReceivedAt,
                 e.Request)).ConfigureAwait(false);

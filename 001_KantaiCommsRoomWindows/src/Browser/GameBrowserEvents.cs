@@ -6,7 +6,7 @@ namespace KantaiCommsRoom.Windows.Browser;
 public sealed class ObservedWebResponseEventArgs : EventArgs
 {
     /// <summary>
-    /// The URL passed in as safeUrl is exposed as RawUrl; request, redacted body and timestamp are
+    /// The URL passed in as safeUrl is exposed as SafeUrl; request, redacted body and timestamp are
     /// optional, defaulting to null, empty and zero.
     /// </summary>
     public ObservedWebResponseEventArgs(
@@ -18,7 +18,7 @@ public sealed class ObservedWebResponseEventArgs : EventArgs
         string redactedRequestBody = "",
         long receivedTimestamp = 0)
     {
-        RawUrl = safeUrl;
+        SafeUrl = safeUrl;
         RouteName = routeName;
         Body = body;
         ReceivedAt = receivedAt;
@@ -27,7 +27,7 @@ public sealed class ObservedWebResponseEventArgs : EventArgs
         RedactedRequestBody = redactedRequestBody;
     }
 
-    public string RawUrl { get; }
+    public string SafeUrl { get; }
 
     public string RouteName { get; }
 

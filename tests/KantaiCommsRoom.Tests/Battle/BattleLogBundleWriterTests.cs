@@ -29,16 +29,16 @@ public sealed class BattleLogBundleWriterTests : IDisposable
         var map = Observe("api_req_map/next", mapBody, At);
         var battle = Observe("api_req_sortie/battle", DayBattle, At.AddSeconds(5));
         var result = Observe("api_req_sortie/battleresult", resultBody, At.AddSeconds(60));
-        var segment = pipeline.ProcessObservedResponse(battle.RawUrl, battle.Body, battle.ReceivedAt, null).BattleSegments[0];
-        var battleResult = pipeline.ProcessObservedResponse(result.RawUrl, result.Body, result.ReceivedAt, null).BattleResult!;
+        var segment = pipeline.ProcessObservedResponse(battle.SafeUrl, battle.Body, battle.ReceivedAt, null).BattleSegments[0];
+        var battleResult = pipeline.ProcessObservedResponse(result.SafeUrl, result.Body, result.ReceivedAt, null).BattleResult!;
 
         await using (var writer = new BattleLogBundleWriter(directory))
         {
             await using var flowLog = new BattleTimelineFlowLogWriter(battleLogBundleWriter: writer);
-            writer.RememberMapNodeApiResponse(map, classifier.Classify(map.RawUrl), null, mapBody);
-            writer.AppendBattleSegmentApiResponse(battle, classifier.Classify(battle.RawUrl), segment, null, null, DayBattle);
+            writer.RememberMapNodeApiResponse(map, classifier.Classify(map.SafeUrl), null, mapBody);
+            writer.AppendBattleSegmentApiResponse(battle, classifier.Classify(battle.SafeUrl), segment, null, null, DayBattle);
             flowLog.WriteSessionStart(segment);
-            writer.AppendBattleResultApiResponse(result, classifier.Classify(result.RawUrl), battleResult, null, resultBody);
+            writer.AppendBattleResultApiResponse(result, classifier.Classify(result.SafeUrl), battleResult, null, resultBody);
             // A flow record of this battle arriving after the close still lands in its bundle.
             flowLog.WriteBoundaryFlush(segment.Timeline[0].BattleId, segment.SegmentId, "Port");
             await writer.FlushAsync();
