@@ -387,14 +387,14 @@ public sealed class GameBackdropView
         // checked turns an oversized image into an OverflowException, which the caller logs before
         // returning no brush.
         var stride = checked(width * 4);
-        var source1 = new byte[checked(stride * height)];
-        var destination = new byte[source1.Length];
+        var pixels = new byte[checked(stride * height)];
+        var destination = new byte[pixels.Length];
         
-        prepared.CopyPixels(source1, stride, 0);
+        prepared.CopyPixels(pixels, stride, 0);
         // The horizontal pass writes into destination and the vertical pass writes back into
-        // source1, so the finished pixels end up in source1.
-        BoxBlurHorizontal(source1, destination, width, height, stride, radius);
-        BoxBlurVertical(destination, source1, width, height, stride, radius);
+        // pixels, so the finished image ends up there.
+        BoxBlurHorizontal(pixels, destination, width, height, stride, radius);
+        BoxBlurVertical(destination, pixels, width, height, stride, radius);
         
         var blurred = BitmapSource.Create(
             width,
@@ -403,7 +403,7 @@ public sealed class GameBackdropView
             prepared.DpiY,
             PixelFormats.Pbgra32,
             null,
-            source1,
+            pixels,
             stride);
         blurred.Freeze();
         return blurred;

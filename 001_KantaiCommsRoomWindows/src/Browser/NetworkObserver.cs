@@ -882,15 +882,15 @@ public sealed class NetworkObserver : IAsyncDisposable
 
     private void RaiseImageCached(string rawUrl)
     {
-        var safeUrl = imageCache?.TryGetSafeNormalizedPath(rawUrl);
+        var safePath = imageCache?.TryGetSafeNormalizedPath(rawUrl);
         // Nothing is raised when the cache cannot produce a safe path, so raw URLs never leave
         // this class.
-        if (string.IsNullOrWhiteSpace(safeUrl))
+        if (string.IsNullOrWhiteSpace(safePath))
         {
             return;
         }
 
-        ImageCached?.Invoke(this, new ObservedImageCachedEventArgs(safeUrl, DateTimeOffset.Now));
+        ImageCached?.Invoke(this, new ObservedImageCachedEventArgs(safePath, DateTimeOffset.Now));
     }
 
     private void RaiseGameClientVersionObserved(string rawUrl, string source, DateTimeOffset observedAt)
