@@ -89,7 +89,7 @@ public sealed class BattleTimelineFlowLogWriter : IAsyncDisposable
                 .OrderByDescending(frame => frame.Delta)
                 .ThenBy(frame => frame.StartOffset)
                 .ToArray()
-            : (IReadOnlyList<V8MainScriptCoverageFrame>)coverage.MainScriptCoverageFrameDetails;
+            : coverage.MainScriptCoverageFrameDetails;
         Write(new
         {
             kind = "coverage-poll-ingress",

@@ -13,7 +13,7 @@ internal sealed record LlmGatewayRequest(string OperationName, string Prompt)
     /// <summary>
     /// Applies 4 unless an initializer sets it; init-only, so fixed after construction.
     /// </summary>
-    public int MaxQueuedOrRunning { get; init; } = 4;
+    public int MaxQueuedOrRunning { get; init; } = LlmGenerationGateway.DefaultMaxQueuedOrRunning;
     public LlmGatewayPriority Priority { get; init; }
 }
 

@@ -16,9 +16,9 @@ public sealed class SortieEvacuationTrackerTests
     private static BattleResult Result(params int[] escapeIndices)
     {
         using var pipeline = new SafeGamePipeline();
-        var escape = string.Join(",", escapeIndices.Skip(1));
+        var tow = string.Join(",", escapeIndices.Skip(1));
         var body = "svdata={\"api_result\":1,\"api_data\":{\"api_win_rank\":\"A\",\"api_mvp\":1,\"api_escape_flag\":1,"
-            + $"\"api_escape\":{{\"api_escape_idx\":[{escapeIndices[0]}],\"api_tow_idx\":[{escape}]}}}}}}";
+            + $"\"api_escape\":{{\"api_escape_idx\":[{escapeIndices[0]}],\"api_tow_idx\":[{tow}]}}}}}}";
         return pipeline.ProcessObservedResponse(
             "https://game.example/kcsapi/api_req_combined_battle/battleresult",
             body,
