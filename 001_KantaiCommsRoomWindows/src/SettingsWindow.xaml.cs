@@ -33,11 +33,11 @@ namespace KantaiCommsRoom.Windows
         private readonly LlamaSetupService llamaSetupService = new(null);
         private readonly IrodoriVoiceSetupService irodoriVoiceSetupService = new(null, null);
         /// <summary>
-        /// Despite its name, this timer re-polls both master-data and mobile-cast state every 10
-        /// seconds, so button enablement follows host changes while the window is open; it is
+        /// This timer re-polls both master-data and mobile-cast state every 10 seconds, so button
+        /// enablement follows host changes while the window is open; it is
         /// stopped in OnClosing so the lambda no longer touches controls after close.
         /// </summary>
-        private readonly System.Windows.Threading.DispatcherTimer masterDataCooldownTimer;
+        private readonly System.Windows.Threading.DispatcherTimer informationRefreshTimer;
         /// <summary>
         /// Re-entrancy guards for the async handlers: async void handlers can be clicked again
         /// while awaiting, and these flags make a second click a no-op until the finally block
@@ -81,16 +81,16 @@ namespace KantaiCommsRoom.Windows
             this.revokeAllPairedMobileDevices = revokeAllPairedMobileDevices;
             viewModel = new SettingsViewModel(settings);
             DataContext = viewModel;
-            masterDataCooldownTimer = new System.Windows.Threading.DispatcherTimer
+            informationRefreshTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(10)
             };
-            masterDataCooldownTimer.Tick += (_, _) =>
+            informationRefreshTimer.Tick += (_, _) =>
             {
                 UpdateMasterDataInformation();
                 UpdateMobileCastInformation();
             };
-            masterDataCooldownTimer.Start();
+            informationRefreshTimer.Start();
             // Runs after the timer starts but synchronously, so the labels are filled before the
             // first tick instead of 10 seconds later.
             PopulateInformation(settings);
@@ -740,7 +740,7 @@ namespace KantaiCommsRoom.Windows
 
         private void OnClosing(object? sender, CancelEventArgs e)
         {
-            masterDataCooldownTimer.Stop();
+            informationRefreshTimer.Stop();
         }
     }
 }
