@@ -554,7 +554,7 @@ public partial class MainWindow
         try
         {
             await settingsStore.SaveAsync(settings);
-            await ApplyMobileCastSettingAsync(startServerOnFailure: true);
+            await ApplyMobileCastSettingAsync(rethrowOnFailure: true);
         }
         catch (Exception ex)
         {
@@ -777,7 +777,7 @@ public partial class MainWindow
             return false;
         }
 
-        var anyExpired = false;
+        var firstFleetRecovered = false;
         // Fleet IDs are 1-based and index FleetTabItems at fleetId - 1. Targets are requested for
         // the current tab count.
         foreach (var recoveryTarget in harborNotificationRules.GetConditionRecoveryTargets(FleetTabItems.Count))
@@ -796,7 +796,7 @@ public partial class MainWindow
                 harborNotificationRules.NotifyConditionRecovered(fleetId, target);
                 // Other fleets are still updated and notified, but only fleet 1 affects the return
                 // value.
-                anyExpired |= fleetId == 1;
+                firstFleetRecovered |= fleetId == 1;
             }
             else
             {
@@ -810,6 +810,6 @@ public partial class MainWindow
             ApplyFleetReadiness(fleet, fleetId, latestHarborSnapshot.GetFleet(fleetId));
         }
 
-        return anyExpired;
+        return firstFleetRecovered;
     }
 }

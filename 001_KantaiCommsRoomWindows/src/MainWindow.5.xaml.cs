@@ -318,9 +318,9 @@ public partial class MainWindow : FluentWindow
             }
 
             if (result.Classification.Kind == KancolleResponseKind.MapNodeApi
-                && DestructionBattleParser.TryParse(e.Body, out var nightNightBattle))
+                && DestructionBattleParser.TryParse(e.Body, out var airRaid))
             {
-                AppendAirRaidBattleSummary(nightNightBattle);
+                AppendAirRaidBattleSummary(airRaid);
             }
 
             ObserveQuestSenkaReward(result.QuestSenkaReward);
@@ -801,9 +801,9 @@ public partial class MainWindow : FluentWindow
     {
         // Spoiler-sensitive battle events may be deferred depending on the setting; only the
         // returned events are applied now.
-        var productionEvents = questProgressSpoilerGate.DeferBattleSpoilerSensitiveEvents(
+        var immediateEvents = questProgressSpoilerGate.DeferBattleSpoilerSensitiveEvents(
             events,
             settings.EnableFutureCommsMember);
-        await ApplyQuestProgressEventsCoreAsync(productionEvents);
+        await ApplyQuestProgressEventsCoreAsync(immediateEvents);
     }
 }

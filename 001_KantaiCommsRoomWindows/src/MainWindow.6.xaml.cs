@@ -494,15 +494,15 @@ public partial class MainWindow : FluentWindow
         VoyageRecord activeVoyage,
         VoyageNodeRecord node)
     {
-        var current = SortieNodeHintFormatter.FindPreviousFormation(
+        var inMemoryFormation = SortieNodeHintFormatter.FindPreviousFormation(
             previousActiveVoyage,
             activeVoyage,
             node);
         // The in-memory voyages are checked first. Storage is queried off the UI thread only when
         // they give nothing.
-        if (!string.IsNullOrWhiteSpace(current))
+        if (!string.IsNullOrWhiteSpace(inMemoryFormation))
         {
-            return current;
+            return inMemoryFormation;
         }
 
         if (storage is null)

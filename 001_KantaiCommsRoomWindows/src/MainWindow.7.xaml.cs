@@ -83,17 +83,17 @@ public partial class MainWindow
 
         // The received-image cache and the sprite atlas read the WebView2 cache under the same
         // user data directory that ConfigureWebViewCreationProperties gives the browser.
-        var urlReceivedImageCacheDirectory = BrowserCachePaths.GetWebView2CacheDataDirectory(
+        var webView2CacheDataDirectory = BrowserCachePaths.GetWebView2CacheDataDirectory(
             settings.WebView2UserDataDirectory);
         receivedImageCache = new ReceivedImageCache(
-            urlReceivedImageCacheDirectory,
+            webView2CacheDataDirectory,
             decoder: null,
             catalogPath: BrowserCachePaths.GetReceivedImageCatalogPath(),
             debugLog: debugLogWriter.Write);
         receivedImageCache.IndexRefreshed += OnReceivedImageIndexRefreshed;
         receivedImageCache.StartWatching();
         spriteAtlasImageProvider = new BrowserCacheSpriteAtlasImageProvider(
-            urlReceivedImageCacheDirectory,
+            webView2CacheDataDirectory,
             catalogPath: BrowserCachePaths.GetSpriteAtlasCatalogPath(),
             debugLog: debugLogWriter.Write,
             iconCacheDirectory: BrowserCachePaths.GetSpriteIconCacheDirectory());

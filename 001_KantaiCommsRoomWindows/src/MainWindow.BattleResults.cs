@@ -92,7 +92,7 @@ public partial class MainWindow
                 battleSeq,
                 fallbackPriority,
                 battleEvent.Seq);
-        var isPlayer = battleEvent.Target?.Side == CombatantSide.Friendly ? "friendly" : "enemy";
+        var targetSide = battleEvent.Target?.Side == CombatantSide.Friendly ? "friendly" : "enemy";
         var combatantBadgeLabel = BattleTimelineLogFormatting.ResolveTimelineCombatantBadge(
             segment.FleetId,
             battleEvent);
@@ -101,7 +101,7 @@ public partial class MainWindow
             .WithPhase(phaseItemKey, phaseGroupLabel, phaseLabel)
             .WithCombatantBadge(combatantBadgeLabel)
             .WithNameHighlights(BattleTimelineLogFormatting.BuildNameHighlights(battleEvent, formatted))
-            .WithDamageHighlight(isPlayer, formatted.DamageState);
+            .WithDamageHighlight(targetSide, formatted.DamageState);
         entry.Channels = LogChannel.FleetTimeline;
         return entry;
     }

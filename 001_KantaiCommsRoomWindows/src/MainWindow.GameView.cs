@@ -86,9 +86,9 @@ public partial class MainWindow
             try
             {
                 var applied = GameAudioVolumeController.Apply(browserProcessId, volume);
-                if (applied > 0 && !gameVolumeBaselineCleaned)
+                if (applied > 0 && !gameVolumeApplyLogged)
                 {
-                    gameVolumeBaselineCleaned = true;
+                    gameVolumeApplyLogged = true;
                     Log.Information("ゲーム音量を適用: {Volume:P0} ({Sessions} セッション)", volume, applied);
                 }
             }

@@ -56,10 +56,10 @@ public partial class MainWindow
 
     /// <summary>
     /// Starts or stops the mobile cast host as the setting says. A start that fails is reported;
-    /// with startServerOnFailure the failure goes back to the caller, which rolls the setting back.
+    /// with rethrowOnFailure the failure goes back to the caller, which rolls the setting back.
     /// reloadIfNeeded re-sends the capture geometry to a host that is already running.
     /// </summary>
-    private async Task ApplyMobileCastSettingAsync(bool reloadIfNeeded = false, bool startServerOnFailure = false)
+    private async Task ApplyMobileCastSettingAsync(bool reloadIfNeeded = false, bool rethrowOnFailure = false)
     {
         try
         {
@@ -77,7 +77,7 @@ public partial class MainWindow
                 await mobileCastController.StopAsync();
             }
         }
-        catch (Exception ex) when (!startServerOnFailure)
+        catch (Exception ex) when (!rethrowOnFailure)
         {
             Log.Warning(ex, "臨時出張所の起動に失敗");
             AppendFleetCommunication($"[臨時出張所] 起動に失敗しました: {ex.Message}");

@@ -26,13 +26,13 @@ public partial class MainWindow
 
         // The first fleet counts as pending only while its recovery target exists and has not yet
         // been reached.
-        var firstFleetIsPendingExpeditionReset = harborNotificationRules.TryGetConditionRecoveryTarget(1, out var recoveryTarget) &&
+        var firstFleetConditionRecoveryPending = harborNotificationRules.TryGetConditionRecoveryTarget(1, out var recoveryTarget) &&
                                                  !CountdownFormat.IsCountdownComplete(recoveryTarget);
         var context = new NonCombatVoiceNarrationContext(
             Snapshot: latestHarborSnapshot,
             Enabled: settings.EnableNonCombatVoiceNarration,
             Suppress: sortieInProgress || practiceBattleInProgress || activeSortieFleetIds.Count > 0,
-            FirstFleetConditionRecoveryPending: firstFleetIsPendingExpeditionReset,
+            FirstFleetConditionRecoveryPending: firstFleetConditionRecoveryPending,
             FirstFleetConditionRecoveryCompleted: firstFleetConditionRecoveryCompleted,
             AllowExpeditionIdleNarration: allowExpeditionIdleNarration,
             PlayerCombinedFleetType: pipeline.ResolvePlayerCombinedFleetType(),
@@ -240,9 +240,9 @@ public partial class MainWindow
         var header = string.IsNullOrEmpty(currentBattleHeader) ? "警告" : currentBattleHeader;
         // phaseRank 99 sorts the warning after the battle's other phase entries within the same
         // sequence.
-        var seq = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phaseRank: 99);
+        var sortKey = BattleTimelineLogFormatting.BuildSortKey(currentBattleSeq, phaseRank: 99);
         AppendLogEntry(NarrationItems, LogEntryViewModel.Create(DateTimeOffset.Now, "警告", warning)
-            .WithGroup(key, header, currentBattleTimeText, seq), MaxNarrationEntries);
+            .WithGroup(key, header, currentBattleTimeText, sortKey), MaxNarrationEntries);
     }
 
     private void HideDamageWarning()
@@ -659,9 +659,9 @@ public partial class MainWindow
             return;
         }
 
-        var gameServerBattleApi = BattleAnimationDurations.Current.Document
+        var expectedScriptQuery = BattleAnimationDurations.Current.Document
             .BattleTimelineCoverage.ScriptQuery;
-        if (gameClientVersionUpdateTracker.TryCreateUpdateNotice(e.Version, gameServerBattleApi, out var notice))
+        if (gameClientVersionUpdateTracker.TryCreateUpdateNotice(e.Version, expectedScriptQuery, out var notice))
         {
             AppendFleetCommunication(notice, e.ObservedAt);
         }

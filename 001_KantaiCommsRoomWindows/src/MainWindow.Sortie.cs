@@ -114,10 +114,10 @@ public partial class MainWindow
 
                 // "中破" ships only raise the caution glow; heavily damaged ships in
                 // pendingBattleDamage take priority as a warning.
-                var hasNearSinkShip = pendingBattleFriendlyStates.Any(state => state.State == "中破");
+                var hasModeratelyDamagedShip = pendingBattleFriendlyStates.Any(state => state.State == "中破");
                 UpdateDamageGlow(pendingBattleDamage.Count > 0
                     ? DamageGlowState.Warning
-                    : hasNearSinkShip ? DamageGlowState.Caution : DamageGlowState.None);
+                    : hasModeratelyDamagedShip ? DamageGlowState.Caution : DamageGlowState.None);
             }
 
             // Pending state is cleared after every battle result so it cannot be applied twice.

@@ -434,11 +434,11 @@ public partial class MainWindow
     private string ResolveBattleTimelineCombatantName(
         BattleSegment? segment,
         BattleTimelineLineCombatant? combatant,
-        string legacy)
+        string fallbackName)
     {
         if (combatant is null)
         {
-            return legacy.Trim();
+            return fallbackName.Trim();
         }
 
         if (segment is not null)
@@ -475,9 +475,9 @@ public partial class MainWindow
 
         // When the segment gives no name, the event's own display name is used. A generated name
         // is built only when that is blank.
-        if (!string.IsNullOrWhiteSpace(legacy))
+        if (!string.IsNullOrWhiteSpace(fallbackName))
         {
-            return legacy.Trim();
+            return fallbackName.Trim();
         }
 
         // An enemy with a master id gets its master name, or a numbered fallback when the name

@@ -37,13 +37,13 @@ public partial class MainWindow
             return string.Empty;
         }
 
-        TransportPointEstimate? tokei = TransportPointEstimator.Estimate(fleets);
-        if (tokei == null)
+        TransportPointEstimate? estimate = TransportPointEstimator.Estimate(fleets);
+        if (estimate == null)
         {
             return string.Empty;
         }
 
-        return string.Create(CultureInfo.InvariantCulture, $"輸送 S{tokei.SRank}/A{tokei.ARank}");
+        return string.Create(CultureInfo.InvariantCulture, $"輸送 S{estimate.SRank}/A{estimate.ARank}");
     }
 
     private void UpdateFleetTab(FleetTabViewModel tab, int fleetId, HarborSnapshot snapshot)

@@ -107,7 +107,7 @@ public partial class MainWindow : FluentWindow
     private int gameVolumeApplyInProgress;
     private int gameVolumeApplyPending;
     private bool isMuted;
-    private bool gameVolumeBaselineCleaned;
+    private bool gameVolumeApplyLogged;
 
     private GameFitController? gameFitController;
     private GameBackdropView? gameBackdrop;
