@@ -305,7 +305,7 @@ public partial class MainWindow
                 ExpeditionText = "未受信",
             };
             // Seven rows per fleet, so the layout does not jump when a full fleet arrives.
-            for (int shipIndex = 1; shipIndex <= 7; shipIndex++)
+            for (int shipIndex = 1; shipIndex <= FleetDisplayRowCapacity; shipIndex++)
             {
                 var row = new ShipRowViewModel();
                 ApplyPlaceholderShipRow(row, fleetId, shipIndex);
@@ -619,8 +619,7 @@ public partial class MainWindow
             return;
         }
 
-        var kindLabel = ResolveSortieFleetKindLabel(snapshot, fleetIds);
-        SortieFleetSummaryText.Text = kindLabel;
+        SortieFleetSummaryText.Text = ResolveSortieFleetKindLabel(snapshot, fleetIds);
     }
 
     private string ResolveSortieFleetKindLabel(HarborSnapshot? snapshot, IReadOnlyList<int> fleetIds)

@@ -484,8 +484,7 @@ public partial class MainWindow
 
         try
         {
-            var document = await masterDataCacheService.LoadAkashiMasterAsync();
-            akashiMasterDocument = document;
+            akashiMasterDocument = await masterDataCacheService.LoadAkashiMasterAsync();
             akashiWindow?.SetMaster(akashiMasterDocument);
             if (akashiMasterDocument is not null)
             {

@@ -227,7 +227,7 @@ public partial class MainWindow
         bool hasShips = fleetSnapshot != null && fleetSnapshot.Ships.Count > 0;
         // Rows are capped at 7, the largest fleet size handled here; a fleet that has not been
         // received gets 7 placeholder rows.
-        int desiredCount = hasShips ? Math.Min(fleetSnapshot!.Ships.Count, 7) : 7;
+        int desiredCount = hasShips ? Math.Min(fleetSnapshot!.Ships.Count, FleetDisplayRowCapacity) : FleetDisplayRowCapacity;
 
         // Both target maps are computed before the loop because each row looks its ship up by
         // RosterId; a ship absent from a map gets an empty countdown.
