@@ -97,7 +97,7 @@ namespace KantaiCommsRoom.Windows {
             // the compatibility SignalKey remains the search-formation lifecycle group so adaptive
             // post-fold/settle behavior is unchanged.
             new CoverageAnchor(BattlePhase.Engagement, "Engagement.search-result", "search-result", [
-                new(8946421, 8953410), // verified enemy-battle parent workflow slice, v8_adaptive_coverage_review.txt@168-175
+                new(8946421, 8953410), // verified enemy-battle parent workflow slice
                 new(9089772, 9105511),
                 new(9158526, 9172331),
             ], SignalGroup: "engagement-search-formation"),
@@ -129,7 +129,7 @@ namespace KantaiCommsRoom.Windows {
             // Land-raid confirmed-stage shake/combo display, shared with the damage-number group.
             new CoverageAnchor(BattlePhase.AirBase, "AirBase.base-air-damage", "base-air-damage-number",
                 [
-                    new(10116146, 10118897), // verified shared BattleScene layer shake/combo display slice
+                    new(LayerDamageStartOffset, LayerDamageEndOffset), // verified shared BattleScene layer shake/combo display slice
                 ],
                 SignalGroup: LayerDamageSignalGroup),
             // Detailed air-battle display groups. Keep ranges grouped by jet, CACI,
@@ -156,7 +156,7 @@ namespace KantaiCommsRoom.Windows {
                 new(8516693, 8522658), // verified displayFlagAnim@8-17
             ]),
             new CoverageAnchor(BattlePhase.AirBattle, "AirBattle.bombing", "bombing-damage-number", [
-                new(10116146, 10118897), // verified shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // verified shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.AirBattle, "AirBattle.air-torpedo", "air-torpedo", [
                 new(8502844, 8512093), // verified miss-path zero set@13 and displayFlagAnim helper@1-33
@@ -164,11 +164,11 @@ namespace KantaiCommsRoom.Windows {
                 new(8512094, 8516692), // verified Torpedo/MissH$ setup and routing
             ]),
             new CoverageAnchor(BattlePhase.AirBattle, "AirBattle.air-torpedo", "air-torpedo-damage-number", [
-                new(10116146, 10118897), // verified shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // verified shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.AirBattle, "AirBattle.air-damage-number", "air-damage-number",
                 [
-                    new(10116146, 10118897), // verified shared BattleScene layer shake/combo display slice
+                    new(LayerDamageStartOffset, LayerDamageEndOffset), // verified shared BattleScene layer shake/combo display slice
                 ], SignalGroup: LayerDamageSignalGroup, OccurrenceRanges: null),
 
             // AppCommon/main.js@8949046-8956115
@@ -205,10 +205,10 @@ namespace KantaiCommsRoom.Windows {
                 new(9269745, 9282490), // verified enemy-battle return setup/current-map-info target
             ]),
             new CoverageAnchor(BattlePhase.OpeningAsw, "OpeningAsw.opening-asw-damage", "opening-asw-damage-number", [
-                new(10116146, 10118897), // shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.OpeningAsw, "OpeningAsw.opening-asw-damage", "opening-asw-miss", [
-                new(10348589, 10348695), // common ASW/Bomb/AirTorpedo MISS display object surface
+                new(MissDisplayStartOffset, MissDisplayEndOffset), // common ASW/Bomb/AirTorpedo MISS display object surface
             ], SignalGroup: MissDisplaySignalGroup),
 
             // 4html5prod/js/main.js@1456553-1466315
@@ -224,7 +224,7 @@ namespace KantaiCommsRoom.Windows {
                 new(9269745, 9282490), // verified enemy-battle return setup/current-map-info target
             ]),
             new CoverageAnchor(BattlePhase.OpeningTorpedo, "OpeningTorpedo.opening-torpedo-damage", "opening-torpedo-damage-number", [
-                new(10116146, 10118897), // shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
 
             // 4html5prod/js/main.js@1466316-1715167
@@ -307,10 +307,10 @@ namespace KantaiCommsRoom.Windows {
                 new(9269745, 9282490), // verified enemy-battle return setup/current-map-info target, main.js@9269745-9282490
             ]),
             new CoverageAnchor(BattlePhase.Shelling, "Shelling.shelling-damage", "shelling-damage-number", [
-                new(10116146, 10118897), // shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.Shelling, "Shelling.shelling-damage", "shelling-miss", [
-                new(10348589, 10348695), // common ASW/Bomb/AirTorpedo MISS display object surface
+                new(MissDisplayStartOffset, MissDisplayEndOffset), // common ASW/Bomb/AirTorpedo MISS display object surface
             ], SignalGroup: MissDisplaySignalGroup),
             // 4html5prod/js/main.js@1715168-1985570
             new CoverageAnchor(BattlePhase.Torpedo, "Torpedo.torpedo-launch", "torpedo-launch", [
@@ -325,10 +325,10 @@ namespace KantaiCommsRoom.Windows {
                 new(9269745, 9282490), // verified enemy-battle return setup/current-map-info target
             ]),
             new CoverageAnchor(BattlePhase.Torpedo, "Torpedo.torpedo-damage", "torpedo-damage-number", [
-                new(10116146, 10118897), // shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.Torpedo, "Torpedo.torpedo-damage", "torpedo-miss", [
-                new(10348589, 10348695), // common ASW/Bomb/AirTorpedo MISS display object surface
+                new(MissDisplayStartOffset, MissDisplayEndOffset), // common ASW/Bomb/AirTorpedo MISS display object surface
             ], SignalGroup: MissDisplaySignalGroup),
             new CoverageAnchor(BattlePhase.Torpedo, "Torpedo.torpedo-special", "torpedo-special", [
                 // Exact inlined-callee setup evidence from battle_task_special_torpedo.xml at
@@ -376,10 +376,10 @@ namespace KantaiCommsRoom.Windows {
                 new(9269745, 9282490), // verified enemy-battle return setup/current-map-info target
             ]),
             new CoverageAnchor(BattlePhase.NightAttack, "NightAttack.night-damage", "night-damage-number", [
-                new(10116146, 10118897), // shared BattleScene layer shake/combo display slice
+                new(LayerDamageStartOffset, LayerDamageEndOffset), // shared BattleScene layer shake/combo display slice
             ], SignalGroup: LayerDamageSignalGroup),
             new CoverageAnchor(BattlePhase.NightAttack, "NightAttack.night-damage", "night-miss", [
-                new(10348589, 10348695), // common ASW/Bomb/AirTorpedo MISS action-start display surface
+                new(MissDisplayStartOffset, MissDisplayEndOffset), // common ASW/Bomb/AirTorpedo MISS action-start display surface
             ], SignalGroup: MissDisplaySignalGroup),
         };
 

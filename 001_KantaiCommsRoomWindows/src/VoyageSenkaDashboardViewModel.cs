@@ -198,7 +198,7 @@ public sealed class VoyageSenkaDashboardViewModel
             // Negative experience or extra-operation values are clamped to zero so a bad record
             // cannot lower the expected total; 10,000 experience gives 10,000 × 0.0007 = 7.0000.
             var battleSenka = intervalBattles
-                .Sum(source => Math.Max(0, source.Battle.HeadquartersExperienceGained) * 0.0007m);
+                .Sum(source => Math.Max(0, source.Battle.HeadquartersExperienceGained) * SenkaCalculator.SenkaPerExperience);
             var extraOperationSenka = intervalBattles
                 .Sum(source => Math.Max(0, source.Battle.ExtraOperationSenka));
             var questSenka = intervalRewards.Sum(reward => reward.Senka);
@@ -246,7 +246,7 @@ public sealed class VoyageSenkaDashboardViewModel
     {
         // Same per-battle formula as the interval totals in the reconciliation, so the dashboard
         // difference and the reconciliation rows agree.
-        return Math.Max(0, battle.HeadquartersExperienceGained) * 0.0007m +
+        return Math.Max(0, battle.HeadquartersExperienceGained) * SenkaCalculator.SenkaPerExperience +
             Math.Max(0, battle.ExtraOperationSenka);
     }
 }
