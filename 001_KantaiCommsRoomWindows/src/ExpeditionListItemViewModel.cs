@@ -139,8 +139,7 @@ public sealed class ExpeditionListItemViewModel : UiBindable
             : [];
         if (master is not null)
         {
-            var extraItems = master.ExtraRewardItems;
-            rewardItems = MergeRewardItems(rewardItems, extraItems);
+            rewardItems = MergeRewardItems(rewardItems, master.ExtraRewardItems);
         }
 
         // Each field prefers the mission list value and falls back to the master record, then to a

@@ -86,9 +86,9 @@ public partial class RemodelHistoryView : UserControl
 
         var row = RemodelRecordRowViewModel.FromRecord(record);
         // A default tuple has a null item, which marks that no row has this RecordId.
-        var index = Records.Select((item, itemIndex) => (item, itemIndex))
+        var existing = Records.Select((item, itemIndex) => (item, itemIndex))
             .FirstOrDefault(entry => entry.item.RecordId == row.RecordId);
-        if (index.item == null)
+        if (existing.item == null)
         {
             // New records go to the front; the view sorts by ObservedAt anyway, and trimming drops
             // the tail, which after inserts is the oldest loaded row.
@@ -96,7 +96,7 @@ public partial class RemodelHistoryView : UserControl
             TrimRecordsToMax();
         }
         else
-            Records[index.itemIndex] = row;
+            Records[existing.itemIndex] = row;
         RecordsView.Refresh();
 
         // The row object is replaced, so the grid selection is pointed at the new instance to keep
