@@ -377,17 +377,21 @@ public partial class MainWindow
     /// <summary>
     /// Used only in Isolated mode; detection flag damage is ignored.
     /// </summary>
-    private void UpdateIsolatedEnemyForDamage(BattleEvent battleEvent)
+    private void UpdateIsolatedEnemyForDamage(BattleEvent battleEvent, bool isMaxHpChange = false)
     {
         if (currentBattleProjectionMode != BattleProjectionMode.Isolated)
             return;
         if (battleEvent.IsDetectionFlagDamage)
             return;
 
-        if (TryUpdateIsolatedEnemyMaxHpForGimmick(battleEvent))
-            return;
-        if (TryUpdateIsolatedEnemyMaxHp(battleEvent))
-            return;
+        if (isMaxHpChange)
+        {
+            if (TryUpdateIsolatedEnemyMaxHpForGimmick(battleEvent))
+                return;
+            if (TryUpdateIsolatedEnemyMaxHp(battleEvent))
+                return;
+        }
+
         if (TryApplyIsolatedEnemyMainDamage(battleEvent))
             return;
         TryApplyIsolatedEnemyCombinedDamage(battleEvent);
